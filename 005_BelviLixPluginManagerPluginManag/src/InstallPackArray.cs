@@ -1,0 +1,7 @@
+namespace BelviLix.PluginManager.PluginManagerLib
+{
+    public class InstallPackArray
+    {
+        public InstallPack[] products { get; set; }
+    }
+}

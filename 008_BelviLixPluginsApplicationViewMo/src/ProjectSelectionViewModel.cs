@@ -1,0 +1,26 @@
+using Welvidor.WPFAPI.ViewModels;
+
+namespace BelviLix.Plugins.Application.ViewModels
+{
+    public enum ProjectSelection
+    {
+        Continue,
+        Cancel,
+        Clear
+    }
+
+    public class ProjectSelectionViewModel : VMBase
+    {
+        public ProjectSelection ProjectStatus { get; set; }
+
+        public string Title { get; set; }
+
+        public string Information { get; set; }
+
+        public ProjectSelectionViewModel()
+        {
+            // The status stays Cancel unless something sets Continue or Clear.
+            ProjectStatus = ProjectSelection.Cancel;
+        }
+    }
+}
