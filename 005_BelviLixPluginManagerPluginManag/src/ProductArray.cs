@@ -1,0 +1,7 @@
+namespace BelviLix.PluginManager.PluginManagerLib
+{
+    public class ProductArray
+    {
+        public FileUpdate[] products { get; set; }
+    }
+}
