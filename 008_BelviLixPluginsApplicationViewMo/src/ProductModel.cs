@@ -7,7 +7,7 @@ using BelviLix.Plugins.Ventilation;
 using BelviLix.Plugins;
 using BelviLix.Plugins.Common;
 using BelviLix.Plugins.Converters;
-using MagiDefines;
+using static MagiDefines;
 using BelviLix.Plugins.Models;
 using BelviLix.Plugins.Models.Spaces;
 using System.Windows.Controls;
