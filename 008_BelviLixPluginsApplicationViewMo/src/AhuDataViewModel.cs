@@ -3,7 +3,7 @@ using BelviLix.Plugins.Models.AHU;
 using System;
 using System.IO;
 using Welvidor.WPFAPI.ViewModels;
-using static Utils;
+using static BelviLix.Plugins.Utils;
 
 namespace BelviLix.Plugins.Application.ViewModels
 {

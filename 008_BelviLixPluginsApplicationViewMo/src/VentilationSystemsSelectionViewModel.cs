@@ -3,7 +3,7 @@ using static BelviLix.Plugins.Models.CustomerData;
 using System;
 using System.Collections.Generic;
 using System.Resources;
-using static Utils;
+using static BelviLix.Plugins.Utils;
 
 namespace BelviLix.Plugins.Application.ViewModels
 {
