@@ -144,6 +144,16 @@ namespace BelviLix.Plugins.Models.AHU
         public double DpMin_Pa { get; set; }
         [DataMember]
         public double DpMax_Pa { get; set; }
+
+        public virtual void WriteConnectionStubDuctData()
+        {
+            throw new NotSupportedException("A connection without a CAD platform has no stub to write to.");
+        }
+
+        public virtual void WriteConnectionStubPipeData()
+        {
+            throw new NotSupportedException("A connection without a CAD platform has no stub to write to.");
+        }
     }
 
     [DataContract]

@@ -13,6 +13,7 @@ namespace BelviLix.Plugins.Models.Ventilation
         InsertForMcOnlyWithSystem
     }
 
+    [XmlInclude(typeof(ClimateBeamVariant)), XmlInclude(typeof(FanCoilVariant))]
     public class AirDeviceVariant : ProductVariant
     {
         [XmlElement("air_flow")]
