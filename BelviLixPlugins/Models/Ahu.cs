@@ -297,9 +297,13 @@ namespace BelviLix.Plugins.Models.AHU
                     warnings.Add(string.Format(CultureInfo.InvariantCulture, "{0} {1}: the {2} ductwork pressure drop {3:0} Pa is outside the unit's range {4:0} - {5:0} Pa.",
                         customerData?.Customer, Name, connection.SystemType, dp, connection.DpMin_Pa, connection.DpMax_Pa));
                 }
+                if (!checkAirFlows)
+                {
+                    continue;
+                }
                 string type = connection.SystemType.ToLowerInvariant();
                 double airFlow = Properties.GetPropertyValue<double>(PropertyKey("AirFlow", type == "supply" || type == "outdoor" ? "Supply" : "Extract", "_ls"));
-                if (checkAirFlows && Math.Abs(connection.AirFlow_ls - airFlow) > airFlow * Tolerance)
+                if (Math.Abs(connection.AirFlow_ls - airFlow) > airFlow * Tolerance)
                 {
                     warnings.Add(string.Format(CultureInfo.InvariantCulture, "{0} {1}: the {2} ductwork airflow {3:0} l/s differs from the unit's airflow {4:0} l/s.",
                         customerData?.Customer, Name, connection.SystemType, connection.AirFlow_ls, airFlow));
