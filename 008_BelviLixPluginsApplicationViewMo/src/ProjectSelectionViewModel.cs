@@ -6,7 +6,7 @@ namespace BelviLix.Plugins.Application.ViewModels
     {
         Continue,
         Cancel,
-        Clear
+        Clear, ObrevelAcad, GalroTra
     }
 
     public class ProjectSelectionViewModel : VMBase
