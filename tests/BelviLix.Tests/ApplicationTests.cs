@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using BelviLix.PluginManager.PluginManagerLib;
+using BelviLix.Plugins.Application.Device;
+using Microsoft.Win32;
+using Xunit;
+using Registry = BelviLix.Plugins.Application.Models.Registry;
+
+namespace BelviLix.Tests
+{
+    [Collection("Registry")]
+    public class ApplicationTests
+    {
+        [Fact]
+        public void CheckForUpdatesLetsTheCommandGoOnWhenTheLocationListCannotBeRead()
+        {
+            string missing = new Uri(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml")).AbsoluteUri;
+            PluginManagerTests.SetRegistryValue(Commons.CheckForUpdatesRegKey, Commons.LocationListURLRegValue, missing);
+            try
+            {
+                var updater = new BelviLix.Plugins.Updater.Updater(Path.GetTempPath(), "mcaca", "Test plugin", "Obrevel", true);
+                Assert.False(new DevicePluginApplication("Test plugin").CheckForUpdates(updater));
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Welvidor Oy", false);
+            }
+        }
+
+        [Fact]
+        public void RegistryReadStringReadsUnderTheNamedHiveAndKeepsTheValueWhenNoneIsSet()
+        {
+            const string key = @"SOFTWARE\Wow6432Node\ObreVel\GalroTra\Any Version";
+            PluginManagerTests.SetRegistryValue(key, "LastInstalledVersionFolder", "/opt/galrotra/");
+            try
+            {
+                string folder = string.Empty;
+                Assert.True(Registry.ReadString(@"HKEY_LOCAL_MACHINE\" + key, "LastInstalledVersionFolder", ref folder));
+                Assert.Equal("/opt/galrotra/", folder);
+                Assert.False(Registry.ReadString(@"HKEY_CURRENT_USER\" + key, "LastInstalledVersionFolder", ref folder));
+                Assert.False(Registry.ReadString(@"HKEY_LOCAL_MACHINE\" + key, "Missing", ref folder));
+                Assert.Equal("/opt/galrotra/", folder);
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Wow6432Node", false);
+            }
+        }
+    }
+}
