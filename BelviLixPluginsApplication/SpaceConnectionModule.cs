@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Net;
 using System.Threading.Tasks;
-using System.Windows;
+using BelviLix.Plugins.Application.Views;
 using BelviLix.Plugins.Models;
 using BelviLix.Plugins.Models.Spaces;
 
@@ -24,8 +24,7 @@ namespace BelviLix.Plugins.Application.Space
         // True when the user goes on without the products that could not be imported.
         public bool ShowErrorViewForFailedProducts(List<string> failedProducts)
         {
-            string text = "These products could not be imported:\n\n" + string.Join("\n", failedProducts) + "\n\nContinue without them?";
-            return MessageBox.Show(text, CustomerData.CustomerSpecificData.ApplicationName, MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
+            return new WarningView { DataContext = "These products could not be imported:\n\n" + string.Join("\n", failedProducts) }.ShowDialog() == true;
         }
     }
 }
