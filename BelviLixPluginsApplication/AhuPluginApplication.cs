@@ -43,7 +43,7 @@ namespace BelviLix.Plugins.Application.AHU
             {
                 return null;
             }
-            string folder = Utils.GetApplicationTempPath(customerData.ApplicationName);
+            string folder = Path.GetFullPath(Utils.GetApplicationTempPath(customerData.ApplicationName));
             string xmlPath = null;
             using (ZipArchive archive = ZipFile.OpenRead(dialog.FileName))
             {

@@ -225,7 +225,7 @@ namespace BelviLix.Plugins.Application.Ventilation
             if (rooms?.Count > 0)
             {
                 RoomSettings settings = GetRoomSettings(rooms);
-                ShowText(settings == null || settings.Values.Count == 0 ? "The room has no settings." : string.Join("\n", settings.Values.Where(v => v.Visible).Select(v => v.Item + ": " + v.Value)));
+                ShowText(settings == null || settings.Values.Count == 0 ? "The room has no settings." : string.Join("\n", settings.Values.Select(v => v.Item + ": " + v.Value)));
             }
         }
 
