@@ -422,6 +422,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public abstract void TransformBy(Matrix3d transform);
+
+        public Entity GetTransformedCopy(Matrix3d transform)
+        {
+            var copy = (Entity)CloneObject();
+            copy.TransformBy(transform);
+            return copy;
+        }
     }
 
     public class Line : Entity
@@ -497,6 +504,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Direction { get; set; } = Vector3d.XAxis;
         public double Width { get; set; }
         public double TextHeight { get; set; } = 2.5;
+        public string TextStyleName { get; set; } = "Standard";
 
         public override void TransformBy(Matrix3d transform)
         {

@@ -33,6 +33,13 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
             VentilationApplication.PipingService = new PipingACADService();
         }
 
+        // The module set on the application is handed on to the ventilation service, which reads it.
+        public new VentilationConnectionModule VentilationConnModule
+        {
+            get => base.VentilationConnModule;
+            set => ((VentilationACADService)VentilationApplication.VentilationService).ConnectionModule = base.VentilationConnModule = value;
+        }
+
         public override void CommandInsert(Version pluginVersion, bool showInsertView = false, InsertProductsViewConfig viewConfig = null, int operation = 0)
         {
             InitializeApp();

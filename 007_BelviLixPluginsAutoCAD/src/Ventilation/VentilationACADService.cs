@@ -412,7 +412,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 				}
 
 				SelectObjectsRetVal retVal = SelectObjectsRetVal.Ok;
-				AcadHandlesList handlesList = ACADUtils.SelectObjects(userPrompt, ref retVal, true);
+				AcadHandlesList handlesList = ACADUtils.SelectObjects(userPrompt, out retVal, true);
 
 				// A cancelled selection sets cancelled and falls through to return null.
 				if (retVal == SelectObjectsRetVal.Cancel)
@@ -891,7 +891,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 		{
 			CustomerData customerData = CustomerData.CustomerSpecificData;
 			SelectObjectsRetVal selectOption = SelectObjectsRetVal.Ok;
-			AcadHandlesList handlesList = ACADUtils.SelectObjects(customerData.ApplicationName + ": Select fan", ref selectOption, true);
+			AcadHandlesList handlesList = ACADUtils.SelectObjects(customerData.ApplicationName + ": Select fan", out selectOption, true);
 			if (handlesList == null || selectOption != SelectObjectsRetVal.Ok || handlesList.Count <= 0)
 			{
 				return null;

@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Media.Media3D;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using BelviLix.Plugins.MagiCOM;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace BelviLix.Plugins.AutoCAD.Utils
+{
+    public enum SelectObjectsRetVal
+    {
+        Ok = 0, FoundRequestedObjects = 0,
+        Cancel = 1, CloseRequest = 1,
+        NothingSelected = 2
+    }
+
+    // Drawing objects are named by their handles (hex strings); points and vectors go between AutoCAD's and WPF's types.
+    public static class ACADUtils
+    {
+        private static Matrix3d? savedUcs;
+
+        private static Document Document => AcApp.DocumentManager.MdiActiveDocument;
+
+        public static double GetCeltScale() => Convert.ToDouble(AcApp.GetSystemVariable("CELTSCALE"));
+
+        public static void SetCeltScale(double scale) => AcApp.SetSystemVariable("CELTSCALE", scale);
+
+        public static void WriteMessage(string message) => Document.Editor.WriteMessage("\n" + message);
+
+        public static Point3D AcadPointToDotNetPoint(Point3d p) => new Point3D(p.X, p.Y, p.Z);
+
+        public static Vector3D AcadVectorToDotNetVector(Vector3d v) => new Vector3D(v.X, v.Y, v.Z);
+
+        public static Point3D MovePointByVector(Point3D p, Vector3D v) => p + v;
+
+        // Turns the vector about the Z axis, counterclockwise for positive degrees.
+        public static Vector3D RotateVector(Vector3D v, double degrees)
+        {
+            double a = degrees * Math.PI / 180;
+            return new Vector3D(v.X * Math.Cos(a) - v.Y * Math.Sin(a), v.X * Math.Sin(a) + v.Y * Math.Cos(a), v.Z);
+        }
+
+        // A point given in the current UCS, in world coordinates.
+        public static Point3D TransformByUCSNoInverse(this Point3D p) =>
+            AcadPointToDotNetPoint(new Point3d(p.X, p.Y, p.Z).TransformBy(Document.Editor.CurrentUserCoordinateSystem));
+
+        // A vector given in the current UCS, turned into world coordinates.
+        public static Vector3D TransformByUCS(this Vector3D v) =>
+            AcadVectorToDotNetVector(new Vector3d(v.X, v.Y, v.Z).TransformBy(Document.Editor.CurrentUserCoordinateSystem));
+
+        // Sets the world UCS; RestoreCurrentCoordinateSystem puts back the UCS that was current before.
+        public static void UseWorldCoordinateSystem()
+        {
+            savedUcs = savedUcs ?? Document.Editor.CurrentUserCoordinateSystem;
+            Document.Editor.CurrentUserCoordinateSystem = Matrix3d.Identity;
+        }
+
+        public static void RestoreCurrentCoordinateSystem()
+        {
+            if (savedUcs.HasValue)
+            {
+                Document.Editor.CurrentUserCoordinateSystem = savedUcs.Value;
+                savedUcs = null;
+            }
+        }
+
+        // Handles of the objects of the current space, oldest first.
+        public static List<string> GetAllObjectHandles() => Transact(t => Space(t, OpenMode.ForRead).Select(id => id.Handle.ToString()).ToList());
+
+        public static ObjectId GetLastObjectId() => Transact(t => Space(t, OpenMode.ForRead).LastOrDefault());
+
+        // The objects made after the given one (handles grow with each new object), oldest first.
+        public static List<string> GetInstalledObjectHandles(ObjectId after) =>
+            GetAllObjectHandles().Where(h => after.IsNull || Convert.ToInt64(h, 16) > after.Handle.Value).ToList();
+
+        public static bool DeleteObject(string handle)
+        {
+            try
+            {
+                return Transact(t =>
+                {
+                    t.GetObject(Id(handle), OpenMode.ForWrite).Erase();
+                    return true;
+                });
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        public static bool RemoveObject(string handle) => DeleteObject(handle);
+
+        // Where the object stands: a line's start, a block's insertion point, a text's location.
+        public static Point3D GetPosition(string handle) => AcadPointToDotNetPoint(Transact(t =>
+        {
+            DBObject o = t.GetObject(Id(handle), OpenMode.ForRead);
+            return o is Line line ? line.StartPoint : o is BlockReference block ? block.Position : ((MText)o).Location;
+        }));
+
+        // True when exactly one object is selected already.
+        public static bool SingleObjectSelected(out string handle)
+        {
+            PromptSelectionResult implied = Document.Editor.SelectImplied();
+            bool single = implied.Status == PromptStatus.OK && implied.Value.Count == 1;
+            handle = single ? implied.Value[0].ObjectId.Handle.ToString() : string.Empty;
+            return single;
+        }
+
+        // Ok with the picked objects (only the first with singleObject), Cancel when the user cancels, NothingSelected for an empty pick.
+        public static AcadHandlesList SelectObjects(string prompt, out SelectObjectsRetVal retVal, bool singleObject)
+        {
+            PromptSelectionResult result = Document.Editor.GetSelection(new PromptSelectionOptions { MessageForAdding = "\n" + prompt + " ", SingleOnly = singleObject });
+            retVal = result.Status == PromptStatus.OK ? SelectObjectsRetVal.Ok : result.Status == PromptStatus.Cancel ? SelectObjectsRetVal.Cancel : SelectObjectsRetVal.NothingSelected;
+            return new AcadHandlesList(result.Value?.GetObjectIds().Select(id => id.Handle.ToString()) ?? Enumerable.Empty<string>());
+        }
+
+        // A text in the current space; the colour is an RGB value 0xRRGGBB. Returns the text's handle.
+        public static string CreateMultilineText(string text, Point3D position, Vector3D direction, double width, string layer, string textStyle, double height, int color)
+        {
+            return Transact(t =>
+            {
+                var mText = new MText
+                {
+                    Contents = text, Location = new Point3d(position.X, position.Y, position.Z), Direction = new Vector3d(direction.X, direction.Y, direction.Z),
+                    Width = width, Layer = layer, TextStyleName = textStyle, TextHeight = height, Color = Color.FromRgb((byte)(color >> 16), (byte)(color >> 8), (byte)color)
+                };
+                Space(t, OpenMode.ForWrite).AppendEntity(mText);
+                t.AddNewlyCreatedDBObject(mText, true);
+                return mText.Handle.ToString();
+            });
+        }
+
+        internal static ObjectId Id(string handle) => Document.Database.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0);
+
+        internal static BlockTableRecord Space(Transaction t, OpenMode mode) => (BlockTableRecord)t.GetObject(Document.Database.CurrentSpaceId, mode);
+
+        // Runs the work in a transaction that is committed when the work ends without an exception.
+        internal static T Transact<T>(Func<Transaction, T> work)
+        {
+            using (Transaction t = Document.TransactionManager.StartTransaction())
+            {
+                T result = work(t);
+                t.Commit();
+                return result;
+            }
+        }
+    }
+}
