@@ -146,6 +146,21 @@ namespace BelviLix.Plugins.AutoCAD
             return connection;
         }
 
+        // With BelviLix each stub connection takes the airflow and pressure drop of the duct connected to its stub, so checks see the ductwork as it is now.
+        private static void ReadDuctworks(BaseBelviLixAhu unit)
+        {
+            MagiComUtils magiCom = MagiComUtils.GetMagiComUtilsInstance();
+            foreach (AutoCADAhuConnection c in unit.Connections.OfType<AutoCADAhuConnection>().Where(c => !string.IsNullOrEmpty(c.Handle) && magiCom.IsBelviLixLoaded(20130400, true)))
+            {
+                string duct = magiCom.GetPartAttribute(c.Handle, "/part/connection[0]/connectedto", string.Empty);
+                if (duct.Length > 0 && duct != "0")
+                {
+                    c.AirFlow_ls = magiCom.GetPartAttribute(duct, "/part/qv_sizingflow/ls", c.AirFlow_ls);
+                    c.Dp_Pa = magiCom.GetPartAttribute(duct, "/part/p_sizingflow/pa", c.Dp_Pa);
+                }
+            }
+        }
+
         private static BaseBelviLixAhu ReadUnit(string handle, List<CustomerData> customerDataList)
         {
             foreach (CustomerData customerData in customerDataList)
@@ -163,6 +178,7 @@ namespace BelviLix.Plugins.AutoCAD
                     (unit as BelviLixAhu)?.InitializeProperties();
                     unit.Handle = handle;
                     unit.Position = ACADUtils.GetPosition(handle);
+                    ReadDuctworks(unit);
                     return unit;
                 }
                 catch (Exception)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Windows.Media.Media3D;
+using System.Xml.Serialization;
 using BelviLix.Plugins.MagiCOM;
 
 namespace BelviLix.Plugins.AutoCAD.AHU
@@ -23,6 +24,7 @@ namespace BelviLix.Plugins.AutoCAD.AHU
         public double InstallationHeight_mm { get; set; }
 
         // The unit's handle, written to the component's MagiCOM object too once it has one; that throws without BelviLix.
+        [XmlIgnore]
         public string ParentHandle
         {
             get => parentHandle;

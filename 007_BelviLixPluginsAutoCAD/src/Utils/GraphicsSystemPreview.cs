@@ -11,7 +11,7 @@ namespace BelviLix.Plugins.AutoCAD.Utils
     // A top view of drawing objects in a window: dragging with the left or middle button pans, the wheel zooms, and the view is drawn again on paint and resize.
     public class GraphicsSystemPreview : IDisposable
     {
-        private readonly List<Entity> entities;
+        private readonly List<string> handles;
         private Size size;
         private Point3d center;
         // Pixels per drawing unit.
@@ -21,19 +21,19 @@ namespace BelviLix.Plugins.AutoCAD.Utils
         // The view starts centred on the objects' positions.
         public GraphicsSystemPreview(IEnumerable<string> handles)
         {
-            List<string> list = handles.ToList();
-            entities = ACADUtils.Transact(t => list.Select(h => (Entity)t.GetObject(ACADUtils.Id(h), OpenMode.ForRead)).ToList());
-            list.Select(ACADUtils.GetPosition).ToList().ForEach(p => center += new Vector3d(p.X, p.Y, p.Z).DivideBy(list.Count));
+            this.handles = handles.ToList();
+            this.handles.Select(ACADUtils.GetPosition).ToList().ForEach(p => center += new Vector3d(p.X, p.Y, p.Z).DivideBy(this.handles.Count));
         }
 
         // World to window pixels, y pointing down.
         private Matrix3d View => Matrix3d.Displacement(new Vector3d(size.Width / 2.0, size.Height / 2.0, 0))
             * new Matrix3d(new[] { zoom, 0, 0, 0, 0, -zoom, 0, 0, 0, 0, zoom, 0, 0, 0, 0, 1 }) * Matrix3d.Displacement(Point3d.Origin - center);
 
+        // Objects erased since are left out.
         public void RefreshView()
         {
             var draw = new WorldDraw();
-            entities.Where(e => !e.IsErased).ToList().ForEach(e => draw.Geometry.Draw(e.GetTransformedCopy(View)));
+            ACADUtils.Transact(t => handles.Select(ACADUtils.Id).Where(id => !id.IsErased).All(id => draw.Geometry.Draw(((Entity)t.GetObject(id, OpenMode.ForRead)).GetTransformedCopy(View))));
         }
 
         public void OnSizeChanged(Size newSize)
@@ -64,6 +64,6 @@ namespace BelviLix.Plugins.AutoCAD.Utils
             RefreshView();
         }
 
-        public void Dispose() => entities.Clear();
+        public void Dispose() => handles.Clear();
     }
 }

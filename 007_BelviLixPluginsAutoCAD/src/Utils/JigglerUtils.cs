@@ -25,15 +25,15 @@ namespace BelviLix.Plugins.AutoCAD.Utils
             ACADUtils.UseWorldCoordinateSystem();
             try
             {
-                var jig = new PartsJig(parts);
-                if (AcApp.DocumentManager.MdiActiveDocument.Editor.Drag(jig).Status != PromptStatus.OK)
-                {
-                    return JigglingResult.Cancel;
-                }
-                Matrix3d move = Matrix3d.Displacement(new Point3d(jig.Point.X, jig.Point.Y, zOffset ?? jig.Point.Z) - new Point3d(basePoint.X, basePoint.Y, basePoint.Z));
                 return ACADUtils.Transact(t =>
                 {
-                    parts.ForEach(h => ((Entity)t.GetObject(ACADUtils.Id(h), OpenMode.ForWrite)).TransformBy(move));
+                    var jig = new PartsJig(parts.Select(h => (Entity)t.GetObject(ACADUtils.Id(h), OpenMode.ForWrite)).ToList());
+                    if (AcApp.DocumentManager.MdiActiveDocument.Editor.Drag(jig).Status != PromptStatus.OK)
+                    {
+                        return JigglingResult.Cancel;
+                    }
+                    Matrix3d move = Matrix3d.Displacement(new Point3d(jig.Point.X, jig.Point.Y, zOffset ?? jig.Point.Z) - new Point3d(basePoint.X, basePoint.Y, basePoint.Z));
+                    jig.Entities.ForEach(e => e.TransformBy(move));
                     return JigglingResult.Retry;
                 });
             }
@@ -45,13 +45,12 @@ namespace BelviLix.Plugins.AutoCAD.Utils
 
         private class PartsJig : DrawJig
         {
-            private readonly List<Entity> entities;
-
-            public PartsJig(AcadHandlesList parts)
+            public PartsJig(List<Entity> entities)
             {
-                entities = ACADUtils.Transact(t => parts.Select(h => (Entity)t.GetObject(ACADUtils.Id(h), OpenMode.ForRead)).ToList());
+                Entities = entities;
             }
 
+            public List<Entity> Entities { get; }
             public Point3d Point { get; private set; }
 
             protected override SamplerStatus Sampler(JigPrompts prompts)
@@ -61,7 +60,7 @@ namespace BelviLix.Plugins.AutoCAD.Utils
                 return result.Status == PromptStatus.OK ? SamplerStatus.OK : SamplerStatus.Cancel;
             }
 
-            protected override bool WorldDraw(WorldDraw draw) => entities.All(draw.Geometry.Draw);
+            protected override bool WorldDraw(WorldDraw draw) => Entities.All(draw.Geometry.Draw);
         }
     }
 }
