@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BelviLix.Plugins.AutoCAD.Device;
+using BelviLix.Plugins.AutoCAD.Utils;
+using BelviLix.Plugins.MagiCOM;
+using BelviLix.Plugins.Models;
+using BelviLix.Plugins.Models.Device;
+using Xunit;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace BelviLix.Tests
+{
+    // The drawing and the BelviLix project are one per process, so these tests share them.
+    public class AutoCADTests
+    {
+        private static readonly List<string> Parts = OpenProject();
+
+        private static List<string> OpenProject()
+        {
+            string project = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".EPJ");
+            File.WriteAllText(project, "<project version=\"20170000\"><part><attribute path=\"/part/type/define\">EWAPART_DUCT</attribute>"
+                + "<attribute path=\"/part/system/id\">7</attribute></part><part><attribute path=\"/part/type/define\">EWAPART_PIPE</attribute></part></project>");
+            Environment.SetEnvironmentVariable(MagiComUtils.ProjectVariable, project);
+            MagiComUtils.GetMagiComUtilsInstance();
+            return ACADUtils.GetAllObjectHandles();
+        }
+
+        private static DeviceProject InsertDevice(ref bool validateSystems, params string[] answers)
+        {
+            var input = new Queue<string>(answers);
+            AcApp.ReadInput = () => input.Count > 0 ? input.Dequeue() : null;
+            return new AutoCADDevicePluginApplication("Device").CommandInsertDevice(ref validateSystems, new CustomerData { ApplicationName = "Device" });
+        }
+
+        [Fact]
+        public void DeviceInsertAsksAgainUntilADuctIsPickedAndTakesItsSystem()
+        {
+            bool validateSystems = false;
+            DeviceProject project = InsertDevice(ref validateSystems, Parts[1], Parts[0]);
+            Assert.Equal("7", project.Devices[0].SystemID);
+            Assert.True(validateSystems);
+        }
+
+        [Fact]
+        public void DeviceInsertGoesOnWithoutDuctDataOnEsc()
+        {
+            bool validateSystems = false;
+            DeviceProject project = InsertDevice(ref validateSystems, "ESC");
+            Assert.Null(project.Devices[0].SystemID);
+            Assert.True(validateSystems);
+        }
+
+        [Fact]
+        public void XrecordIsReadBackPerVariableAndMissingOnesReadAsNull()
+        {
+            XDataUtils.SetXrecord(Parts[1], "App", "Data", "first");
+            XDataUtils.SetXrecord(Parts[1], "App", "Data", "second");
+            Assert.Equal("second", XDataUtils.GetXrecord(Parts[1], "App", "Data"));
+            Assert.Null(XDataUtils.GetXrecord(Parts[1], "App", "Other"));
+            Assert.Null(XDataUtils.GetXrecord(Parts[0], "App", "Data"));
+        }
+    }
+}
