@@ -171,7 +171,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
                 {
                     // One entry is added for every default that matches this system, so a system
                     // can appear more than once.
-                    selectedSystems.AddRange(defaultSystems.Where(defaultId => system.ID.Equals(defaultId))
+                    selectedSystems.AddRange(defaultSystems.Where(defaultId => system.ID.Equals(defaultId.Value))
                         .Select(defaultId => system));
                 }
             }
