@@ -380,6 +380,7 @@ namespace DravaDor.ACADApplication
                 {
                     MessageBox.Show("This file is not compatible for " + customerData.ApplicationName + ". Import command will be cancelled.",
                         customerData.GetApplicationNameVersion());
+                    return;
                 }
                 ShowInstallDialog(loadedInAcad, customerData, ahuProject, InstallViewMode.Insertion);
             }
@@ -529,8 +530,8 @@ namespace DravaDor.ACADApplication
             CustomerData projectCustomerData = (CustomerData)ObjectCloneUtils.Clone(customerData);
             // For Customer "Obrevel" the XRecord names become "BrataTo" and
             // "BrataToData".
-            projectCustomerData.XRecordApplicationName = projectCustomerData.Customer + "BelviLixPlugin";
-            projectCustomerData.XRecordVariableName = projectCustomerData.Customer + "BelviLixPluginData";
+            projectCustomerData.XRecordApplicationName = "BrataTo";
+            projectCustomerData.XRecordVariableName = "BrataToData";
             projectCustomerData.ApplicationName = "GalroTra" + PluginNamePostfix;
             projectCustomerData.ModuleName = "GalroTra";
             return new List<CustomerData> { customerData, projectCustomerData };
