@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using BelviLix.Plugins.AutoCAD.AHU;
 using BelviLix.Plugins.AutoCAD.Utils;
@@ -85,6 +86,13 @@ namespace BelviLix.Plugins.AutoCAD
                 {
                     Connection(ahu, DuctSystemTypes[i]).AirFlow_ls = other.AirFlow_ls;
                 }
+            }
+            // The sizing programs read the ductwork's values from the unit's properties, e.g. AirFlowSupply_ls and PressureDropSupply_Pa.
+            foreach (AhuConnection c in ahu.Connections.Where(c => c.ConnectionStatus || c.AirFlow_ls != 0))
+            {
+                string type = char.ToUpperInvariant(c.SystemType[0]) + c.SystemType.Substring(1);
+                ahu.Properties.Add(new ModelProperty { ID = "AirFlow" + type + "_ls", Value = c.AirFlow_ls.ToString(CultureInfo.InvariantCulture) });
+                ahu.Properties.Add(new ModelProperty { ID = "PressureDrop" + type + "_Pa", Value = c.Dp_Pa.ToString(CultureInfo.InvariantCulture) });
             }
         }
 
