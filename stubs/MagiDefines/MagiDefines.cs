@@ -48,7 +48,8 @@ public static class MagiDefines
         { "dFlowDamperType", EWA_PartType.eFlowDamperPart },
         { "dSilencerType", EWA_PartType.eSilencerPart },
         { "dFanType", EWA_PartType.eFanPart },
-        { "dOtherComponentType", EWA_PartType.eOtherComponentPart }
+        { "dOtherComponentType", EWA_PartType.eOtherComponentPart },
+        { "PumpType", EWA_PartType.ePumpPart }
     };
 
     public static EWA_PartType GetTypeDefineByQPDClassName(string className)
