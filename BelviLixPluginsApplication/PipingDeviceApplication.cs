@@ -40,7 +40,7 @@ namespace BelviLix.Plugins.Application.Piping
             var dialog = new OpenFileDialog
             {
                 Filter = "Pump product file (*.xml)|*.xml",
-                Title = string.Format(CultureInfo.InvariantCulture, "Select the pump for the flow {0:0.###} and the pressure drop {1:0.###}", selection.PumpPipeworkData.Flow, selection.PumpPipeworkData.PressureDrop)
+                Title = string.Format(CultureInfo.InvariantCulture, "Select the pump for the flow {0:0.###} l/s and the pressure drop {1:0.###} Pa", selection.PumpPipeworkData.Flow, selection.PumpPipeworkData.PressureDrop + selection.PumpPipeworkData.PressureDropMbar * 100)
             };
             if (dialog.ShowDialog() == true)
             {
