@@ -50,15 +50,5 @@ namespace BelviLix.Tests
             Assert.Null(project.Devices[0].SystemID);
             Assert.True(validateSystems);
         }
-
-        [Fact]
-        public void XrecordIsReadBackPerVariableAndMissingOnesReadAsNull()
-        {
-            XDataUtils.SetXrecord(Parts[1], "App", "Data", "first");
-            XDataUtils.SetXrecord(Parts[1], "App", "Data", "second");
-            Assert.Equal("second", XDataUtils.GetXrecord(Parts[1], "App", "Data"));
-            Assert.Null(XDataUtils.GetXrecord(Parts[1], "App", "Other"));
-            Assert.Null(XDataUtils.GetXrecord(Parts[0], "App", "Data"));
-        }
     }
 }

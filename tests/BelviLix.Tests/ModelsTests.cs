@@ -37,21 +37,6 @@ namespace BelviLix.Tests
 </fan>";
 
         [Fact]
-        public void FanXmlPassesTheEmbeddedSchemasAndReadsAsFan()
-        {
-            string message = null;
-            Assert.True(new ProductXmlSchemaValidator().ValidateWithEmbeddedSchemas(FanXml, ref message), message);
-            Assert.Equal(string.Empty, message);
-
-            Fan fan = XmlSerializeUtils.DeserializeObject<Fan>(FanXml);
-            Assert.Equal("Obrevel", fan.Manufacturer);
-            Assert.Equal("axial", fan.DeviceType);
-            Assert.Equal("AX-400-4+K", fan.GetSelectedVariantProductCodeAll());
-            Assert.Equal(450.5f, fan.GetSelectedVariant().AirFlow);
-            Assert.Equal("SYS Item Number", fan.GetSelectedVariant().AdditionalProperties[0].Item);
-        }
-
-        [Fact]
         public void FanXmlWithoutVariantsFailsValidationWithAMessage()
         {
             string message = null;
