@@ -1,5 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using BelviLix.Plugins.Models;
@@ -10,6 +13,32 @@ namespace BelviLix.Plugins.Application
     // What the AHU, ventilation, piping and device applications share.
     public abstract class PluginApplication
     {
+        // The plug-ins' resources name their reader assembly (System.Resources.Extensions) in an older version than the one
+        // shipped beside them, and the host gives no binding redirect: before any plug-in reads a resource, an assembly that
+        // can't be bound is loaded from the folder of a plug-in built on this framework.
+        static PluginApplication()
+        {
+            AppDomain.CurrentDomain.AssemblyResolve += LoadFromPluginFolder;
+        }
+
+        private static Assembly LoadFromPluginFolder(object sender, ResolveEventArgs args)
+        {
+            string framework = typeof(PluginApplication).Assembly.GetName().Name;
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                if (assembly.IsDynamic || !assembly.GetReferencedAssemblies().Any(reference => reference.Name == framework))
+                {
+                    continue;
+                }
+                string path = Path.Combine(Path.GetDirectoryName(assembly.Location), new AssemblyName(args.Name).Name + ".dll");
+                if (File.Exists(path))
+                {
+                    return Assembly.LoadFrom(path);
+                }
+            }
+            return null;
+        }
+
         protected PluginApplication(string pluginName)
         {
             PluginName = pluginName;

@@ -1,6 +1,10 @@
 using System;
+using System.Drawing;
 using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using BelviLix.PluginManager.PluginManagerLib;
+using BelviLix.Plugins.Application;
 using BelviLix.Plugins.Application.Device;
 using Microsoft.Win32;
 using Xunit;
@@ -25,6 +29,17 @@ namespace BelviLix.Tests
             {
                 Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Welvidor Oy", false);
             }
+        }
+
+        // As AutoCAD loads it: from its own folder, where its resource reader assembly lies in a newer version.
+        [Fact]
+        public void PluginImageIsReadAtStartWithTheReaderShippedBesideThePlugin()
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "BelviLix.Tests"), "009_BelviLix");
+            Assembly plugin = Assembly.LoadFrom(Path.Combine(folder, "BelviLix.Plugins.AutoCAD.Obrevel.dll"));
+            RuntimeHelpers.RunClassConstructor(typeof(PluginApplication).TypeHandle);
+            PropertyInfo logo = plugin.GetType("BelviLix.Plugins.AutoCAD.Obrevel.Properties.Resources").GetProperty("Obrevel", BindingFlags.Static | BindingFlags.NonPublic);
+            Assert.IsType<Bitmap>(logo.GetValue(null));
         }
 
         [Fact]
