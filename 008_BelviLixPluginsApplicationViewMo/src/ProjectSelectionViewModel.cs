@@ -6,7 +6,9 @@ namespace BelviLix.Plugins.Application.ViewModels
     {
         Continue,
         Cancel,
-        Clear, ObrevelAcad, GalroTra
+        Clear,
+        ObrevelAcad,
+        GalroTra
     }
 
     public class ProjectSelectionViewModel : VMBase
