@@ -12,18 +12,28 @@ using BelviLix.Plugins.Models.Ventilation;
 
 namespace BelviLix.Plugins.AutoCAD
 {
-    // Reads units, components and ductwork data from the objects the user picks.
+    /// <summary>
+    /// Reads units, components and ductwork data from the objects the user picks.
+    /// </summary>
     public static class BelviLixMgr
     {
         private static readonly string[] DuctSystemTypes = { string.Empty, "supply", "extract", "exhaust", "outdoor" };
 
-        public static List<BaseBelviLixAhu> SelectBelviLixAhuOrComponent(string prompt, bool multiple, CustomerData customerData, bool includeComponents, bool separateInletAndOutlet) =>
-            SelectBelviLixAhuOrComponent(prompt, multiple, new List<CustomerData> { customerData }, includeComponents, separateInletAndOutlet);
+        public static List<BaseBelviLixAhu> SelectBelviLixAhuOrComponent(string prompt, bool multiple,
+            CustomerData customerData, bool includeComponents, bool separateInletAndOutlet)
+        {
+            return SelectBelviLixAhuOrComponent(prompt, multiple, new List<CustomerData> { customerData },
+                includeComponents, separateInletAndOutlet);
+        }
 
-        // The units read from the Xrecords of the picked objects, of any of the customers, with their components read from the drawing.
-        // A picked component is returned itself with includeComponents, else its unit; with separateInletAndOutlet each unit brings its related unit.
-        // Null when the user cancels.
-        public static List<BaseBelviLixAhu> SelectBelviLixAhuOrComponent(string prompt, bool multiple, List<CustomerData> customerDataList, bool includeComponents, bool separateInletAndOutlet)
+        /// <summary>
+        /// The units read from the Xrecords of the picked objects, of any of the customers, with their
+        /// components read from the drawing. A picked component is returned itself with
+        /// includeComponents, else its unit; with separateInletAndOutlet each unit brings its related
+        /// unit. Null when the user cancels.
+        /// </summary>
+        public static List<BaseBelviLixAhu> SelectBelviLixAhuOrComponent(string prompt, bool multiple,
+            List<CustomerData> customerDataList, bool includeComponents, bool separateInletAndOutlet)
         {
             var handles = new Queue<string>(ACADUtils.SelectObjects(prompt, out SelectObjectsRetVal retVal, !multiple));
             if (retVal == SelectObjectsRetVal.Cancel)
@@ -53,25 +63,32 @@ namespace BelviLix.Plugins.AutoCAD
             return units;
         }
 
-        // The picked ductworks give the unit's duct connection of their system type its system, airflow and pressure drop; Esc leaves the unit
-        // without ductwork data. A unit whose inlet and outlet are one moves the same air from outdoor to supply and from extract to exhaust,
-        // so a side without a picked ductwork takes the other side's airflow.
-        public static void GetAirFlowsAndPressureDrops(string prompt, PluginAhu ahu, CustomerData customerData, bool separateInletAndOutlet)
+        /// <summary>
+        /// The picked ductworks give the unit's duct connection of their system type its system,
+        /// airflow and pressure drop; Esc leaves the unit without ductwork data. A unit whose inlet
+        /// and outlet are one moves the same air from outdoor to supply and from extract to exhaust,
+        /// so a side without a picked ductwork takes the other side's airflow.
+        /// </summary>
+        public static void GetAirFlowsAndPressureDrops(string prompt, PluginAhu ahu, CustomerData customerData,
+            bool separateInletAndOutlet)
         {
             MagiComUtils magiCom = MagiComUtils.GetMagiComUtilsInstance();
             AcadHandlesList picked = ACADUtils.SelectObjects(customerData.ApplicationName + ": " + prompt, out _, false);
             foreach (string handle in picked.Where(h => magiCom.IsPartOfType(h, "EWAPART_DUCT")))
             {
-                int type = (int)magiCom.GetPartAttribute(handle, "/part/system/type/id", MagiDefines.EWA_SystemType.EWA_SYS_NONE);
+                int type = (int)magiCom.GetPartAttribute(handle, "/part/system/type/id",
+                    MagiDefines.EWA_SystemType.EWA_SYS_NONE);
                 string systemId = magiCom.GetPartAttribute(handle, "/part/system/id", string.Empty);
-                AhuConnection connection = type > 0 && type < DuctSystemTypes.Length ? Connection(ahu, DuctSystemTypes[type]) : null;
+                AhuConnection connection = type > 0 && type < DuctSystemTypes.Length
+                    ? Connection(ahu, DuctSystemTypes[type]) : null;
                 if (connection == null)
                 {
                     continue;
                 }
                 if (connection.ConnectionStatus && connection.SystemID != systemId)
                 {
-                    throw new ApplicationException("Select one " + connection.SystemType + " ductwork for the air handling unit.");
+                    throw new ApplicationException("Select one " + connection.SystemType
+                        + " ductwork for the air handling unit.");
                 }
                 connection.SystemID = systemId;
                 connection.AirFlow_ls = magiCom.GetPartAttribute(handle, "/part/qv_sizingflow/ls", 0d);
@@ -81,38 +98,62 @@ namespace BelviLix.Plugins.AutoCAD
             // Index i and 5 - i name the two sides of one air stream: supply and outdoor, extract and exhaust.
             for (int i = 1; i < DuctSystemTypes.Length && !separateInletAndOutlet; i++)
             {
-                AhuConnection other = ahu.Connections.Find(c => c.ConnectionStatus && string.Equals(c.SystemType, DuctSystemTypes[5 - i], StringComparison.OrdinalIgnoreCase));
+                AhuConnection other = ahu.Connections.Find(c => c.ConnectionStatus
+                    && string.Equals(c.SystemType, DuctSystemTypes[5 - i], StringComparison.OrdinalIgnoreCase));
                 if (other != null && !Connection(ahu, DuctSystemTypes[i]).ConnectionStatus)
                 {
                     Connection(ahu, DuctSystemTypes[i]).AirFlow_ls = other.AirFlow_ls;
                 }
             }
-            // The sizing programs read the ductwork's values from the unit's properties, e.g. AirFlowSupply_ls and PressureDropSupply_Pa.
+            // The sizing programs read the ductwork's values from the unit's properties, e.g.
+            // AirFlowSupply_ls and PressureDropSupply_Pa.
             foreach (AhuConnection c in ahu.Connections.Where(c => c.ConnectionStatus || c.AirFlow_ls != 0))
             {
                 string type = char.ToUpperInvariant(c.SystemType[0]) + c.SystemType.Substring(1);
-                ahu.Properties.Add(new ModelProperty { ID = "AirFlow" + type + "_ls", Value = c.AirFlow_ls.ToString(CultureInfo.InvariantCulture) });
-                ahu.Properties.Add(new ModelProperty { ID = "PressureDrop" + type + "_Pa", Value = c.Dp_Pa.ToString(CultureInfo.InvariantCulture) });
+                ahu.Properties.Add(new ModelProperty
+                {
+                    ID = "AirFlow" + type + "_ls",
+                    Value = c.AirFlow_ls.ToString(CultureInfo.InvariantCulture)
+                });
+                ahu.Properties.Add(new ModelProperty
+                {
+                    ID = "PressureDrop" + type + "_Pa",
+                    Value = c.Dp_Pa.ToString(CultureInfo.InvariantCulture)
+                });
             }
         }
 
-        public static DuctData ReadDuctData(string applicationName, string prompt) => ReadDuct<DuctData>(applicationName + prompt, true, out _);
+        public static DuctData ReadDuctData(string applicationName, string prompt)
+        {
+            return ReadDuct<DuctData>(applicationName + prompt, true, out _);
+        }
 
-        public static FanDuctData ReadFanDuctData(string applicationName, string prompt, bool bendIsAllowed) => ReadDuct<FanDuctData>(applicationName + prompt, bendIsAllowed, out _);
+        public static FanDuctData ReadFanDuctData(string applicationName, string prompt, bool bendIsAllowed)
+        {
+            return ReadDuct<FanDuctData>(applicationName + prompt, bendIsAllowed, out _);
+        }
 
-        // The device takes the system of the picked duct or bend; Esc continues without data unless the data is required.
-        public static DuctData GetDataFromDuctOrBend(string prompt, PluginDevice device, CustomerData customerData, bool required)
+        /// <summary>
+        /// The device takes the system of the picked duct or bend; Esc continues without data unless
+        /// the data is required.
+        /// </summary>
+        public static DuctData GetDataFromDuctOrBend(string prompt, PluginDevice device, CustomerData customerData,
+            bool required)
         {
             DuctData data = ReadDuct<DuctData>(customerData.ApplicationName + ": " + prompt, true, out string handle);
             if (handle == null && required)
             {
                 throw new ApplicationException("A duct or bend must be selected.");
             }
-            device.SystemID = handle == null ? device.SystemID : MagiComUtils.GetMagiComUtilsInstance().GetPartAttribute<string>(handle, "/part/system/id");
+            device.SystemID = handle == null ? device.SystemID
+                : MagiComUtils.GetMagiComUtilsInstance().GetPartAttribute<string>(handle, "/part/system/id");
             return data;
         }
 
-        // The data of the duct (or bend) the user picks; another object is asked for again. Esc gives empty data, an empty pick null.
+        /// <summary>
+        /// The data of the duct (or bend) the user picks; another object is asked for again. Esc gives
+        /// empty data, an empty pick null.
+        /// </summary>
         private static T ReadDuct<T>(string prompt, bool bendIsAllowed, out string handle) where T : DuctData, new()
         {
             MagiComUtils magiCom = MagiComUtils.GetMagiComUtilsInstance();
@@ -124,7 +165,8 @@ namespace BelviLix.Plugins.AutoCAD
                 {
                     return retVal == SelectObjectsRetVal.Cancel ? new T() : null;
                 }
-                if (magiCom.IsPartOfType(handle, "EWAPART_DUCT") || (bendIsAllowed && magiCom.IsPartOfType(handle, "EWAPART_BEND")))
+                if (magiCom.IsPartOfType(handle, "EWAPART_DUCT")
+                    || (bendIsAllowed && magiCom.IsPartOfType(handle, "EWAPART_BEND")))
                 {
                     break;
                 }
@@ -135,7 +177,8 @@ namespace BelviLix.Plugins.AutoCAD
             {
                 AirFlowLs = magiCom.GetPartAttribute(handle, "/part/qv_sizingflow/ls", 0d),
                 Pressuredrop_Pa = magiCom.GetPartAttribute(handle, "/part/p_sizingflow/pa", 0d),
-                SystemType = magiCom.GetPartAttribute(handle, "/part/system/type/id", MagiDefines.EWA_SystemType.EWA_SYS_NONE).ToString(),
+                SystemType = magiCom.GetPartAttribute(handle, "/part/system/type/id",
+                    MagiDefines.EWA_SystemType.EWA_SYS_NONE).ToString(),
                 DuctType = rectangular ? 2 : 1,
                 DiameterMm = rectangular ? 0 : magiCom.GetPartAttribute(handle, "/part/diameter", 0d),
                 WidthMm = rectangular ? magiCom.GetPartAttribute(handle, "/part/width", 0d) : 0,
@@ -143,22 +186,30 @@ namespace BelviLix.Plugins.AutoCAD
             };
         }
 
-        // The unit's connection of the system type, added when it has none.
+        /// <summary>
+        /// The unit's connection of the system type, added when it has none.
+        /// </summary>
         private static AhuConnection Connection(PluginAhu ahu, string systemType)
         {
-            AhuConnection connection = ahu.Connections.Find(c => string.Equals(c.SystemType, systemType, StringComparison.OrdinalIgnoreCase));
+            AhuConnection connection = ahu.Connections.Find(c => string.Equals(c.SystemType, systemType,
+                StringComparison.OrdinalIgnoreCase));
             if (connection == null)
             {
-                ahu.Connections.Add(connection = new AhuConnection(systemType) { SystemType = systemType, ConnectionType = "duct" });
+                connection = new AhuConnection(systemType) { SystemType = systemType, ConnectionType = "duct" };
+                ahu.Connections.Add(connection);
             }
             return connection;
         }
 
-        // With BelviLix each stub connection takes the airflow and pressure drop of the duct connected to its stub, so checks see the ductwork as it is now.
+        /// <summary>
+        /// With BelviLix each stub connection takes the airflow and pressure drop of the duct
+        /// connected to its stub, so checks see the ductwork as it is now.
+        /// </summary>
         private static void ReadDuctworks(BaseBelviLixAhu unit)
         {
             MagiComUtils magiCom = MagiComUtils.GetMagiComUtilsInstance();
-            foreach (AutoCADAhuConnection c in unit.Connections.OfType<AutoCADAhuConnection>().Where(c => !string.IsNullOrEmpty(c.Handle) && magiCom.IsBelviLixLoaded(20130400, true)))
+            foreach (AutoCADAhuConnection c in unit.Connections.OfType<AutoCADAhuConnection>()
+                .Where(c => !string.IsNullOrEmpty(c.Handle) && magiCom.IsBelviLixLoaded(20130400, true)))
             {
                 string duct = magiCom.GetPartAttribute(c.Handle, "/part/connection[0]/connectedto", string.Empty);
                 if (duct.Length > 0 && duct != "0")

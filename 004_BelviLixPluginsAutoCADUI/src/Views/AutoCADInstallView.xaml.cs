@@ -6,7 +6,10 @@ using BelviLix.Plugins.Models.AHU;
 
 namespace BelviLix.Plugins.AutoCAD.UI.Views
 {
-    // ShowDialog: true on OK (View mode has none); connections left without a project system are confirmed first.
+    /// <summary>
+    /// ShowDialog: true on OK (View mode has none); connections left without a project system are
+    /// confirmed first.
+    /// </summary>
     public partial class AutoCADInstallView : Window
     {
         private readonly AutoCADInstallViewModel viewModel;
@@ -22,13 +25,17 @@ namespace BelviLix.Plugins.AutoCAD.UI.Views
         private void OnOk(object sender, RoutedEventArgs e)
         {
             var missing = viewModel.ConnectionsWithoutSystem();
-            if (missing.Count == 0 || MessageBox.Show("These connections have no system:\n" + string.Join("\n", missing) + "\n\nInstall anyway?", Title, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+            if (missing.Count == 0
+                || MessageBox.Show("These connections have no system:\n" + string.Join("\n", missing) + "\n\nInstall anyway?",
+                    Title, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
                 DialogResult = true;
             }
         }
 
-        // A url document opens its link, a pdf document its temp file.
+        /// <summary>
+        /// A url document opens its link, a pdf document its temp file.
+        /// </summary>
         private void OnOpenDocument(object sender, RoutedEventArgs e)
         {
             if (((ListView)sender).SelectedItem is DocumentProperty document)

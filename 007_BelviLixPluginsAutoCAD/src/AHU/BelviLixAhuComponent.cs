@@ -7,7 +7,10 @@ using BelviLix.Plugins.MagiCOM;
 
 namespace BelviLix.Plugins.AutoCAD.AHU
 {
-    // An external duct component of a unit; BelviLixAhu.ReadChildComponents finds its MagiCOM object by the part type below.
+    /// <summary>
+    /// An external duct component of a unit; BelviLixAhu.ReadChildComponents finds its MagiCOM
+    /// object by the part type below.
+    /// </summary>
     [DataContract]
     [KnownType("GetKnownTypes")]
     public class BelviLixAhuComponent : BaseBelviLixAhu
@@ -23,11 +26,17 @@ namespace BelviLix.Plugins.AutoCAD.AHU
         [DataMember]
         public double InstallationHeight_mm { get; set; }
 
-        // The unit's handle, written to the component's MagiCOM object too once it has one; that throws without BelviLix.
+        /// <summary>
+        /// The unit's handle, written to the component's MagiCOM object too once it has one; that
+        /// throws without BelviLix.
+        /// </summary>
         [XmlIgnore]
         public string ParentHandle
         {
-            get => parentHandle;
+            get
+            {
+                return parentHandle;
+            }
             set
             {
                 parentHandle = value;
@@ -38,11 +47,19 @@ namespace BelviLix.Plugins.AutoCAD.AHU
             }
         }
 
-        public new static List<Type> GetKnownTypes() => BelviLixAhu.GetKnownTypes();
+        public new static List<Type> GetKnownTypes()
+        {
+            return BelviLixAhu.GetKnownTypes();
+        }
 
-        internal static BelviLixAhuComponent CreateAhu(string objData) => JSonSerializeUtils.DeserializeObject<BelviLixAhuComponent>(objData);
+        internal static BelviLixAhuComponent CreateAhu(string objData)
+        {
+            return JSonSerializeUtils.DeserializeObject<BelviLixAhuComponent>(objData);
+        }
 
-        // The component is placed at its installation height, then linked to its unit.
+        /// <summary>
+        /// The component is placed at its installation height, then linked to its unit.
+        /// </summary>
         public override bool Install()
         {
             Position = new Point3D(Position.X, Position.Y, InstallationHeight_mm);

@@ -9,7 +9,10 @@ using BelviLix.Plugins.QPD;
 
 namespace BelviLix.Plugins.AutoCAD.Ventilation
 {
-    // The roof inlet of a cowl package stands under the cowl, its top port at the cowl's position, and joins the package's parts.
+    /// <summary>
+    /// The roof inlet of a cowl package stands under the cowl, its top port at the cowl's position,
+    /// and joins the package's parts.
+    /// </summary>
     public class RoofInletService
     {
         private readonly QPDManager qpdManager;
@@ -22,24 +25,33 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
             this.service = service;
         }
 
-        // The inlet carries the cowl's system and airflow; "" when the inlet cannot be created.
+        /// <summary>
+        /// The inlet carries the cowl's system and airflow; "" when the inlet cannot be created.
+        /// </summary>
         public string CreateRoofInlet(AirDevicePackage package, string installedHandle, ref AcadHandlesList handles)
         {
-            return package.IncludesExhaustDevice ? CreateInlet(package, installedHandle, package.ExhaustSystemID, package.ExhaustAirflow, ref handles, out _)
+            return package.IncludesExhaustDevice
+                ? CreateInlet(package, installedHandle, package.ExhaustSystemID, package.ExhaustAirflow, ref handles, out _)
                 : CreateInlet(package, installedHandle, package.OutdoorSystemID, package.OutdoorAirflow, ref handles, out _);
         }
 
-        // The inlet under the combination cowl carries the exhaust air; the outdoor air passes it through a stub on its outdoor ports
-        // (790-799 of its model), sized like the cowl's outdoor stub.
-        public string CreateRoofInletForCombinationCowl(AirDevicePackage package, string exhaustCowlHandle, ref AcadHandlesList handles, string outingHandle)
+        /// <summary>
+        /// The inlet under the combination cowl carries the exhaust air; the outdoor air passes it
+        /// through a stub on its outdoor ports (790-799 of its model), sized like the cowl's outdoor
+        /// stub.
+        /// </summary>
+        public string CreateRoofInletForCombinationCowl(AirDevicePackage package, string exhaustCowlHandle,
+            ref AcadHandlesList handles, string outingHandle)
         {
-            string inlet = CreateInlet(package, exhaustCowlHandle, package.ExhaustSystemID, package.ExhaustAirflow, ref handles, out MemoryStream model);
+            string inlet = CreateInlet(package, exhaustCowlHandle, package.ExhaustSystemID, package.ExhaustAirflow,
+                ref handles, out MemoryStream model);
             if (inlet.Length == 0 || model == null)
             {
                 return inlet;
             }
             Point3D position = magiCom.GetPartAttribute<Point3D>(inlet, "/part/position/wcs");
-            List<BelviLixConnectionStub> stubs = service.GetPartConnections(ref model, Parameters(package), package.Inlet.Device.Class, "dOutdoorType", 790, 799);
+            List<BelviLixConnectionStub> stubs = service.GetPartConnections(ref model, Parameters(package),
+                package.Inlet.Device.Class, "dOutdoorType", 790, 799);
             foreach (BelviLixConnectionStub stub in stubs)
             {
                 stub.Position = position + (Vector3D)stub.Position;
@@ -51,18 +63,24 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
             if (stubs.Count > 0)
             {
                 handles.Add(magiCom.CreateConnectionStub("TerminalDevice", inlet, System.Convert.ToInt32(package.OutdoorSystemID),
-                    (int)MagiDefines.EWA_SystemType.EWA_SYS_MECHVENTILATIONFRESH, string.Empty, package.OutdoorAirflow, 0, 0, 0, 0, null, null, stubs));
+                    (int)MagiDefines.EWA_SystemType.EWA_SYS_MECHVENTILATIONFRESH, string.Empty, package.OutdoorAirflow,
+                    0, 0, 0, 0, null, null, stubs));
             }
             return inlet;
         }
 
-        // The inlet product joins the project from its database, whose geometry model (null without one) places it under the cowl.
-        private string CreateInlet(AirDevicePackage package, string cowlHandle, string systemId, double airFlow, ref AcadHandlesList handles, out MemoryStream model)
+        /// <summary>
+        /// The inlet product joins the project from its database, whose geometry model (null without
+        /// one) places it under the cowl.
+        /// </summary>
+        private string CreateInlet(AirDevicePackage package, string cowlHandle, string systemId, double airFlow,
+            ref AcadHandlesList handles, out MemoryStream model)
         {
             AirDevice device = package.Inlet.Device;
             AirDeviceVariant variant = package.Inlet.Variant;
             model = null;
-            if (magiCom.AddDeviceToBelviLixProject(device.QpdMemoryStream, device.Class, package.InletUserCode, device.ID, variant.ID) != 0)
+            if (magiCom.AddDeviceToBelviLixProject(device.QpdMemoryStream, device.Class, package.InletUserCode,
+                device.ID, variant.ID) != 0)
             {
                 return string.Empty;
             }
@@ -71,10 +89,13 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
             {
                 model = qpdManager.GetQmodelStreamForRecord(QPDManager.MagiQpdClassId(device.Class), device.ID);
             }
-            double top = model == null ? 0 : new QmodelService(model, Parameters(package)).GetConnectionPorts().Select(p => p.Position.Z).DefaultIfEmpty(0).Max();
+            double top = model == null ? 0 : new QmodelService(model, Parameters(package)).GetConnectionPorts()
+                .Select(p => p.Position.Z).DefaultIfEmpty(0).Max();
             Point3D position = magiCom.GetPartAttribute<Point3D>(cowlHandle, "/part/position/wcs") - new Vector3D(0, 0, top);
-            string handle = magiCom.CreateAirTerminalDevice(device.Class, package.InletUserCode, device.ID, variant.ID, MagiDefines.GetTypeDefineByQPDClassName(device.Class),
-                systemId, position, magiCom.GetPartAttribute<Vector3D>(cowlHandle, "/part/direction/wcs"), new Vector3D(0, 0, 1), airFlow, 90, 1);
+            string handle = magiCom.CreateAirTerminalDevice(device.Class, package.InletUserCode, device.ID, variant.ID,
+                MagiDefines.GetTypeDefineByQPDClassName(device.Class), systemId, position,
+                magiCom.GetPartAttribute<Vector3D>(cowlHandle, "/part/direction/wcs"), new Vector3D(0, 0, 1),
+                airFlow, 90, 1);
             if (handle.Length > 0)
             {
                 handles.Add(handle);
@@ -82,6 +103,9 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
             return handle;
         }
 
-        private static string Parameters(AirDevicePackage package) => package.Inlet.Variant.GeometryModelParams;
+        private static string Parameters(AirDevicePackage package)
+        {
+            return package.Inlet.Variant.GeometryModelParams;
+        }
     }
 }

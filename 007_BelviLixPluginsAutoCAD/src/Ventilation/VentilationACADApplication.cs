@@ -33,11 +33,20 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
             VentilationApplication.PipingService = new PipingACADService();
         }
 
-        // The module set on the application is handed on to the ventilation service, which reads it.
+        /// <summary>
+        /// The module set on the application is handed on to the ventilation service, which reads it.
+        /// </summary>
         public new VentilationConnectionModule VentilationConnModule
         {
-            get => base.VentilationConnModule;
-            set => ((VentilationACADService)VentilationApplication.VentilationService).ConnectionModule = base.VentilationConnModule = value;
+            get
+            {
+                return base.VentilationConnModule;
+            }
+            set
+            {
+                ((VentilationACADService)VentilationApplication.VentilationService).ConnectionModule =
+                    base.VentilationConnModule = value;
+            }
         }
 
         public override void CommandInsert(Version pluginVersion, bool showInsertView = false, InsertProductsViewConfig viewConfig = null, int operation = 0)
