@@ -103,7 +103,8 @@ namespace BelviLix.Plugins.MagiCOM
 
             // The program's commands that the plug-ins run.
             AcApplication.Commands["-MAGIINSPROD"] = AcApplication.Commands["-MAGIINSTALLNEWPRODUCT"] = () => Command(InsertFromDatabase);
-            AcApplication.Commands["FLOWDAMPERX"] = AcApplication.Commands["SILENCERX"] = AcApplication.Commands["MAGISILX"] = () => Command(InsertFromProject);
+            AcApplication.Commands["FLOWDAMPERX"] = AcApplication.Commands["SILENCERX"] = AcApplication.Commands["MAGISILX"] = AcApplication.Commands["MAGIOTHX"] = () => Command(InsertFromProject);
+            AcApplication.Commands["MAGIOUTX"] = AcApplication.Commands["MAGIDSUX"] = AcApplication.Commands["MAGIDEXX"] = AcApplication.Commands["MAGIDETX"] = () => Command(InsertTerminalDevice);
         }
 
         internal string ProductDatabase => projectFile == null ? null : Path.ChangeExtension(projectFile, ".qpd");
@@ -466,7 +467,8 @@ namespace BelviLix.Plugins.MagiCOM
                 ("/part/type/id", (uint)MagiDefines.GetTypeDefineByQPDClassName(className)), ("/part/product/productcode", QPDManager.Value(device, "productcode")),
                 ("/part/product/manufacturer", QPDManager.Value(device, "manufacturer")), ("/part/usercode", userCode ?? product.UserCode ?? QPDManager.Value(variant, "usercode")),
                 ("/part/productkey", (string)variant?.Attribute("id")), ("/part/productcode", QPDManager.Value(variant, "productcode")),
-                ("/part/geometry/qmodel/parameters", QPDManager.Value(variant, "1507")), ("/part/qv_sizingflow/ls", 0), ("/part/dptot_sizingflow/pa", 0));
+                ("/part/geometry/qmodel/parameters", QPDManager.Value(variant, "1507")), ("/part/qv_sizingflow/ls", 0), ("/part/dptot_sizingflow/pa", 0),
+                ("/part/product/hyperlink", QPDManager.Value(device, "hyperlink")), ("/part/soundpower", QPDManager.Value(variant, "soundpower")));
         }
 
         private void AddConnectionParts(string handle, params (string systemId, string path, double value)[] connections)
@@ -498,6 +500,13 @@ namespace BelviLix.Plugins.MagiCOM
             }
         }
 
+        // Whether the point lies on the part's line.
+        private static bool IsOnLine(string handle, Point3d point)
+        {
+            var line = (Line)Entity(handle, OpenMode.ForRead);
+            return line.StartPoint.DistanceTo(point) + point.DistanceTo(line.EndPoint) - line.StartPoint.DistanceTo(line.EndPoint) < 1e-6;
+        }
+
         private static ObjectId Id(string handle)
         {
             return Document.Database.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0);
@@ -508,10 +517,16 @@ namespace BelviLix.Plugins.MagiCOM
             return (Entity)Id(handle).GetObject(mode);
         }
 
-        // Adds the product named on the command line into the project, then places it.
+        // Adds the product named on the command line into the project, then places it at the insertion point.
+        // A product placed on a duct takes the duct's system and sizing airflow and is joined to it.
         private void InsertFromDatabase()
         {
             string file = Ask("\nProduct database: "), className = Ask("\nProduct class: "), id = Ask("\nProduct id: ");
+            PromptPointResult point = Document.Editor.GetPoint("\nInsertion point: ");
+            if (point.Status != PromptStatus.OK)
+            {
+                throw new OperationCanceledException();
+            }
             byte[] database = File.ReadAllBytes(file);
             // The id names the product or one of its variants.
             XElement record = QPDManager.FindRecord(QPDManager.Load(database), className, id, true);
@@ -521,7 +536,14 @@ namespace BelviLix.Plugins.MagiCOM
             {
                 throw new InvalidOperationException(result == ProductListFull ? "The project product list is full." : "The database has no product " + id + ".");
             }
-            CreateProductPart(className, familyId, variantId, null, Point3d.Origin, Vector3d.XAxis);
+            string duct = parts.Keys.FirstOrDefault(h => IsPartOfType(h, "EWAPART_DUCT") && IsOnLine(h, point.Value));
+            string handle = CreateProductPart(className, familyId, variantId, null, point.Value, Vector3d.XAxis);
+            if (duct != null)
+            {
+                Set(handle, ("/part/system/id", Attribute(duct, "/part/system/id")), ("/part/qv_sizingflow/ls", Attribute(duct, "/part/qv_sizingflow/ls")));
+                parts[handle].Connections.Add(duct);
+                parts[duct].Connections.Add(handle);
+            }
         }
 
         private void InsertFromProject()
@@ -529,6 +551,21 @@ namespace BelviLix.Plugins.MagiCOM
             string familyId = Ask("\nProduct id: "), userCode = Ask("\nUser code: ");
             ProjectProduct product = products.LastOrDefault(p => p.FamilyId == familyId) ?? throw new InvalidOperationException("The project has no product " + familyId + ".");
             CreateProductPart(product.ClassName, familyId, product.VariantId, userCode, Point3d.Origin, Vector3d.XAxis);
+        }
+
+        // A terminal device of the project: the size index names its variant, the airflow is its sizing airflow.
+        // The installation mode, the 0 and the collar length shape the program's geometry, which a part here (a line) does not have.
+        private void InsertTerminalDevice()
+        {
+            string familyId = Ask("\nProduct id: "), userCode = Ask("\nUser code: "), sizeIndex = Ask("\nSize index: ");
+            Ask("\nInstallation mode: ");
+            Ask("\nOption: ");
+            double airFlow = double.Parse(Ask("\nAirflow: "), CultureInfo.InvariantCulture);
+            Ask("\nCollar length: ");
+            ProjectProduct product = products.LastOrDefault(p => p.FamilyId == familyId) ?? throw new InvalidOperationException("The project has no product " + familyId + ".");
+            XElement variant = QPDManager.Variants(QPDManager.Load(product.Database), product.ClassName, familyId).ElementAtOrDefault(int.Parse(sizeIndex, CultureInfo.InvariantCulture));
+            string handle = CreateProductPart(product.ClassName, familyId, (string)variant?.Attribute("id"), userCode, Point3d.Origin, Vector3d.XAxis);
+            Set(handle, ("/part/qv_sizingflow/ls", airFlow));
         }
 
         private static void Command(Action command)
