@@ -18,8 +18,12 @@ namespace DnWin
             { "exhaust_pressure_drop", "PressureDropExhaust_Pa" }, { "outdoor_pressure_drop", "PressureDropOutdoor_Pa" }
         };
 
+        // The unit's outline: a box of this length (x) and width (y).
+        private const double Length = 2000, Width = 800;
+
         // Usage: DnWin "acadplugin|version=...|operation_type=new|...|xml_file=<project XML>|project_file=...|ahu_id=..."
-        // A new unit gets the airflows and pressure drops of the arguments; an opened unit (ahu_id) is written back as given. Either gets an outline.
+        // A new unit is the sent unit with the airflows and pressure drops of the arguments and its connections on the outline;
+        // an opened unit (ahu_id) is written back as given. Either gets an outline.
         // Exit code 0: the file holds the result.
         public static int Main(string[] args)
         {
@@ -41,16 +45,29 @@ namespace DnWin
                             properties.Add(new XElement("ModelProperty", new XElement("ID", Values[i, 1]), new XElement("Value", value), new XElement("Visibility", "true")));
                         }
                     }
-                    unit = new XElement("ahu", new XAttribute(XNamespace.Xmlns + "xsi", Xsi), new XAttribute(Xsi + "type", "BelviLixAhu"),
-                        new XElement("ID", Guid.NewGuid()), properties);
+                    // The sent unit becomes a unit of the program with a new ID and these properties; its connections (their systems, airflows
+                    // and pressure drops kept) stand on the outline's end x = Length, spread over its width, facing out.
+                    unit = units.First();
+                    unit.SetAttributeValue(Xsi + "type", "BelviLixAhu");
+                    unit.SetElementValue("ID", Guid.NewGuid());
+                    unit.Elements("Properties").Remove();
+                    unit.Add(properties);
+                    var connections = unit.Elements("Connections").Elements().ToList();
+                    for (int i = 0; i < connections.Count; i++)
+                    {
+                        connections[i].SetAttributeValue(Xsi + "type", "BelviLixAhuConnection");
+                        connections[i].Elements().Where(e => e.Name.LocalName.EndsWith("InMainPartCS", StringComparison.Ordinal)).Remove();
+                        connections[i].Add(Vector("PositionInMainPartCS", Length, Width * (i + 1) / (connections.Count + 1), 0),
+                            Vector("DirectionInMainPartCS", 1, 0, 0), Vector("NormalInMainPartCS", 0, 0, 1));
+                    }
                 }
                 else
                 {
                     unit = units.First(u => (string)u.Element("ID") == values["ahu_id"]);
                 }
-                // The unit's geometry: a 2000 x 800 outline in a DXF file named like the project file, beside it.
+                // The unit's geometry: the outline in a DXF file named like the project file, beside it.
                 string dxf = Path.ChangeExtension(xmlFile, ".dxf");
-                double[] x = { 0, 2000, 2000, 0, 0 }, y = { 0, 0, 800, 800, 0 };
+                double[] x = { 0, Length, Length, 0, 0 }, y = { 0, 0, Width, Width, 0 };
                 File.WriteAllText(dxf, "0\nSECTION\n2\nENTITIES\n" + string.Concat(Enumerable.Range(0, 4).Select(i =>
                     $"0\nLINE\n8\n0\n10\n{x[i]}\n20\n{y[i]}\n30\n0\n11\n{x[i + 1]}\n21\n{y[i + 1]}\n31\n0\n")) + "0\nENDSEC\n0\nEOF\n");
                 unit.SetElementValue("DxfFileName", Path.GetFileName(dxf));
@@ -64,6 +81,12 @@ namespace DnWin
                 Console.Error.WriteLine(e.Message);
                 return 1;
             }
+        }
+
+        // A point or vector as the unit's XML holds it.
+        private static XElement Vector(string name, double x, double y, double z)
+        {
+            return new XElement(name, new XElement("X", x), new XElement("Y", y), new XElement("Z", z));
         }
     }
 }
