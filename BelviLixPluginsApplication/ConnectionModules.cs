@@ -24,7 +24,8 @@ namespace BelviLix.Plugins.Application.ConnectionModule
         }
 
         // Writes the project to an XML file, runs the program with the arguments for it as one argument, and reads the project
-        // that the program writes back to the same file. Exit code 0 means the user accepted the result.
+        // that the program writes back to the same file. Exit code 0 means the user accepted the result. As with the web configurator,
+        // each unit read takes the connection systems of the first sent unit and its pressure drop limits.
         public AhuProject OpenDimensioningSoftware(AhuProject projectIn, CustomerData customerData, ConnectionMode mode, out bool? retVal, string dimensioningProgramPath)
         {
             if (!File.Exists(dimensioningProgramPath))
@@ -39,7 +40,20 @@ namespace BelviLix.Plugins.Application.ConnectionModule
                 process.WaitForExit();
                 retVal = process.ExitCode == 0;
             }
-            return retVal == true ? AhuProject.ConvertXmlToProject(xmlFile, null, knownTypes, customerData) : null;
+            if (retVal != true)
+            {
+                return null;
+            }
+            AhuProject projectOut = AhuProject.ConvertXmlToProject(xmlFile, null, knownTypes, customerData);
+            foreach (PluginAhu ahu in projectOut.Ahus)
+            {
+                if (projectIn.Ahus.Count > 0)
+                {
+                    ahu.CopyConnectionSystems(projectIn.Ahus[0]);
+                }
+                ahu.CalculateDpMinMaxLimits();
+            }
+            return projectOut;
         }
 
         protected abstract string GetArgumentsForDimensioningProgram(AhuProject projectIn, ConnectionMode mode, string xmlFileName);
