@@ -366,7 +366,13 @@ namespace BelviLix.Plugins.MagiCOM
             {
                 IBelviLixConnectionStub stub = connections[i];
                 string c = "/part/connection[" + i + "]/";
-                parts[handle].Connections.Add(string.Empty);
+                // A connection that stands on a duct is joined to it.
+                string duct = DuctAt(P(stub.Position));
+                parts[handle].Connections.Add(duct ?? string.Empty);
+                if (duct != null)
+                {
+                    parts[duct].Connections.Add(handle);
+                }
                 Set(handle, (c + "id", stub.Id), (c + "position/wcs", stub.Position), (c + "direction/wcs", stub.Direction), (c + "normal/wcs", stub.Normal),
                     (c + "system/type/id", (int)stub.SysType), (c + "ductsize/shape/id", stub.ShapeID), (c + "ductsize/diameter", stub.Diameter),
                     (c + "ductsize/width", stub.Width), (c + "ductsize/height", stub.Height));
@@ -500,6 +506,12 @@ namespace BelviLix.Plugins.MagiCOM
             }
         }
 
+        // The duct whose line the point lies on, or null.
+        private string DuctAt(Point3d point)
+        {
+            return parts.Keys.FirstOrDefault(h => IsPartOfType(h, "EWAPART_DUCT") && IsOnLine(h, point));
+        }
+
         // Whether the point lies on the part's line.
         private static bool IsOnLine(string handle, Point3d point)
         {
@@ -536,7 +548,7 @@ namespace BelviLix.Plugins.MagiCOM
             {
                 throw new InvalidOperationException(result == ProductListFull ? "The project product list is full." : "The database has no product " + id + ".");
             }
-            string duct = parts.Keys.FirstOrDefault(h => IsPartOfType(h, "EWAPART_DUCT") && IsOnLine(h, point.Value));
+            string duct = DuctAt(point.Value);
             string handle = CreateProductPart(className, familyId, variantId, null, point.Value, Vector3d.XAxis);
             if (duct != null)
             {

@@ -46,7 +46,7 @@ namespace DnWin
                         }
                     }
                     // The sent unit becomes a unit of the program with a new ID and these properties; its connections (their systems, airflows
-                    // and pressure drops kept) stand on the outline's end x = Length, spread over its width, facing out.
+                    // and pressure drops kept) stand on the outline's end x = Length, each in the middle of its equal share of the width, facing out.
                     unit = units.First();
                     unit.SetAttributeValue(Xsi + "type", "BelviLixAhu");
                     unit.SetElementValue("ID", Guid.NewGuid());
@@ -57,7 +57,7 @@ namespace DnWin
                     {
                         connections[i].SetAttributeValue(Xsi + "type", "BelviLixAhuConnection");
                         connections[i].Elements().Where(e => e.Name.LocalName.EndsWith("InMainPartCS", StringComparison.Ordinal)).Remove();
-                        connections[i].Add(Vector("PositionInMainPartCS", Length, Width * (i + 1) / (connections.Count + 1), 0),
+                        connections[i].Add(Vector("PositionInMainPartCS", Length, Width * (2 * i + 1) / (2 * connections.Count), 0),
                             Vector("DirectionInMainPartCS", 1, 0, 0), Vector("NormalInMainPartCS", 0, 0, 1));
                     }
                 }
