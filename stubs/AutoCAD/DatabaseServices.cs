@@ -77,9 +77,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
             BlockTableId = AddObject(blockTable);
             CurrentSpaceId = blockTable.Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
             NamedObjectsDictionaryId = AddObject(new DBDictionary());
+            var layerTable = new LayerTable();
+            LayerTableId = AddObject(layerTable);
+            layerTable.Add(new LayerTableRecord { Name = "0" });
+            var textStyleTable = new TextStyleTable();
+            TextStyleTableId = AddObject(textStyleTable);
+            textStyleTable.Add(new TextStyleTableRecord { Name = "Standard" });
         }
 
         public ObjectId BlockTableId { get; }
+        public ObjectId LayerTableId { get; }
+        public ObjectId TextStyleTableId { get; }
         public ObjectId CurrentSpaceId { get; }
         public ObjectId NamedObjectsDictionaryId { get; }
         public TransactionManager TransactionManager { get; } = new TransactionManager();
@@ -322,7 +330,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public object Value { get; }
     }
 
-    public sealed class ResultBuffer : IEnumerable<TypedValue>, IDisposable
+    public sealed class ResultBuffer : IEnumerable, IDisposable
     {
         private readonly List<TypedValue> values;
 
@@ -333,8 +341,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void Add(TypedValue value) => values.Add(value);
         public TypedValue[] AsArray() => values.ToArray();
-        public IEnumerator<TypedValue> GetEnumerator() => values.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public IEnumerator GetEnumerator() => values.GetEnumerator();
         public void Dispose()
         {
         }
@@ -357,7 +364,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Value { get; }
     }
 
-    public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
+    public class DBDictionary : DBObject, IEnumerable
     {
         private Dictionary<string, ObjectId> entries = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
 
@@ -373,28 +380,51 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
-        public IEnumerator<DBDictionaryEntry> GetEnumerator() => entries.Select(e => new DBDictionaryEntry(e.Key, e.Value)).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public IEnumerator GetEnumerator() => entries.Select(e => new DBDictionaryEntry(e.Key, e.Value)).GetEnumerator();
     }
 
-    public class BlockTable : DBObject, IEnumerable<ObjectId>
+    // The records by name; enumerates their ids.
+    public abstract class SymbolTable : DBObject, IEnumerable
     {
         private Dictionary<string, ObjectId> records = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
 
         public bool Has(string key) => records.ContainsKey(key);
         public ObjectId this[string key] => records.TryGetValue(key, out ObjectId id) ? id : throw new AcException("Key not found: " + key);
-        public ObjectId Add(BlockTableRecord value) => records[value.Name] = Own(value);
-        public IEnumerator<ObjectId> GetEnumerator() => records.Values.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public ObjectId Add(SymbolTableRecord value) => records[value.Name] = Own(value);
+        public IEnumerator GetEnumerator() => records.Values.GetEnumerator();
+    }
+
+    public abstract class SymbolTableRecord : DBObject
+    {
+        public string Name { get; set; }
+    }
+
+    public class BlockTable : SymbolTable
+    {
+    }
+
+    public class LayerTable : SymbolTable
+    {
+    }
+
+    public class LayerTableRecord : SymbolTableRecord
+    {
+    }
+
+    public class TextStyleTable : SymbolTable
+    {
+    }
+
+    public class TextStyleTableRecord : SymbolTableRecord
+    {
     }
 
     // Enumerates the entities that are not erased, oldest first.
-    public class BlockTableRecord : DBObject, IEnumerable<ObjectId>
+    public class BlockTableRecord : SymbolTableRecord, IEnumerable
     {
         public const string ModelSpace = "*Model_Space";
         private List<ObjectId> entities = new List<ObjectId>();
 
-        public string Name { get; set; }
         public Point3d Origin { get; set; }
         public ObjectId AppendEntity(Entity entity)
         {
@@ -403,8 +433,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         internal void Clear() => entities = new List<ObjectId>();
-        public IEnumerator<ObjectId> GetEnumerator() => entities.Where(id => !id.IsErased).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public IEnumerator GetEnumerator() => entities.Where(id => !id.IsErased).GetEnumerator();
     }
 
     public abstract class Entity : DBObject
@@ -504,7 +533,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Direction { get; set; } = Vector3d.XAxis;
         public double Width { get; set; }
         public double TextHeight { get; set; } = 2.5;
-        public string TextStyleName { get; set; } = "Standard";
+        public ObjectId TextStyleId { get; set; }
 
         public override void TransformBy(Matrix3d transform)
         {

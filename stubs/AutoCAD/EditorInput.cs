@@ -149,7 +149,7 @@ namespace Autodesk.AutoCAD.EditorInput
             {
                 return new PromptSelectionResult(PromptStatus.Cancel, null);
             }
-            List<ObjectId> ids = s.Equals("ALL", StringComparison.OrdinalIgnoreCase) ? Document.Database.CurrentSpace.ToList()
+            List<ObjectId> ids = s.Equals("ALL", StringComparison.OrdinalIgnoreCase) ? Document.Database.CurrentSpace.Cast<ObjectId>().ToList()
                 : s.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(Find).Where(id => !id.IsNull).Distinct().ToList();
             return Selection(options.SingleOnly ? ids.Take(1) : ids);
         }
@@ -342,7 +342,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public ObjectId ObjectId { get; }
     }
 
-    public class SelectionSet : IEnumerable<SelectedObject>
+    public class SelectionSet : IEnumerable
     {
         private readonly ObjectId[] ids;
 
@@ -354,8 +354,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public int Count => ids.Length;
         public SelectedObject this[int index] => new SelectedObject(ids[index]);
         public ObjectId[] GetObjectIds() => (ObjectId[])ids.Clone();
-        public IEnumerator<SelectedObject> GetEnumerator() => ids.Select(id => new SelectedObject(id)).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public IEnumerator GetEnumerator() => ids.Select(id => new SelectedObject(id)).GetEnumerator();
     }
 
     public abstract class Jig

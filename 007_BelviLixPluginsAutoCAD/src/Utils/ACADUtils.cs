@@ -70,9 +70,9 @@ namespace BelviLix.Plugins.AutoCAD.Utils
         }
 
         // Handles of the objects of the current space, oldest first.
-        public static List<string> GetAllObjectHandles() => Transact(t => Space(t, OpenMode.ForRead).Select(id => id.Handle.ToString()).ToList());
+        public static List<string> GetAllObjectHandles() => Transact(t => Space(t, OpenMode.ForRead).Cast<ObjectId>().Select(id => id.Handle.ToString()).ToList());
 
-        public static ObjectId GetLastObjectId() => Transact(t => Space(t, OpenMode.ForRead).LastOrDefault());
+        public static ObjectId GetLastObjectId() => Transact(t => Space(t, OpenMode.ForRead).Cast<ObjectId>().LastOrDefault());
 
         // The objects made after the given one (handles grow with each new object), oldest first.
         public static List<string> GetInstalledObjectHandles(ObjectId after) =>
@@ -120,16 +120,30 @@ namespace BelviLix.Plugins.AutoCAD.Utils
             return new AcadHandlesList(result.Value?.GetObjectIds().Select(id => id.Handle.ToString()) ?? Enumerable.Empty<string>());
         }
 
-        // A text in the current space; the colour is an RGB value 0xRRGGBB. Returns the text's handle.
+        // A text in the current space; the colour is an RGB value 0xRRGGBB. The layer is made when the drawing lacks it; a text style
+        // that the drawing lacks leaves the drawing's default style. Returns the text's handle.
         public static string CreateMultilineText(string text, Point3D position, Vector3D direction, double width, string layer, string textStyle, double height, int color)
         {
             return Transact(t =>
             {
+                var layers = (LayerTable)t.GetObject(Document.Database.LayerTableId, OpenMode.ForRead);
+                if (!layers.Has(layer))
+                {
+                    layers.UpgradeOpen();
+                    var layerRecord = new LayerTableRecord { Name = layer };
+                    layers.Add(layerRecord);
+                    t.AddNewlyCreatedDBObject(layerRecord, true);
+                }
                 var mText = new MText
                 {
                     Contents = text, Location = new Point3d(position.X, position.Y, position.Z), Direction = new Vector3d(direction.X, direction.Y, direction.Z),
-                    Width = width, Layer = layer, TextStyleName = textStyle, TextHeight = height, Color = Color.FromRgb((byte)(color >> 16), (byte)(color >> 8), (byte)color)
+                    Width = width, Layer = layer, TextHeight = height, Color = Color.FromRgb((byte)(color >> 16), (byte)(color >> 8), (byte)color)
                 };
+                var styles = (TextStyleTable)t.GetObject(Document.Database.TextStyleTableId, OpenMode.ForRead);
+                if (styles.Has(textStyle))
+                {
+                    mText.TextStyleId = styles[textStyle];
+                }
                 Space(t, OpenMode.ForWrite).AppendEntity(mText);
                 t.AddNewlyCreatedDBObject(mText, true);
                 return mText.Handle.ToString();

@@ -28,7 +28,7 @@ namespace BelviLix.Plugins.AutoCAD.Utils
                 {
                     DBObject o = t.GetObject(ACADUtils.Id(handle), OpenMode.ForRead);
                     var application = (DBDictionary)t.GetObject(((DBDictionary)t.GetObject(o.ExtensionDictionary, OpenMode.ForRead)).GetAt(applicationName), OpenMode.ForRead);
-                    return string.Concat(((Xrecord)t.GetObject(application.GetAt(variableName), OpenMode.ForRead)).Data.Select(v => v.Value));
+                    return string.Concat(((Xrecord)t.GetObject(application.GetAt(variableName), OpenMode.ForRead)).Data.AsArray().Select(v => v.Value));
                 });
             }
             catch (Exception)
