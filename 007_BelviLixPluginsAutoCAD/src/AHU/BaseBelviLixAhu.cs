@@ -11,6 +11,7 @@ using BelviLix.Plugins.AutoCAD.Utils;
 using BelviLix.Plugins.MagiCOM;
 using BelviLix.Plugins.Models;
 using BelviLix.Plugins.Models.AHU;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace BelviLix.Plugins.AutoCAD.AHU
 {
@@ -92,7 +93,10 @@ namespace BelviLix.Plugins.AutoCAD.AHU
             }
         }
 
-        // The block comes from the DXF file DxfFileName in the application's temp folder and is named after it; "" when that fails.
+        /// <summary>
+        /// The block comes from the DXF file DxfFileName in the application's temp folder and is named after it; "" when that fails.
+        /// The document is locked while the block is written.
+        /// </summary>
         public string CreateACADBlockFromDXF(string applicationName)
         {
             try
@@ -101,7 +105,10 @@ namespace BelviLix.Plugins.AutoCAD.AHU
                 {
                     dxf.DxfIn(Plugins.Utils.GetApplicationTempPath(applicationName) + DxfFileName, null);
                     string blockName = Path.GetFileNameWithoutExtension(DxfFileName.Replace('\\', '/'));
-                    HostApplicationServices.WorkingDatabase.Insert(blockName, dxf, false);
+                    using (AcApp.DocumentManager.MdiActiveDocument.LockDocument())
+                    {
+                        HostApplicationServices.WorkingDatabase.Insert(blockName, dxf, false);
+                    }
                     return CustomPartGeometry_ACAD_BlockName = blockName;
                 }
             }

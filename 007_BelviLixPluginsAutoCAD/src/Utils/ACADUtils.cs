@@ -28,7 +28,16 @@ namespace BelviLix.Plugins.AutoCAD.Utils
 
         public static double GetCeltScale() => Convert.ToDouble(AcApp.GetSystemVariable("CELTSCALE"));
 
-        public static void SetCeltScale(double scale) => AcApp.SetSystemVariable("CELTSCALE", scale);
+        /// <summary>
+        /// The document is locked while the drawing's variable is set.
+        /// </summary>
+        public static void SetCeltScale(double scale)
+        {
+            using (Document.LockDocument())
+            {
+                AcApp.SetSystemVariable("CELTSCALE", scale);
+            }
+        }
 
         public static void WriteMessage(string message) => Document.Editor.WriteMessage("\n" + message);
 
@@ -53,18 +62,30 @@ namespace BelviLix.Plugins.AutoCAD.Utils
         public static Vector3D TransformByUCS(this Vector3D v) =>
             AcadVectorToDotNetVector(new Vector3d(v.X, v.Y, v.Z).TransformBy(Document.Editor.CurrentUserCoordinateSystem));
 
-        // Sets the world UCS; RestoreCurrentCoordinateSystem puts back the UCS that was current before.
+        /// <summary>
+        /// Sets the world UCS; RestoreCurrentCoordinateSystem puts back the UCS that was current before. The document is locked while
+        /// the UCS is set.
+        /// </summary>
         public static void UseWorldCoordinateSystem()
         {
             savedUcs = savedUcs ?? Document.Editor.CurrentUserCoordinateSystem;
-            Document.Editor.CurrentUserCoordinateSystem = Matrix3d.Identity;
+            using (Document.LockDocument())
+            {
+                Document.Editor.CurrentUserCoordinateSystem = Matrix3d.Identity;
+            }
         }
 
+        /// <summary>
+        /// The document is locked while the UCS is set.
+        /// </summary>
         public static void RestoreCurrentCoordinateSystem()
         {
             if (savedUcs.HasValue)
             {
-                Document.Editor.CurrentUserCoordinateSystem = savedUcs.Value;
+                using (Document.LockDocument())
+                {
+                    Document.Editor.CurrentUserCoordinateSystem = savedUcs.Value;
+                }
                 savedUcs = null;
             }
         }
@@ -120,8 +141,10 @@ namespace BelviLix.Plugins.AutoCAD.Utils
             return new AcadHandlesList(result.Value?.GetObjectIds().Select(id => id.Handle.ToString()) ?? Enumerable.Empty<string>());
         }
 
-        // A text in the current space; the colour is an RGB value 0xRRGGBB. The layer is made when the drawing lacks it; a text style
-        // that the drawing lacks leaves the drawing's default style. Returns the text's handle.
+        /// <summary>
+        /// A text in the current space; the colour is an RGB value 0xRRGGBB. The layer is made when the drawing lacks it; a text style
+        /// that the drawing lacks leaves the drawing's default style. Returns the text's handle.
+        /// </summary>
         public static string CreateMultilineText(string text, Point3D position, Vector3D direction, double width, string layer, string textStyle, double height, int color)
         {
             return Transact(t =>
@@ -154,14 +177,20 @@ namespace BelviLix.Plugins.AutoCAD.Utils
 
         internal static BlockTableRecord Space(Transaction t, OpenMode mode) => (BlockTableRecord)t.GetObject(Document.Database.CurrentSpaceId, mode);
 
-        // Runs the work in a transaction that is committed when the work ends without an exception.
+        /// <summary>
+        /// Runs the work in a transaction that is committed when the work ends without an exception. The document is locked meanwhile,
+        /// as commands registered with CommandFlags.Session run without a lock and AutoCAD refuses their writes.
+        /// </summary>
         internal static T Transact<T>(Func<Transaction, T> work)
         {
-            using (Transaction t = Document.TransactionManager.StartTransaction())
+            using (Document.LockDocument())
             {
-                T result = work(t);
-                t.Commit();
-                return result;
+                using (Transaction t = Document.TransactionManager.StartTransaction())
+                {
+                    T result = work(t);
+                    t.Commit();
+                    return result;
+                }
             }
         }
     }
