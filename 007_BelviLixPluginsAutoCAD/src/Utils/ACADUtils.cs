@@ -117,12 +117,18 @@ namespace BelviLix.Plugins.AutoCAD.Utils
 
         public static bool RemoveObject(string handle) => DeleteObject(handle);
 
-        // Where the object stands: a line's start, a block's insertion point, a text's location.
-        public static Point3D GetPosition(string handle) => AcadPointToDotNetPoint(Transact(t =>
+        /// <summary>
+        /// Where the object stands: a block's insertion point; any other object is a BelviLix part, whose position BelviLix gives.
+        /// </summary>
+        public static Point3D GetPosition(string handle)
         {
-            DBObject o = t.GetObject(Id(handle), OpenMode.ForRead);
-            return o is Line line ? line.StartPoint : o is BlockReference block ? block.Position : ((MText)o).Location;
-        }));
+            Point3d? blockPosition = Transact(t => (t.GetObject(Id(handle), OpenMode.ForRead) as BlockReference)?.Position);
+            if (blockPosition.HasValue)
+            {
+                return AcadPointToDotNetPoint(blockPosition.Value);
+            }
+            return MagiComUtils.GetMagiComUtilsInstance().GetPartAttribute<Point3D>(handle, "/part/position/wcs");
+        }
 
         // True when exactly one object is selected already.
         public static bool SingleObjectSelected(out string handle)
