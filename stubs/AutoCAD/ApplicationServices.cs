@@ -122,6 +122,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public Database Database { get; }
         public Editor Editor { get; }
+        public GraphicsSystem.Manager GraphicsManager { get; } = new GraphicsSystem.Manager();
         public TransactionManager TransactionManager => Database.TransactionManager;
         public Hashtable UserData { get; } = new Hashtable();
 

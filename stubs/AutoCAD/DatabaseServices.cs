@@ -318,6 +318,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
+    public struct Extents3d
+    {
+        public Extents3d(Point3d min, Point3d max)
+        {
+            MinPoint = min;
+            MaxPoint = max;
+        }
+
+        public Point3d MinPoint { get; private set; }
+        public Point3d MaxPoint { get; private set; }
+
+        public void AddExtents(Extents3d src)
+        {
+            MinPoint = new Point3d(Math.Min(MinPoint.X, src.MinPoint.X), Math.Min(MinPoint.Y, src.MinPoint.Y), Math.Min(MinPoint.Z, src.MinPoint.Z));
+            MaxPoint = new Point3d(Math.Max(MaxPoint.X, src.MaxPoint.X), Math.Max(MaxPoint.Y, src.MaxPoint.Y), Math.Max(MaxPoint.Z, src.MaxPoint.Z));
+        }
+    }
+
     public struct TypedValue
     {
         public TypedValue(int typeCode, object value)
@@ -452,6 +470,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public abstract void TransformBy(Matrix3d transform);
 
+        // The bounds of the entity's lines; an entity without lines has none.
+        public Extents3d GeometricExtents
+        {
+            get
+            {
+                Point3d[] points = Lines().SelectMany(l => l).ToArray();
+                if (points.Length == 0)
+                {
+                    throw new AcException("eInvalidExtents");
+                }
+                return new Extents3d(new Point3d(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
+                    new Point3d(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)));
+            }
+        }
+
+        // The entity's lines (start and end) in world coordinates, as the graphics system stand-in draws them.
+        internal virtual IEnumerable<Point3d[]> Lines() => Enumerable.Empty<Point3d[]>();
+
         public Entity GetTransformedCopy(Matrix3d transform)
         {
             var copy = (Entity)CloneObject();
@@ -474,6 +510,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Point3d StartPoint { get; set; }
         public Point3d EndPoint { get; set; }
+        internal override IEnumerable<Point3d[]> Lines() => new[] { new[] { StartPoint, EndPoint } };
 
         public override void TransformBy(Matrix3d transform)
         {
@@ -516,6 +553,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId BlockTableRecord { get; }
         public string Name => ((BlockTableRecord)BlockTableRecord.Database.Find(BlockTableRecord.Handle.Value)).Name;
         public Matrix3d BlockTransform => Matrix3d.Displacement(Position - Point3d.Origin) * Matrix3d.Rotation(Rotation, Normal, Point3d.Origin);
+
+        // The lines of the block's entities, placed by the block transform.
+        internal override IEnumerable<Point3d[]> Lines() =>
+            ((BlockTableRecord)BlockTableRecord.Database.Find(BlockTableRecord.Handle.Value)).Cast<ObjectId>().Select(id => (Entity)id.Database.Find(id.Handle.Value))
+            .SelectMany(e => e.Lines()).Select(l => l.Select(p => p.TransformBy(BlockTransform)).ToArray());
 
         public override void TransformBy(Matrix3d transform)
         {

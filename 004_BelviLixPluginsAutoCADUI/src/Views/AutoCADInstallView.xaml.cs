@@ -17,6 +17,7 @@ namespace BelviLix.Plugins.AutoCAD.UI.Views
             DataContext = viewModel;
             InitializeComponent();
             preview.SetGSPreview(viewModel.Preview);
+            viewModel.Preview.SetControl(preview);
         }
 
         private void OnOk(object sender, RoutedEventArgs e)
