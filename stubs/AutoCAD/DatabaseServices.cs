@@ -623,13 +623,49 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     {
     }
 
-    public class WorldGeometry
+    public abstract class WorldGeometry
     {
-        public bool Draw(Drawable value) => true;
+        public abstract bool Draw(Drawable value);
+        public abstract bool PushModelTransform(Matrix3d matrix);
+        public abstract bool PopModelTransform();
     }
 
-    public class WorldDraw
+    public abstract class WorldDraw
     {
-        public WorldGeometry Geometry { get; } = new WorldGeometry();
+        public abstract WorldGeometry Geometry { get; }
+    }
+
+    // What a jig draws: the lines of the drawn entities, placed by the model transforms pushed at the time.
+    internal sealed class LinesWorldDraw : WorldDraw
+    {
+        private readonly LinesGeometry geometry = new LinesGeometry();
+
+        public override WorldGeometry Geometry => geometry;
+        internal List<Point3d[]> Lines => geometry.Lines;
+
+        private sealed class LinesGeometry : WorldGeometry
+        {
+            private readonly Stack<Matrix3d> transforms = new Stack<Matrix3d>(new[] { Matrix3d.Identity });
+
+            internal List<Point3d[]> Lines { get; } = new List<Point3d[]>();
+
+            public override bool Draw(Drawable value)
+            {
+                Lines.AddRange(((DatabaseServices.Entity)value).Lines().Select(l => l.Select(p => p.TransformBy(transforms.Peek())).ToArray()));
+                return true;
+            }
+
+            public override bool PushModelTransform(Matrix3d matrix)
+            {
+                transforms.Push(transforms.Peek() * matrix);
+                return true;
+            }
+
+            public override bool PopModelTransform()
+            {
+                transforms.Pop();
+                return true;
+            }
+        }
     }
 }

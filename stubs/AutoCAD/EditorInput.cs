@@ -379,7 +379,7 @@ namespace Autodesk.AutoCAD.EditorInput
     public abstract class DrawJig : Jig
     {
         protected abstract bool WorldDraw(WorldDraw draw);
-        internal override void Refresh() => WorldDraw(new WorldDraw());
+        internal override void Refresh() => WorldDraw(new LinesWorldDraw());
     }
 
     public class JigPromptPointOptions : PromptPointOptions

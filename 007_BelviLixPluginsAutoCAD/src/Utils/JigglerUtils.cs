@@ -27,7 +27,7 @@ namespace BelviLix.Plugins.AutoCAD.Utils
             {
                 return ACADUtils.Transact(t =>
                 {
-                    var jig = new PartsJig(parts.Select(h => (Entity)t.GetObject(ACADUtils.Id(h), OpenMode.ForWrite)).ToList());
+                    var jig = new PartsJig(parts.Select(h => (Entity)t.GetObject(ACADUtils.Id(h), OpenMode.ForWrite)).ToList(), new Point3d(basePoint.X, basePoint.Y, basePoint.Z));
                     if (AcApp.DocumentManager.MdiActiveDocument.Editor.Drag(jig).Status != PromptStatus.OK)
                     {
                         return JigglingResult.Cancel;
@@ -45,22 +45,49 @@ namespace BelviLix.Plugins.AutoCAD.Utils
 
         private class PartsJig : DrawJig
         {
-            public PartsJig(List<Entity> entities)
+            private readonly Point3d basePoint;
+
+            public PartsJig(List<Entity> entities, Point3d basePoint)
             {
                 Entities = entities;
+                this.basePoint = basePoint;
+                Point = basePoint;
             }
 
             public List<Entity> Entities { get; }
             public Point3d Point { get; private set; }
 
+            /// <summary>
+            /// NoChange while the cursor stays at the point sampled last, so the parts are not drawn again.
+            /// </summary>
             protected override SamplerStatus Sampler(JigPrompts prompts)
             {
                 PromptPointResult result = prompts.AcquirePoint("\nSpecify insertion point: ");
+                if (result.Status != PromptStatus.OK)
+                {
+                    return SamplerStatus.Cancel;
+                }
+                if (result.Value == Point)
+                {
+                    return SamplerStatus.NoChange;
+                }
                 Point = result.Value;
-                return result.Status == PromptStatus.OK ? SamplerStatus.OK : SamplerStatus.Cancel;
+                return SamplerStatus.OK;
             }
 
-            protected override bool WorldDraw(WorldDraw draw) => Entities.All(draw.Geometry.Draw);
+            /// <summary>
+            /// The parts are drawn moved from the base point to the sampled point, so they follow the cursor.
+            /// </summary>
+            protected override bool WorldDraw(WorldDraw draw)
+            {
+                draw.Geometry.PushModelTransform(Matrix3d.Displacement(Point - basePoint));
+                foreach (Entity entity in Entities)
+                {
+                    draw.Geometry.Draw(entity);
+                }
+                draw.Geometry.PopModelTransform();
+                return true;
+            }
         }
     }
 }
