@@ -111,11 +111,33 @@ namespace BelviLix.Plugins.Application.Ventilation
             {
                 return;
             }
+            // The product model matches the pre-selected systems by their plug-in type.
+            foreach (BelviLixProjectSystem system in pipeSystems ?? new List<BelviLixProjectSystem>())
+            {
+                system.PluginSystemType = PipeSystemPluginType(system);
+            }
             AirDevice fanCoil = VentilationConnModule.StartInsertOperation(CustomerData.PluginAppVersion, CustomerData.ApplicationName, 0);
             if (fanCoil != null)
             {
                 VentilationService.InsertAirDevice(fanCoil, insertMode, viewConfig, pipeSystems);
             }
+        }
+
+        /// <summary>
+        /// Supply or return by the system's type, heating or cooling by its pipe system type; undefined for other pipe systems.
+        /// </summary>
+        private static PluginSystemTypes PipeSystemPluginType(BelviLixProjectSystem system)
+        {
+            bool supply = system.SystemTypeID == EWA_SystemType.ESTP_PIPE;
+            if (system.PipeSystemType == Utils.PipeSystemType.PIPESYSTEM_HOTWATER_SUPPLY)
+            {
+                return supply ? PluginSystemTypes.SUPPLY_HEATING : PluginSystemTypes.RETURN_HEATING;
+            }
+            if (system.PipeSystemType == Utils.PipeSystemType.PIPESYSTEM_CHILLEDWATER_SUPPLY)
+            {
+                return supply ? PluginSystemTypes.SUPPLY_COOLING : PluginSystemTypes.RETURN_COOLING;
+            }
+            return PluginSystemTypes.UNDEFINED;
         }
 
         public virtual void CommandViewFanCoil(string userPrompt)
