@@ -52,7 +52,17 @@ namespace BelviLix.Plugins.AutoCAD.AHU
         public static string ReadAhu(string partHandle, CustomerData customerData) =>
             XDataUtils.GetXrecord(partHandle, customerData.XRecordApplicationName, customerData.XRecordVariableName);
 
-        public void SaveAhu() => XDataUtils.SetXrecord(Handle, CustomerData.XRecordApplicationName, CustomerData.XRecordVariableName, GetAhu());
+        /// <summary>
+        /// A unit that is not in the drawing, as its install failed (no handle) or its placement was cancelled (its object erased), is not
+        /// saved.
+        /// </summary>
+        public void SaveAhu()
+        {
+            if (!string.IsNullOrEmpty(Handle) && !ACADUtils.Id(Handle).IsErased)
+            {
+                XDataUtils.SetXrecord(Handle, CustomerData.XRecordApplicationName, CustomerData.XRecordVariableName, GetAhu());
+            }
+        }
 
         // Each connection takes the stub of the source's connection with the same ID.
         public void CopyConnectionHandles(BaseBelviLixAhu source)
@@ -181,7 +191,10 @@ namespace BelviLix.Plugins.AutoCAD.AHU
             }
         }
 
-        // The unit with its package parts goes to the point the user picks, or with pick false to Position; Position then holds where it stands.
+        /// <summary>
+        /// The unit with its package parts goes to the point the user picks, or with pick false to Position; Position then holds where it
+        /// stands. A cancelled pick erases the unit with its package parts, as a cancelled placement of the plain block does.
+        /// </summary>
         public bool Move(bool pick)
         {
             MagiComUtils magiCom = MagiComUtils.GetMagiComUtilsInstance();
@@ -194,6 +207,7 @@ namespace BelviLix.Plugins.AutoCAD.AHU
             }
             else if (JigglerUtils.Jigg(parts, from) != JigglerUtils.JigglingResult.Retry)
             {
+                Remove();
                 return false;
             }
             Position = ACADUtils.GetPosition(Handle);
