@@ -77,9 +77,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
             BlockTableId = AddObject(blockTable);
             CurrentSpaceId = blockTable.Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
             NamedObjectsDictionaryId = AddObject(new DBDictionary());
+            var layerTable = new LayerTable();
+            LayerTableId = AddObject(layerTable);
+            layerTable.Add(new LayerTableRecord { Name = "0" });
+            var textStyleTable = new TextStyleTable();
+            TextStyleTableId = AddObject(textStyleTable);
+            textStyleTable.Add(new TextStyleTableRecord { Name = "Standard" });
         }
 
         public ObjectId BlockTableId { get; }
+        public ObjectId LayerTableId { get; }
+        public ObjectId TextStyleTableId { get; }
         public ObjectId CurrentSpaceId { get; }
         public ObjectId NamedObjectsDictionaryId { get; }
         public TransactionManager TransactionManager { get; } = new TransactionManager();
@@ -310,6 +318,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
+    public struct Extents3d
+    {
+        public Extents3d(Point3d min, Point3d max)
+        {
+            MinPoint = min;
+            MaxPoint = max;
+        }
+
+        public Point3d MinPoint { get; private set; }
+        public Point3d MaxPoint { get; private set; }
+
+        public void AddExtents(Extents3d src)
+        {
+            MinPoint = new Point3d(Math.Min(MinPoint.X, src.MinPoint.X), Math.Min(MinPoint.Y, src.MinPoint.Y), Math.Min(MinPoint.Z, src.MinPoint.Z));
+            MaxPoint = new Point3d(Math.Max(MaxPoint.X, src.MaxPoint.X), Math.Max(MaxPoint.Y, src.MaxPoint.Y), Math.Max(MaxPoint.Z, src.MaxPoint.Z));
+        }
+    }
+
     public struct TypedValue
     {
         public TypedValue(int typeCode, object value)
@@ -322,7 +348,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public object Value { get; }
     }
 
-    public sealed class ResultBuffer : IEnumerable<TypedValue>, IDisposable
+    public sealed class ResultBuffer : IEnumerable, IDisposable
     {
         private readonly List<TypedValue> values;
 
@@ -333,8 +359,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void Add(TypedValue value) => values.Add(value);
         public TypedValue[] AsArray() => values.ToArray();
-        public IEnumerator<TypedValue> GetEnumerator() => values.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public IEnumerator GetEnumerator() => values.GetEnumerator();
         public void Dispose()
         {
         }
@@ -357,7 +382,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Value { get; }
     }
 
-    public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
+    public class DBDictionary : DBObject, IEnumerable
     {
         private Dictionary<string, ObjectId> entries = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
 
@@ -373,28 +398,51 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
-        public IEnumerator<DBDictionaryEntry> GetEnumerator() => entries.Select(e => new DBDictionaryEntry(e.Key, e.Value)).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public IEnumerator GetEnumerator() => entries.Select(e => new DBDictionaryEntry(e.Key, e.Value)).GetEnumerator();
     }
 
-    public class BlockTable : DBObject, IEnumerable<ObjectId>
+    // The records by name; enumerates their ids.
+    public abstract class SymbolTable : DBObject, IEnumerable
     {
         private Dictionary<string, ObjectId> records = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
 
         public bool Has(string key) => records.ContainsKey(key);
         public ObjectId this[string key] => records.TryGetValue(key, out ObjectId id) ? id : throw new AcException("Key not found: " + key);
-        public ObjectId Add(BlockTableRecord value) => records[value.Name] = Own(value);
-        public IEnumerator<ObjectId> GetEnumerator() => records.Values.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public ObjectId Add(SymbolTableRecord value) => records[value.Name] = Own(value);
+        public IEnumerator GetEnumerator() => records.Values.GetEnumerator();
+    }
+
+    public abstract class SymbolTableRecord : DBObject
+    {
+        public string Name { get; set; }
+    }
+
+    public class BlockTable : SymbolTable
+    {
+    }
+
+    public class LayerTable : SymbolTable
+    {
+    }
+
+    public class LayerTableRecord : SymbolTableRecord
+    {
+    }
+
+    public class TextStyleTable : SymbolTable
+    {
+    }
+
+    public class TextStyleTableRecord : SymbolTableRecord
+    {
     }
 
     // Enumerates the entities that are not erased, oldest first.
-    public class BlockTableRecord : DBObject, IEnumerable<ObjectId>
+    public class BlockTableRecord : SymbolTableRecord, IEnumerable
     {
         public const string ModelSpace = "*Model_Space";
         private List<ObjectId> entities = new List<ObjectId>();
 
-        public string Name { get; set; }
         public Point3d Origin { get; set; }
         public ObjectId AppendEntity(Entity entity)
         {
@@ -403,8 +451,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         internal void Clear() => entities = new List<ObjectId>();
-        public IEnumerator<ObjectId> GetEnumerator() => entities.Where(id => !id.IsErased).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public IEnumerator GetEnumerator() => entities.Where(id => !id.IsErased).GetEnumerator();
     }
 
     public abstract class Entity : DBObject
@@ -422,6 +469,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public abstract void TransformBy(Matrix3d transform);
+
+        // The bounds of the entity's lines; an entity without lines has none.
+        public Extents3d GeometricExtents
+        {
+            get
+            {
+                Point3d[] points = Lines().SelectMany(l => l).ToArray();
+                if (points.Length == 0)
+                {
+                    throw new AcException("eInvalidExtents");
+                }
+                return new Extents3d(new Point3d(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
+                    new Point3d(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)));
+            }
+        }
+
+        // The entity's lines (start and end) in world coordinates, as the graphics system stand-in draws them.
+        internal virtual IEnumerable<Point3d[]> Lines() => Enumerable.Empty<Point3d[]>();
 
         public Entity GetTransformedCopy(Matrix3d transform)
         {
@@ -445,6 +510,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Point3d StartPoint { get; set; }
         public Point3d EndPoint { get; set; }
+        internal override IEnumerable<Point3d[]> Lines() => new[] { new[] { StartPoint, EndPoint } };
 
         public override void TransformBy(Matrix3d transform)
         {
@@ -488,6 +554,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Name => ((BlockTableRecord)BlockTableRecord.Database.Find(BlockTableRecord.Handle.Value)).Name;
         public Matrix3d BlockTransform => Matrix3d.Displacement(Position - Point3d.Origin) * Matrix3d.Rotation(Rotation, Normal, Point3d.Origin);
 
+        // The lines of the block's entities, placed by the block transform.
+        internal override IEnumerable<Point3d[]> Lines() =>
+            ((BlockTableRecord)BlockTableRecord.Database.Find(BlockTableRecord.Handle.Value)).Cast<ObjectId>().Select(id => (Entity)id.Database.Find(id.Handle.Value))
+            .SelectMany(e => e.Lines()).Select(l => l.Select(p => p.TransformBy(BlockTransform)).ToArray());
+
         public override void TransformBy(Matrix3d transform)
         {
             Vector3d xAxis = Vector3d.XAxis.TransformBy(transform * BlockTransform);
@@ -504,7 +575,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Direction { get; set; } = Vector3d.XAxis;
         public double Width { get; set; }
         public double TextHeight { get; set; } = 2.5;
-        public string TextStyleName { get; set; } = "Standard";
+        public ObjectId TextStyleId { get; set; }
 
         public override void TransformBy(Matrix3d transform)
         {
@@ -552,13 +623,49 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     {
     }
 
-    public class WorldGeometry
+    public abstract class WorldGeometry
     {
-        public bool Draw(Drawable value) => true;
+        public abstract bool Draw(Drawable value);
+        public abstract bool PushModelTransform(Matrix3d matrix);
+        public abstract bool PopModelTransform();
     }
 
-    public class WorldDraw
+    public abstract class WorldDraw
     {
-        public WorldGeometry Geometry { get; } = new WorldGeometry();
+        public abstract WorldGeometry Geometry { get; }
+    }
+
+    // What a jig draws: the lines of the drawn entities, placed by the model transforms pushed at the time.
+    internal sealed class LinesWorldDraw : WorldDraw
+    {
+        private readonly LinesGeometry geometry = new LinesGeometry();
+
+        public override WorldGeometry Geometry => geometry;
+        internal List<Point3d[]> Lines => geometry.Lines;
+
+        private sealed class LinesGeometry : WorldGeometry
+        {
+            private readonly Stack<Matrix3d> transforms = new Stack<Matrix3d>(new[] { Matrix3d.Identity });
+
+            internal List<Point3d[]> Lines { get; } = new List<Point3d[]>();
+
+            public override bool Draw(Drawable value)
+            {
+                Lines.AddRange(((DatabaseServices.Entity)value).Lines().Select(l => l.Select(p => p.TransformBy(transforms.Peek())).ToArray()));
+                return true;
+            }
+
+            public override bool PushModelTransform(Matrix3d matrix)
+            {
+                transforms.Push(transforms.Peek() * matrix);
+                return true;
+            }
+
+            public override bool PopModelTransform()
+            {
+                transforms.Pop();
+                return true;
+            }
+        }
     }
 }

@@ -11,6 +11,7 @@ using BelviLix.Plugins.AutoCAD.Utils;
 using BelviLix.Plugins.MagiCOM;
 using BelviLix.Plugins.Models;
 using BelviLix.Plugins.Models.AHU;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace BelviLix.Plugins.AutoCAD.AHU
 {
@@ -51,7 +52,17 @@ namespace BelviLix.Plugins.AutoCAD.AHU
         public static string ReadAhu(string partHandle, CustomerData customerData) =>
             XDataUtils.GetXrecord(partHandle, customerData.XRecordApplicationName, customerData.XRecordVariableName);
 
-        public void SaveAhu() => XDataUtils.SetXrecord(Handle, CustomerData.XRecordApplicationName, CustomerData.XRecordVariableName, GetAhu());
+        /// <summary>
+        /// A unit that is not in the drawing, as its install failed (no handle) or its placement was cancelled (its object erased), is not
+        /// saved.
+        /// </summary>
+        public void SaveAhu()
+        {
+            if (!string.IsNullOrEmpty(Handle) && !ACADUtils.Id(Handle).IsErased)
+            {
+                XDataUtils.SetXrecord(Handle, CustomerData.XRecordApplicationName, CustomerData.XRecordVariableName, GetAhu());
+            }
+        }
 
         // Each connection takes the stub of the source's connection with the same ID.
         public void CopyConnectionHandles(BaseBelviLixAhu source)
@@ -92,7 +103,10 @@ namespace BelviLix.Plugins.AutoCAD.AHU
             }
         }
 
-        // The block comes from the DXF file DxfFileName in the application's temp folder and is named after it; "" when that fails.
+        /// <summary>
+        /// The block comes from the DXF file DxfFileName in the application's temp folder and is named after it; "" when that fails.
+        /// The document is locked while the block is written.
+        /// </summary>
         public string CreateACADBlockFromDXF(string applicationName)
         {
             try
@@ -101,7 +115,10 @@ namespace BelviLix.Plugins.AutoCAD.AHU
                 {
                     dxf.DxfIn(Plugins.Utils.GetApplicationTempPath(applicationName) + DxfFileName, null);
                     string blockName = Path.GetFileNameWithoutExtension(DxfFileName.Replace('\\', '/'));
-                    HostApplicationServices.WorkingDatabase.Insert(blockName, dxf, false);
+                    using (AcApp.DocumentManager.MdiActiveDocument.LockDocument())
+                    {
+                        HostApplicationServices.WorkingDatabase.Insert(blockName, dxf, false);
+                    }
                     return CustomPartGeometry_ACAD_BlockName = blockName;
                 }
             }
@@ -174,7 +191,10 @@ namespace BelviLix.Plugins.AutoCAD.AHU
             }
         }
 
-        // The unit with its package parts goes to the point the user picks, or with pick false to Position; Position then holds where it stands.
+        /// <summary>
+        /// The unit with its package parts goes to the point the user picks, or with pick false to Position; Position then holds where it
+        /// stands. A cancelled pick erases the unit with its package parts, as a cancelled placement of the plain block does.
+        /// </summary>
         public bool Move(bool pick)
         {
             MagiComUtils magiCom = MagiComUtils.GetMagiComUtilsInstance();
@@ -187,6 +207,7 @@ namespace BelviLix.Plugins.AutoCAD.AHU
             }
             else if (JigglerUtils.Jigg(parts, from) != JigglerUtils.JigglingResult.Retry)
             {
+                Remove();
                 return false;
             }
             Position = ACADUtils.GetPosition(Handle);

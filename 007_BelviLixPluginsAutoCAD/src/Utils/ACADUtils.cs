@@ -28,7 +28,16 @@ namespace BelviLix.Plugins.AutoCAD.Utils
 
         public static double GetCeltScale() => Convert.ToDouble(AcApp.GetSystemVariable("CELTSCALE"));
 
-        public static void SetCeltScale(double scale) => AcApp.SetSystemVariable("CELTSCALE", scale);
+        /// <summary>
+        /// The document is locked while the drawing's variable is set.
+        /// </summary>
+        public static void SetCeltScale(double scale)
+        {
+            using (Document.LockDocument())
+            {
+                AcApp.SetSystemVariable("CELTSCALE", scale);
+            }
+        }
 
         public static void WriteMessage(string message) => Document.Editor.WriteMessage("\n" + message);
 
@@ -53,26 +62,38 @@ namespace BelviLix.Plugins.AutoCAD.Utils
         public static Vector3D TransformByUCS(this Vector3D v) =>
             AcadVectorToDotNetVector(new Vector3d(v.X, v.Y, v.Z).TransformBy(Document.Editor.CurrentUserCoordinateSystem));
 
-        // Sets the world UCS; RestoreCurrentCoordinateSystem puts back the UCS that was current before.
+        /// <summary>
+        /// Sets the world UCS; RestoreCurrentCoordinateSystem puts back the UCS that was current before. The document is locked while
+        /// the UCS is set.
+        /// </summary>
         public static void UseWorldCoordinateSystem()
         {
             savedUcs = savedUcs ?? Document.Editor.CurrentUserCoordinateSystem;
-            Document.Editor.CurrentUserCoordinateSystem = Matrix3d.Identity;
+            using (Document.LockDocument())
+            {
+                Document.Editor.CurrentUserCoordinateSystem = Matrix3d.Identity;
+            }
         }
 
+        /// <summary>
+        /// The document is locked while the UCS is set.
+        /// </summary>
         public static void RestoreCurrentCoordinateSystem()
         {
             if (savedUcs.HasValue)
             {
-                Document.Editor.CurrentUserCoordinateSystem = savedUcs.Value;
+                using (Document.LockDocument())
+                {
+                    Document.Editor.CurrentUserCoordinateSystem = savedUcs.Value;
+                }
                 savedUcs = null;
             }
         }
 
         // Handles of the objects of the current space, oldest first.
-        public static List<string> GetAllObjectHandles() => Transact(t => Space(t, OpenMode.ForRead).Select(id => id.Handle.ToString()).ToList());
+        public static List<string> GetAllObjectHandles() => Transact(t => Space(t, OpenMode.ForRead).Cast<ObjectId>().Select(id => id.Handle.ToString()).ToList());
 
-        public static ObjectId GetLastObjectId() => Transact(t => Space(t, OpenMode.ForRead).LastOrDefault());
+        public static ObjectId GetLastObjectId() => Transact(t => Space(t, OpenMode.ForRead).Cast<ObjectId>().LastOrDefault());
 
         // The objects made after the given one (handles grow with each new object), oldest first.
         public static List<string> GetInstalledObjectHandles(ObjectId after) =>
@@ -96,12 +117,18 @@ namespace BelviLix.Plugins.AutoCAD.Utils
 
         public static bool RemoveObject(string handle) => DeleteObject(handle);
 
-        // Where the object stands: a line's start, a block's insertion point, a text's location.
-        public static Point3D GetPosition(string handle) => AcadPointToDotNetPoint(Transact(t =>
+        /// <summary>
+        /// Where the object stands: a block's insertion point; any other object is a BelviLix part, whose position BelviLix gives.
+        /// </summary>
+        public static Point3D GetPosition(string handle)
         {
-            DBObject o = t.GetObject(Id(handle), OpenMode.ForRead);
-            return o is Line line ? line.StartPoint : o is BlockReference block ? block.Position : ((MText)o).Location;
-        }));
+            Point3d? blockPosition = Transact(t => (t.GetObject(Id(handle), OpenMode.ForRead) as BlockReference)?.Position);
+            if (blockPosition.HasValue)
+            {
+                return AcadPointToDotNetPoint(blockPosition.Value);
+            }
+            return MagiComUtils.GetMagiComUtilsInstance().GetPartAttribute<Point3D>(handle, "/part/position/wcs");
+        }
 
         // True when exactly one object is selected already.
         public static bool SingleObjectSelected(out string handle)
@@ -120,16 +147,32 @@ namespace BelviLix.Plugins.AutoCAD.Utils
             return new AcadHandlesList(result.Value?.GetObjectIds().Select(id => id.Handle.ToString()) ?? Enumerable.Empty<string>());
         }
 
-        // A text in the current space; the colour is an RGB value 0xRRGGBB. Returns the text's handle.
+        /// <summary>
+        /// A text in the current space; the colour is an RGB value 0xRRGGBB. The layer is made when the drawing lacks it; a text style
+        /// that the drawing lacks leaves the drawing's default style. Returns the text's handle.
+        /// </summary>
         public static string CreateMultilineText(string text, Point3D position, Vector3D direction, double width, string layer, string textStyle, double height, int color)
         {
             return Transact(t =>
             {
+                var layers = (LayerTable)t.GetObject(Document.Database.LayerTableId, OpenMode.ForRead);
+                if (!layers.Has(layer))
+                {
+                    layers.UpgradeOpen();
+                    var layerRecord = new LayerTableRecord { Name = layer };
+                    layers.Add(layerRecord);
+                    t.AddNewlyCreatedDBObject(layerRecord, true);
+                }
                 var mText = new MText
                 {
                     Contents = text, Location = new Point3d(position.X, position.Y, position.Z), Direction = new Vector3d(direction.X, direction.Y, direction.Z),
-                    Width = width, Layer = layer, TextStyleName = textStyle, TextHeight = height, Color = Color.FromRgb((byte)(color >> 16), (byte)(color >> 8), (byte)color)
+                    Width = width, Layer = layer, TextHeight = height, Color = Color.FromRgb((byte)(color >> 16), (byte)(color >> 8), (byte)color)
                 };
+                var styles = (TextStyleTable)t.GetObject(Document.Database.TextStyleTableId, OpenMode.ForRead);
+                if (styles.Has(textStyle))
+                {
+                    mText.TextStyleId = styles[textStyle];
+                }
                 Space(t, OpenMode.ForWrite).AppendEntity(mText);
                 t.AddNewlyCreatedDBObject(mText, true);
                 return mText.Handle.ToString();
@@ -140,14 +183,20 @@ namespace BelviLix.Plugins.AutoCAD.Utils
 
         internal static BlockTableRecord Space(Transaction t, OpenMode mode) => (BlockTableRecord)t.GetObject(Document.Database.CurrentSpaceId, mode);
 
-        // Runs the work in a transaction that is committed when the work ends without an exception.
+        /// <summary>
+        /// Runs the work in a transaction that is committed when the work ends without an exception. The document is locked meanwhile,
+        /// as commands registered with CommandFlags.Session run without a lock and AutoCAD refuses their writes.
+        /// </summary>
         internal static T Transact<T>(Func<Transaction, T> work)
         {
-            using (Transaction t = Document.TransactionManager.StartTransaction())
+            using (Document.LockDocument())
             {
-                T result = work(t);
-                t.Commit();
-                return result;
+                using (Transaction t = Document.TransactionManager.StartTransaction())
+                {
+                    T result = work(t);
+                    t.Commit();
+                    return result;
+                }
             }
         }
     }
