@@ -38,8 +38,17 @@ namespace Autodesk.AutoCAD.GraphicsSystem
         {
         }
 
-        public Device CreateAutoCADDevice(KernelDescriptor descriptor, IntPtr hwnd) => new Device(hwnd);
-        public Model CreateAutoCADModel(KernelDescriptor descriptor) => new Model();
+        public static GraphicsKernel AcquireGraphicsKernel(KernelDescriptor descriptor) => new GraphicsKernel();
+        public Device CreateAutoCADDevice(GraphicsKernel kernel, IntPtr hwnd) => new Device(hwnd);
+        public Model CreateAutoCADModel(GraphicsKernel kernel) => new Model();
+    }
+
+    // The kernel that meets a descriptor's requirements; this renderer meets them all.
+    public sealed class GraphicsKernel
+    {
+        internal GraphicsKernel()
+        {
+        }
     }
 
     public class Model : IDisposable

@@ -127,9 +127,10 @@ namespace BelviLix.Plugins.AutoCAD.Utils
             }
             var descriptor = new KernelDescriptor();
             descriptor.addRequirement(UniqueString.Intern("3D Drawing"));
+            GraphicsKernel kernel = Manager.AcquireGraphicsKernel(descriptor);
             Manager manager = AcApp.DocumentManager.MdiActiveDocument.GraphicsManager;
-            device = manager.CreateAutoCADDevice(descriptor, control.Handle);
-            model = manager.CreateAutoCADModel(descriptor);
+            device = manager.CreateAutoCADDevice(kernel, control.Handle);
+            model = manager.CreateAutoCADModel(kernel);
             view = new Autodesk.AutoCAD.GraphicsSystem.View();
             device.Add(view);
             device.OnSize(control.ClientSize);
