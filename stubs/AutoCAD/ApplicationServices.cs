@@ -31,6 +31,12 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static string NextCommandLine()
         {
             Console.Write("\nCommand: ");
+            return NextQueuedOrTyped();
+        }
+
+        // What the document has queued to execute comes before typed input.
+        private static string NextQueuedOrTyped()
+        {
             Queue<string> queued = DocumentManager.MdiActiveDocument.Queued;
             if (queued.Count == 0)
             {
@@ -73,7 +79,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         {
             if (answers.Count == 0)
             {
-                return ReadInput();
+                return NextQueuedOrTyped();
             }
             string answer = answers[0];
             answers.RemoveAt(0);
