@@ -12,14 +12,18 @@ using Welvidor.WPFAPI.ViewModels;
 
 namespace BelviLix.Plugins.AutoCAD.UI.ViewModels
 {
-    // The install dialog's units, each followed by its components. Outside View mode all start selected; the data of the current one
-    // is shown, and the ones already in the drawing are previewed.
+    /// <summary>
+    /// The install dialog's units, each followed by its components. Outside View mode all start
+    /// selected; the data of the current one is shown, and the ones already in the drawing are
+    /// previewed.
+    /// </summary>
     public class AutoCADInstallViewModel : VMBase, IDisposable
     {
         private readonly bool validateSystems;
         private InstallPluginAhuViewModel current;
 
-        public AutoCADInstallViewModel(CustomerData customerData, List<BelviLixProjectSystem> systems, AhuProject project, InstallViewMode mode, bool validateSystems)
+        public AutoCADInstallViewModel(CustomerData customerData, List<BelviLixProjectSystem> systems,
+            AhuProject project, InstallViewMode mode, bool validateSystems)
         {
             Title = customerData?.GetApplicationNameVersion();
             Systems = systems;
@@ -28,10 +32,12 @@ namespace BelviLix.Plugins.AutoCAD.UI.ViewModels
             foreach (PluginAhu ahu in project.Ahus.SelectMany(unit => new[] { unit }.Concat(unit.Childs)))
             {
                 ahu.Selected |= mode != InstallViewMode.View;
-                AhusAndComponentsVM.Add(new InstallPluginAhuViewModel(PluginPlatform.AutoCAD, ahu, systems, mode != InstallViewMode.View, mode));
+                AhusAndComponentsVM.Add(new InstallPluginAhuViewModel(PluginPlatform.AutoCAD, ahu, systems,
+                    mode != InstallViewMode.View, mode));
             }
             List<string> drawing = ACADUtils.GetAllObjectHandles();
-            Preview = new GraphicsSystemPreview(AhusAndComponentsVM.Select(vm => (vm.Ahu as BaseBelviLixAhu)?.Handle).Where(drawing.Contains));
+            Preview = new GraphicsSystemPreview(AhusAndComponentsVM.Select(vm => (vm.Ahu as BaseBelviLixAhu)?.Handle)
+                .Where(drawing.Contains));
             Current = AhusAndComponentsVM.FirstOrDefault();
         }
 
@@ -41,11 +47,20 @@ namespace BelviLix.Plugins.AutoCAD.UI.ViewModels
         public List<InstallPluginAhuViewModel> AhusAndComponentsVM { get; } = new List<InstallPluginAhuViewModel>();
         public AhuDataViewModel AhuDataVM { get; } = new AhuDataViewModel(null);
         public GraphicsSystemPreview Preview { get; }
-        public Visibility OkVisibility => Mode == InstallViewMode.View ? Visibility.Collapsed : Visibility.Visible;
+        public Visibility OkVisibility
+        {
+            get
+            {
+                return Mode == InstallViewMode.View ? Visibility.Collapsed : Visibility.Visible;
+            }
+        }
 
         public InstallPluginAhuViewModel Current
         {
-            get => current;
+            get
+            {
+                return current;
+            }
             set
             {
                 current = value;
@@ -54,14 +69,21 @@ namespace BelviLix.Plugins.AutoCAD.UI.ViewModels
             }
         }
 
-        // With validateSystems and project systems to choose from: the selected units' and components' connections that have none of them; else empty.
+        /// <summary>
+        /// With validateSystems and project systems to choose from: the selected units' and
+        /// components' connections that have none of them; else empty.
+        /// </summary>
         public List<string> ConnectionsWithoutSystem()
         {
-            return !validateSystems || Systems.Count == 0 ? new List<string>() : AhusAndComponentsVM.Where(vm => vm.Ahu.Selected)
-                .SelectMany(vm => vm.Ahu.Connections.Where(c => !Systems.Exists(s => s.ID == c.SystemID)).Select(c => vm.Ahu.Name + ": " + c.SystemType)).ToList();
+            return !validateSystems || Systems.Count == 0 ? new List<string>()
+                : AhusAndComponentsVM.Where(vm => vm.Ahu.Selected)
+                    .SelectMany(vm => vm.Ahu.Connections.Where(c => !Systems.Exists(s => s.ID == c.SystemID))
+                        .Select(c => vm.Ahu.Name + ": " + c.SystemType)).ToList();
         }
 
-        // The current unit's temp documents are deleted.
+        /// <summary>
+        /// The current unit's temp documents are deleted.
+        /// </summary>
         public void Dispose()
         {
             AhuDataVM.Ahu = null;

@@ -15,13 +15,18 @@ using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace BelviLix.Plugins.AutoCAD.AHU
 {
-    // A unit or component in the drawing: with BelviLix a MagiCOM object with a connection stub per connection, otherwise a block;
-    // its serialized data is kept in the object's Xrecord under the customer's application and variable names.
+    /// <summary>
+    /// A unit or component in the drawing: with BelviLix a MagiCOM object with a connection stub per
+    /// connection, otherwise a block; its serialized data is kept in the object's Xrecord under the
+    /// customer's application and variable names.
+    /// </summary>
     [DataContract]
     [KnownType("GetKnownTypes")]
     public class BaseBelviLixAhu : PluginAhu
     {
-        // The MagiCOM attribute of a component that holds its unit's handle.
+        /// <summary>
+        /// The MagiCOM attribute of a component that holds its unit's handle.
+        /// </summary>
         public const string ParentAhuAttributeName = "/part/parentahu/handle";
 
         public BaseBelviLixAhu()
@@ -31,7 +36,9 @@ namespace BelviLix.Plugins.AutoCAD.AHU
 
         [DataMember]
         public string Handle { get; set; }
-        // No DataMember: read from the drawing object.
+        /// <summary>
+        /// No DataMember: read from the drawing object.
+        /// </summary>
         public Point3D Position { get; set; }
         public Vector3D Direction { get; set; }
         public Vector3D Normal { get; set; }
@@ -44,45 +51,65 @@ namespace BelviLix.Plugins.AutoCAD.AHU
         public new static List<Type> GetKnownTypes()
         {
             List<Type> types = PluginAhu.GetKnownTypes();
-            types.AddRange(new[] { typeof(BaseBelviLixAhu), typeof(AutoCADAhuConnection), typeof(BelviLixAhuConnection) });
+            types.AddRange(new[]
+            {
+                typeof(BaseBelviLixAhu), typeof(AutoCADAhuConnection), typeof(BelviLixAhuConnection)
+            });
             return types;
         }
 
-        // Null when the object has no data of this customer.
-        public static string ReadAhu(string partHandle, CustomerData customerData) =>
-            XDataUtils.GetXrecord(partHandle, customerData.XRecordApplicationName, customerData.XRecordVariableName);
+        /// <summary>
+        /// Null when the object has no data of this customer.
+        /// </summary>
+        public static string ReadAhu(string partHandle, CustomerData customerData)
+        {
+            return XDataUtils.GetXrecord(partHandle, customerData.XRecordApplicationName,
+                customerData.XRecordVariableName);
+        }
 
         /// <summary>
-        /// A unit that is not in the drawing, as its install failed (no handle) or its placement was cancelled (its object erased), is not
-        /// saved.
+        /// A unit that is not in the drawing, as its install failed (no handle) or its placement was
+        /// cancelled (its object erased), is not saved.
         /// </summary>
         public void SaveAhu()
         {
             if (!string.IsNullOrEmpty(Handle) && !ACADUtils.Id(Handle).IsErased)
             {
-                XDataUtils.SetXrecord(Handle, CustomerData.XRecordApplicationName, CustomerData.XRecordVariableName, GetAhu());
+                XDataUtils.SetXrecord(Handle, CustomerData.XRecordApplicationName, CustomerData.XRecordVariableName,
+                    GetAhu());
             }
         }
 
-        // Each connection takes the stub of the source's connection with the same ID.
+        /// <summary>
+        /// Each connection takes the stub of the source's connection with the same ID.
+        /// </summary>
         public void CopyConnectionHandles(BaseBelviLixAhu source)
         {
             foreach (AutoCADAhuConnection connection in Connections.OfType<AutoCADAhuConnection>())
             {
-                connection.Handle = source.Connections.OfType<AutoCADAhuConnection>().FirstOrDefault(c => c.ID == connection.ID)?.Handle ?? connection.Handle;
+                connection.Handle = source.Connections.OfType<AutoCADAhuConnection>()
+                    .FirstOrDefault(c => c.ID == connection.ID)?.Handle ?? connection.Handle;
             }
         }
 
-        // The changed unit keeps this unit's systems and related unit; this unit leaves the drawing so the changed one is installed instead.
+        /// <summary>
+        /// The changed unit keeps this unit's systems and related unit; this unit leaves the drawing
+        /// so the changed one is installed instead.
+        /// </summary>
         public void Replace(PluginAhu changed)
         {
             changed.UpdateStaticData(this);
             Remove();
         }
 
-        public override bool Install() => InstallToDrw(true);
+        public override bool Install()
+        {
+            return InstallToDrw(true);
+        }
 
-        // Erases the object with its package parts (connection stubs, zones); false when that fails.
+        /// <summary>
+        /// Erases the object with its package parts (connection stubs, zones); false when that fails.
+        /// </summary>
         public override bool Remove()
         {
             MagiComUtils magiCom = MagiComUtils.GetMagiComUtilsInstance();
@@ -104,8 +131,8 @@ namespace BelviLix.Plugins.AutoCAD.AHU
         }
 
         /// <summary>
-        /// The block comes from the DXF file DxfFileName in the application's temp folder and is named after it; "" when that fails.
-        /// The document is locked while the block is written.
+        /// The block comes from the DXF file DxfFileName in the application's temp folder and is named
+        /// after it; "" when that fails. The document is locked while the block is written.
         /// </summary>
         public string CreateACADBlockFromDXF(string applicationName)
         {
@@ -128,13 +155,17 @@ namespace BelviLix.Plugins.AutoCAD.AHU
             }
         }
 
-        // The block placed by the user from the unit's position, the data in its Xrecord; false when placing is cancelled.
+        /// <summary>
+        /// The block placed by the user from the unit's position, the data in its Xrecord; false when
+        /// placing is cancelled.
+        /// </summary>
         public bool InstallToPureAutoCAD(string blockName, string serializedData)
         {
             CustomerData names = CustomerData ?? CustomerData.CustomerSpecificData;
             Handle = ACADUtils.Transact(t =>
             {
-                var blocks = (BlockTable)t.GetObject(HostApplicationServices.WorkingDatabase.BlockTableId, OpenMode.ForRead);
+                var blocks = (BlockTable)t.GetObject(HostApplicationServices.WorkingDatabase.BlockTableId,
+                    OpenMode.ForRead);
                 var reference = new BlockReference(new Point3d(Position.X, Position.Y, Position.Z), blocks[blockName]);
                 ACADUtils.Space(t, OpenMode.ForWrite).AppendEntity(reference);
                 t.AddNewlyCreatedDBObject(reference, true);
@@ -150,8 +181,10 @@ namespace BelviLix.Plugins.AutoCAD.AHU
             return true;
         }
 
-        // The MagiCOM object at the unit's position and frame (from the current UCS with convertUCS), a connection stub for each connection
-        // in its package, and the unit's data saved on it.
+        /// <summary>
+        /// The MagiCOM object at the unit's position and frame (from the current UCS with convertUCS), a
+        /// connection stub for each connection in its package, and the unit's data saved on it.
+        /// </summary>
         public bool CreateCustomObjectWithConnections(bool convertUCS)
         {
             try
@@ -161,10 +194,13 @@ namespace BelviLix.Plugins.AutoCAD.AHU
                 x.Normalize();
                 z.Normalize();
                 Vector3D y = Vector3D.CrossProduct(z, x);
-                var m = new Matrix3D(x.X, x.Y, x.Z, 0, y.X, y.Y, y.Z, 0, z.X, z.Y, z.Z, 0, Position.X, Position.Y, Position.Z, 1);
-                var main = new AutoCADAhuConnection(string.Empty, string.Empty, 0, 0, new Point3D(), new Vector3D(1, 0, 0), new Vector3D(0, 0, 1), string.Empty);
+                var m = new Matrix3D(x.X, x.Y, x.Z, 0, y.X, y.Y, y.Z, 0, z.X, z.Y, z.Z, 0,
+                    Position.X, Position.Y, Position.Z, 1);
+                var main = new AutoCADAhuConnection(string.Empty, string.Empty, 0, 0, new Point3D(),
+                    new Vector3D(1, 0, 0), new Vector3D(0, 0, 1), string.Empty);
                 main.UpdateWCS(m, convertUCS);
-                Handle = magiCom.CreateCustomObjectWithCustomClass(SystemID, main.Position, main.Direction, main.Normal, "0", MagiPartType, "MAGIPathwayDevice", CustomPartGeometry_ACAD_BlockName);
+                Handle = magiCom.CreateCustomObjectWithCustomClass(SystemID, main.Position, main.Direction, main.Normal,
+                    "0", MagiPartType, "MAGIPathwayDevice", CustomPartGeometry_ACAD_BlockName);
                 var package = new AcadHandlesList();
                 foreach (AutoCADAhuConnection c in Connections.OfType<AutoCADAhuConnection>())
                 {
@@ -174,11 +210,20 @@ namespace BelviLix.Plugins.AutoCAD.AHU
                     bool rectangular = c.Dim2 > 0;
                     var stub = new BelviLixConnectionStub
                     {
-                        Id = package.Count, Position = c.Position, Direction = c.Direction, Normal = c.Normal, SysType = systemType,
-                        ShapeID = rectangular ? 1 : 0, Diameter = rectangular ? 0 : c.Dim1, Width = rectangular ? c.Dim1 : 0, Height = c.Dim2
+                        Id = package.Count,
+                        Position = c.Position,
+                        Direction = c.Direction,
+                        Normal = c.Normal,
+                        SysType = systemType,
+                        ShapeID = rectangular ? 1 : 0,
+                        Diameter = rectangular ? 0 : c.Dim1,
+                        Width = rectangular ? c.Dim1 : 0,
+                        Height = c.Dim2
                     };
-                    c.Handle = magiCom.CreateConnectionStub(c.ConnectionType == "pipe" ? "PipeDevice" : "TerminalDevice", Handle, systemId, (int)systemType, string.Empty,
-                        c.AirFlow_ls, c.Dp_Pa, 0, 0, 0, null, null, new List<IBelviLixConnectionStub> { stub });
+                    c.Handle = magiCom.CreateConnectionStub(
+                        c.ConnectionType == "pipe" ? "PipeDevice" : "TerminalDevice", Handle, systemId, (int)systemType,
+                        string.Empty, c.AirFlow_ls, c.Dp_Pa, 0, 0, 0, null, null,
+                        new List<IBelviLixConnectionStub> { stub });
                     package.Add(c.Handle);
                 }
                 magiCom.SetPackagePartList(Handle, package);
@@ -192,8 +237,9 @@ namespace BelviLix.Plugins.AutoCAD.AHU
         }
 
         /// <summary>
-        /// The unit with its package parts goes to the point the user picks, or with pick false to Position; Position then holds where it
-        /// stands. A cancelled pick erases the unit with its package parts, as a cancelled placement of the plain block does.
+        /// The unit with its package parts goes to the point the user picks, or with pick false to
+        /// Position; Position then holds where it stands. A cancelled pick erases the unit with its
+        /// package parts, as a cancelled placement of the plain block does.
         /// </summary>
         public bool Move(bool pick)
         {
@@ -214,8 +260,10 @@ namespace BelviLix.Plugins.AutoCAD.AHU
             return true;
         }
 
-        // The block from the DXF file; with BelviLix the MagiCOM object with its connections, moved into place when move is set;
-        // otherwise the plain block carrying the unit's data.
+        /// <summary>
+        /// The block from the DXF file; with BelviLix the MagiCOM object with its connections, moved
+        /// into place when move is set; otherwise the plain block carrying the unit's data.
+        /// </summary>
         protected virtual bool InstallToDrw(bool move, bool convertUCS = true)
         {
             string block = CreateACADBlockFromDXF(CustomerData.ApplicationName);

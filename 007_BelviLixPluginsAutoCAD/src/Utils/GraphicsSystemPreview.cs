@@ -12,8 +12,9 @@ using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace BelviLix.Plugins.AutoCAD.Utils
 {
     /// <summary>
-    /// A top view of drawing objects in a control's window, drawn by AutoCAD's graphics system: dragging with the left or middle
-    /// button pans, the wheel zooms, and the view is drawn again on paint and resize.
+    /// A top view of drawing objects in a control's window, drawn by AutoCAD's graphics system:
+    /// dragging with the left or middle button pans, the wheel zooms, and the view is drawn again on
+    /// paint and resize.
     /// </summary>
     public class GraphicsSystemPreview : IDisposable
     {
@@ -22,7 +23,9 @@ namespace BelviLix.Plugins.AutoCAD.Utils
         private Autodesk.AutoCAD.GraphicsSystem.Device device;
         private Model model;
         private Autodesk.AutoCAD.GraphicsSystem.View view;
-        // The drawing units that the view shows across and down.
+        /// <summary>
+        /// The drawing units that the view shows across and down.
+        /// </summary>
         private double fieldWidth;
         private double fieldHeight;
         private System.Drawing.Point? dragFrom;
@@ -33,7 +36,8 @@ namespace BelviLix.Plugins.AutoCAD.Utils
         }
 
         /// <summary>
-        /// The control whose window shows the objects; the graphics device is made on that window once it exists.
+        /// The control whose window shows the objects; the graphics device is made on that window once
+        /// it exists.
         /// </summary>
         public void SetControl(Control control)
         {
@@ -76,7 +80,8 @@ namespace BelviLix.Plugins.AutoCAD.Utils
             if (dragFrom.HasValue && (left || middle) && Open())
             {
                 double unitsPerPixel = Math.Max(fieldWidth / clientSize.Width, fieldHeight / clientSize.Height);
-                view.Dolly(new Vector3d((dragFrom.Value.X - location.X) * unitsPerPixel, (location.Y - dragFrom.Value.Y) * unitsPerPixel, 0));
+                view.Dolly(new Vector3d((dragFrom.Value.X - location.X) * unitsPerPixel,
+                    (location.Y - dragFrom.Value.Y) * unitsPerPixel, 0));
                 dragFrom = location;
                 RefreshView();
             }
@@ -112,8 +117,8 @@ namespace BelviLix.Plugins.AutoCAD.Utils
         }
 
         /// <summary>
-        /// Makes the device on the control's window with a view that holds the objects (erased ones left out) and looks down on
-        /// them all; false while the control has no window.
+        /// Makes the device on the control's window with a view that holds the objects (erased ones
+        /// left out) and looks down on them all; false while the control has no window.
         /// </summary>
         private bool Open()
         {

@@ -14,12 +14,17 @@ namespace BelviLix.Plugins.AutoCAD.Utils
     {
         public enum JigglingResult
         {
-            // The parts were placed.
+            /// <summary>
+            /// The parts were placed.
+            /// </summary>
             Retry,
             Cancel
         }
 
-        // The user drags the parts by the base point to a point, picked in world coordinates; with zOffset the point gets that height.
+        /// <summary>
+        /// The user drags the parts by the base point to a point, picked in world coordinates; with
+        /// zOffset the point gets that height.
+        /// </summary>
         public static JigglingResult Jigg(AcadHandlesList parts, Point3D basePoint, double? zOffset = null)
         {
             ACADUtils.UseWorldCoordinateSystem();
@@ -27,13 +32,19 @@ namespace BelviLix.Plugins.AutoCAD.Utils
             {
                 return ACADUtils.Transact(t =>
                 {
-                    var jig = new PartsJig(parts.Select(h => (Entity)t.GetObject(ACADUtils.Id(h), OpenMode.ForWrite)).ToList(), new Point3d(basePoint.X, basePoint.Y, basePoint.Z));
+                    var jig = new PartsJig(
+                        parts.Select(h => (Entity)t.GetObject(ACADUtils.Id(h), OpenMode.ForWrite)).ToList(),
+                        new Point3d(basePoint.X, basePoint.Y, basePoint.Z));
                     if (AcApp.DocumentManager.MdiActiveDocument.Editor.Drag(jig).Status != PromptStatus.OK)
                     {
                         return JigglingResult.Cancel;
                     }
-                    Matrix3d move = Matrix3d.Displacement(new Point3d(jig.Point.X, jig.Point.Y, zOffset ?? jig.Point.Z) - new Point3d(basePoint.X, basePoint.Y, basePoint.Z));
-                    jig.Entities.ForEach(e => e.TransformBy(move));
+                    Matrix3d move = Matrix3d.Displacement(new Point3d(jig.Point.X, jig.Point.Y, zOffset ?? jig.Point.Z)
+                        - new Point3d(basePoint.X, basePoint.Y, basePoint.Z));
+                    foreach (Entity entity in jig.Entities)
+                    {
+                        entity.TransformBy(move);
+                    }
                     return JigglingResult.Retry;
                 });
             }
@@ -76,7 +87,8 @@ namespace BelviLix.Plugins.AutoCAD.Utils
             }
 
             /// <summary>
-            /// The parts are drawn moved from the base point to the sampled point, so they follow the cursor.
+            /// The parts are drawn moved from the base point to the sampled point, so they follow the
+            /// cursor.
             /// </summary>
             protected override bool WorldDraw(WorldDraw draw)
             {
