@@ -73,7 +73,8 @@ namespace BelviLix.Plugins.AutoCAD
             bool separateInletAndOutlet)
         {
             MagiComUtils magiCom = MagiComUtils.GetMagiComUtilsInstance();
-            AcadHandlesList picked = ACADUtils.SelectObjects(customerData.ApplicationName + ": " + prompt, out _, false);
+            AcadHandlesList picked = ACADUtils.SelectObjects(customerData.ApplicationName + ": " + prompt, out _,
+                false);
             foreach (string handle in picked.Where(h => magiCom.IsPartOfType(h, "EWAPART_DUCT")))
             {
                 int type = (int)magiCom.GetPartAttribute(handle, "/part/system/type/id",
@@ -170,9 +171,11 @@ namespace BelviLix.Plugins.AutoCAD
                 {
                     break;
                 }
-                ACADUtils.WriteMessage(bendIsAllowed ? "The object is not a duct or a bend." : "The object is not a duct.");
+                ACADUtils.WriteMessage(bendIsAllowed ? "The object is not a duct or a bend."
+                    : "The object is not a duct.");
             }
-            bool rectangular = magiCom.GetPartAttribute(handle, "/part/shape/name", string.Empty).ToLower().Contains("rect");
+            bool rectangular = magiCom.GetPartAttribute(handle, "/part/shape/name", string.Empty).ToLower()
+                .Contains("rect");
             return new T
             {
                 AirFlowLs = magiCom.GetPartAttribute(handle, "/part/qv_sizingflow/ls", 0d),

@@ -27,8 +27,8 @@ namespace BelviLix.Plugins.AutoCAD.UI.Views
         {
             var missing = viewModel.ConnectionsWithoutSystem();
             if (missing.Count == 0
-                || MessageBox.Show("These connections have no system:\n" + string.Join("\n", missing) + "\n\nInstall anyway?",
-                    Title, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+                || MessageBox.Show("These connections have no system:\n" + string.Join("\n", missing)
+                    + "\n\nInstall anyway?", Title, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
                 DialogResult = true;
             }

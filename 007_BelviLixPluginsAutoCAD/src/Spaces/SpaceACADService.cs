@@ -181,7 +181,8 @@ namespace BelviLix.Plugins.AutoCAD.Spaces
             CustomerData names = CustomerData.CustomerSpecificData;
             AirDevice device = airFlow > 0 || names == null ? null : Plugins.Utils.DeserializeToProduct(
                 XDataUtils.GetXrecord(handle, names.XRecordApplicationName, names.XRecordVariableName) ?? string.Empty);
-            return device == null ? airFlow : ventilationService.GetActiveVariant(ref device, handle)?.AirFlow ?? airFlow;
+            return device == null ? airFlow
+                : ventilationService.GetActiveVariant(ref device, handle)?.AirFlow ?? airFlow;
         }
     }
 }

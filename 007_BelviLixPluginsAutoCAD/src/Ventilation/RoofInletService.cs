@@ -31,8 +31,10 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
         public string CreateRoofInlet(AirDevicePackage package, string installedHandle, ref AcadHandlesList handles)
         {
             return package.IncludesExhaustDevice
-                ? CreateInlet(package, installedHandle, package.ExhaustSystemID, package.ExhaustAirflow, ref handles, out _)
-                : CreateInlet(package, installedHandle, package.OutdoorSystemID, package.OutdoorAirflow, ref handles, out _);
+                ? CreateInlet(package, installedHandle, package.ExhaustSystemID, package.ExhaustAirflow,
+                    ref handles, out _)
+                : CreateInlet(package, installedHandle, package.OutdoorSystemID, package.OutdoorAirflow,
+                    ref handles, out _);
         }
 
         /// <summary>
@@ -62,7 +64,8 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
             }
             if (stubs.Count > 0)
             {
-                handles.Add(magiCom.CreateConnectionStub("TerminalDevice", inlet, System.Convert.ToInt32(package.OutdoorSystemID),
+                handles.Add(magiCom.CreateConnectionStub("TerminalDevice", inlet,
+                    System.Convert.ToInt32(package.OutdoorSystemID),
                     (int)MagiDefines.EWA_SystemType.EWA_SYS_MECHVENTILATIONFRESH, string.Empty, package.OutdoorAirflow,
                     0, 0, 0, 0, null, null, stubs));
             }
@@ -91,7 +94,8 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
             }
             double top = model == null ? 0 : new QmodelService(model, Parameters(package)).GetConnectionPorts()
                 .Select(p => p.Position.Z).DefaultIfEmpty(0).Max();
-            Point3D position = magiCom.GetPartAttribute<Point3D>(cowlHandle, "/part/position/wcs") - new Vector3D(0, 0, top);
+            Point3D position = magiCom.GetPartAttribute<Point3D>(cowlHandle, "/part/position/wcs")
+                - new Vector3D(0, 0, top);
             string handle = magiCom.CreateAirTerminalDevice(device.Class, package.InletUserCode, device.ID, variant.ID,
                 MagiDefines.GetTypeDefineByQPDClassName(device.Class), systemId, position,
                 magiCom.GetPartAttribute<Vector3D>(cowlHandle, "/part/direction/wcs"), new Vector3D(0, 0, 1),
