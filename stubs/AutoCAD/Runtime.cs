@@ -7,27 +7,23 @@ namespace Autodesk.AutoCAD.Runtime
     public enum CommandFlags
     {
         Modal = 0,
-        Transparent = 1,
-        UsePickSet = 2,
         Redraw = 4,
-        Session = 8
+        Session = 2097152
     }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed class CommandMethodAttribute : Attribute
     {
-        public CommandMethodAttribute(string globalName) : this(globalName, CommandFlags.Modal)
-        {
-        }
-
-        public CommandMethodAttribute(string globalName, CommandFlags flags)
+        public CommandMethodAttribute(string globalName)
         {
             GlobalName = globalName;
-            Flags = flags;
+        }
+
+        public CommandMethodAttribute(string globalName, CommandFlags flags) : this(globalName)
+        {
         }
 
         public string GlobalName { get; }
-        public CommandFlags Flags { get; }
     }
 
     public interface IExtensionApplication
@@ -38,7 +34,7 @@ namespace Autodesk.AutoCAD.Runtime
 
     public class Exception : System.Exception
     {
-        public Exception(string message) : base(message)
+        internal Exception(string message) : base(message)
         {
         }
     }
@@ -46,11 +42,10 @@ namespace Autodesk.AutoCAD.Runtime
     public static class Registry
     {
         public static readonly RegistryKey CurrentUser = new RegistryKey(Microsoft.Win32.Registry.CurrentUser, true);
-        public static readonly RegistryKey LocalMachine = new RegistryKey(Microsoft.Win32.Registry.LocalMachine, true);
     }
 
     // Wraps a key of the machine's registry; closing a root key only flushes it, so it stays usable.
-    public sealed class RegistryKey : IDisposable
+    public sealed class RegistryKey
     {
         private readonly Microsoft.Win32.RegistryKey key;
         private readonly bool isRoot;
@@ -62,9 +57,9 @@ namespace Autodesk.AutoCAD.Runtime
         }
 
         private static RegistryKey Wrap(Microsoft.Win32.RegistryKey key) => key == null ? null : new RegistryKey(key, false);
-        public RegistryKey OpenSubKey(string name, bool writable = false) => Wrap(key.OpenSubKey(name, writable));
+        public RegistryKey OpenSubKey(string name, bool writable) => Wrap(key.OpenSubKey(name, writable));
         public RegistryKey CreateSubKey(string subkey) => Wrap(key.CreateSubKey(subkey));
-        public object GetValue(string name, object defaultValue = null) => key.GetValue(name, defaultValue);
+        public object GetValue(string name) => key.GetValue(name);
         public void SetValue(string name, object value) => key.SetValue(name, value);
 
         public void Close()
@@ -78,7 +73,5 @@ namespace Autodesk.AutoCAD.Runtime
                 key.Close();
             }
         }
-
-        public void Dispose() => Close();
     }
 }
