@@ -13,13 +13,12 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
     {
         private static readonly Dictionary<string, object> variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
         {
-            ["CELTSCALE"] = 1.0,
-            ["CMDECHO"] = (short)1
+            ["CELTSCALE"] = 1.0
         };
         private static readonly List<string> answers = new List<string>();
 
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
-        public static Version Version { get; set; } = new Version(24, 1);
+        public static Version Version { get; } = new Version(24, 1);
 
         public static object GetSystemVariable(string name) => variables.TryGetValue(name, out object value) ? value : null;
         public static void SetSystemVariable(string name, object value) => variables[name] = value;
@@ -94,11 +93,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public static class Application
     {
         private static readonly HashSet<string> menus = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-
-        public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
-        public static Version Version => Core.Application.Version;
-        public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
-        public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
 
         public static void LoadPartialMenu(string fileName)
         {
