@@ -1,6 +1,5 @@
 // Stand-in for the AutoCAD .NET API (Autodesk.AutoCAD.EditorInput): the editor writes to standard output and answers its prompts from the host's input.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -14,12 +13,9 @@ namespace Autodesk.AutoCAD.EditorInput
 {
     public enum PromptStatus
     {
-        None,
-        OK,
-        Cancel,
-        Error,
-        Keyword,
-        Other
+        Error = -5001,
+        Cancel = -5002,
+        OK = 5100
     }
 
     public enum SamplerStatus
@@ -32,14 +28,13 @@ namespace Autodesk.AutoCAD.EditorInput
     // An answer is one line; ESC or the end of the input cancels.
     public class Editor
     {
-        private ObjectId[] implied = new ObjectId[0];
+        private readonly Document document;
 
         internal Editor(Document document)
         {
-            Document = document;
+            this.document = document;
         }
 
-        public Document Document { get; }
         public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
 
         public void WriteMessage(string message, params object[] parameter) =>
@@ -54,16 +49,12 @@ namespace Autodesk.AutoCAD.EditorInput
         private static string Text(object o) => o is Point3d p ? string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", p.X, p.Y, p.Z)
             : o is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : o?.ToString() ?? string.Empty;
 
-        private static string Ask(string message, KeywordCollection keywords)
+        private static string Ask(string message)
         {
-            Console.Write(message + (keywords.Count > 0 && !message.Contains("[") ? " [" + string.Join("/", keywords) + "]: " : string.Empty));
+            Console.Write(message);
             string s = Host.NextInput()?.Trim();
             return s == null || s.Equals("ESC", StringComparison.OrdinalIgnoreCase) ? null : s;
         }
-
-        private static string Keyword(KeywordCollection keywords, string s) =>
-            keywords.FirstOrDefault(k => k.Equals(s, StringComparison.OrdinalIgnoreCase)) ??
-            (s.Length > 0 && keywords.Count(k => k.StartsWith(s, StringComparison.OrdinalIgnoreCase)) == 1 ? keywords.First(k => k.StartsWith(s, StringComparison.OrdinalIgnoreCase)) : null);
 
         private static bool TryPoint(string s, out Point3d point)
         {
@@ -74,27 +65,22 @@ namespace Autodesk.AutoCAD.EditorInput
 
         private ObjectId Find(string handle)
         {
-            Database db = Document.Database;
+            Database db = document.Database;
             return long.TryParse(handle, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long h) && db.Find(h) is Entity e && !e.IsErased
                 ? e.ObjectId : ObjectId.Null;
         }
 
-        public PromptPointResult GetPoint(string message) => GetPoint(new PromptPointOptions(message));
-        public PromptPointResult GetCorner(string message, Point3d basePoint) => GetPoint(new PromptCornerOptions(message, basePoint));
-        public PromptPointResult GetCorner(PromptCornerOptions options) => GetPoint(options);
+        // The corner is answered as a point; no rectangle from the base point is shown here.
+        public PromptPointResult GetCorner(string message, Point3d basePoint) => GetPoint(message);
 
-        public PromptPointResult GetPoint(PromptPointOptions options)
+        public PromptPointResult GetPoint(string message)
         {
             while (true)
             {
-                string s = Ask(options.Message, options.Keywords);
-                if (s == null || (s.Length == 0 && options.AllowNone))
+                string s = Ask(message);
+                if (s == null)
                 {
-                    return new PromptPointResult(s == null ? PromptStatus.Cancel : PromptStatus.None);
-                }
-                if (Keyword(options.Keywords, s) is string keyword)
-                {
-                    return new PromptPointResult(PromptStatus.Keyword) { StringResult = keyword };
+                    return new PromptPointResult(PromptStatus.Cancel);
                 }
                 if (TryPoint(s, out Point3d point))
                 {
@@ -104,105 +90,34 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
-        public PromptEntityResult GetEntity(string message) => GetEntity(new PromptEntityOptions(message));
-
-        // The answer is an entity handle, optionally followed by the picked point.
-        public PromptEntityResult GetEntity(PromptEntityOptions options)
-        {
-            while (true)
-            {
-                string s = Ask(options.Message, options.Keywords);
-                if (s == null || (s.Length == 0 && options.AllowNone))
-                {
-                    return new PromptEntityResult(s == null ? PromptStatus.Cancel : PromptStatus.None);
-                }
-                if (Keyword(options.Keywords, s) is string keyword)
-                {
-                    return new PromptEntityResult(PromptStatus.Keyword) { StringResult = keyword };
-                }
-                string[] parts = s.Split(new[] { ' ' }, 2);
-                ObjectId id = Find(parts[0]);
-                Type type = id.IsNull ? null : Document.Database.Find(id.Handle.Value).GetType();
-                if (id.IsNull)
-                {
-                    Console.Write("\nNo object found.");
-                }
-                else if (options.Allowed.Count > 0 && !options.Allowed.Any(a => a.Value ? a.Key == type : a.Key.IsAssignableFrom(type)))
-                {
-                    Console.Write(options.RejectMessage);
-                }
-                else
-                {
-                    TryPoint(parts.Length > 1 ? parts[1] : string.Empty, out Point3d picked);
-                    return new PromptEntityResult(PromptStatus.OK) { ObjectId = id, PickedPoint = picked };
-                }
-            }
-        }
-
-        public PromptSelectionResult GetSelection() => GetSelection(new PromptSelectionOptions());
-
         // The answer is a list of entity handles, or ALL for every entity in model space.
         public PromptSelectionResult GetSelection(PromptSelectionOptions options)
         {
-            string s = Ask(options.MessageForAdding ?? "\nSelect objects: ", new KeywordCollection());
+            string s = Ask(options.MessageForAdding ?? "\nSelect objects: ");
             if (s == null)
             {
                 return new PromptSelectionResult(PromptStatus.Cancel, null);
             }
-            List<ObjectId> ids = s.Equals("ALL", StringComparison.OrdinalIgnoreCase) ? Document.Database.CurrentSpace.Cast<ObjectId>().ToList()
+            List<ObjectId> ids = s.Equals("ALL", StringComparison.OrdinalIgnoreCase) ? document.Database.CurrentSpace.Cast<ObjectId>().ToList()
                 : s.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(Find).Where(id => !id.IsNull).Distinct().ToList();
-            return Selection(options.SingleOnly ? ids.Take(1) : ids);
+            ObjectId[] found = (options.SingleOnly ? ids.Take(1) : ids).ToArray();
+            return found.Length == 0 ? new PromptSelectionResult(PromptStatus.Error, null) : new PromptSelectionResult(PromptStatus.OK, new IdSelectionSet(found));
         }
 
-        public PromptSelectionResult SelectImplied() => Selection(implied.Where(id => id.IsValid && !id.IsErased));
-
-        public void SetImpliedSelection(ObjectId[] selectedObjects) => implied = selectedObjects ?? new ObjectId[0];
-
-        private static PromptSelectionResult Selection(IEnumerable<ObjectId> ids)
-        {
-            ObjectId[] found = ids.ToArray();
-            return found.Length == 0 ? new PromptSelectionResult(PromptStatus.Error, null) : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(found));
-        }
-
-        public PromptResult GetString(string message) => GetString(new PromptStringOptions(message));
+        // Nothing is selected before a command here: the host has no pick-first selection.
+        public PromptSelectionResult SelectImplied() => new PromptSelectionResult(PromptStatus.Error, null);
 
         public PromptResult GetString(PromptStringOptions options)
         {
-            string s = Ask(options.Message, options.Keywords);
+            string s = Ask(options.Message);
             if (s == null)
             {
                 return new PromptResult(PromptStatus.Cancel);
             }
-            s = s.Length == 0 && options.UseDefaultValue ? options.DefaultValue : options.AllowSpaces ? s : s.Split(' ')[0];
-            return new PromptResult(PromptStatus.OK) { StringResult = s };
+            return new PromptResult(PromptStatus.OK) { StringResult = options.AllowSpaces ? s : s.Split(' ')[0] };
         }
 
-        public PromptResult GetKeywords(string message, params string[] globalKeywords)
-        {
-            var options = new PromptKeywordOptions(message);
-            options.Keywords.AddRange(globalKeywords);
-            return GetKeywords(options);
-        }
-
-        public PromptResult GetKeywords(PromptKeywordOptions options)
-        {
-            while (true)
-            {
-                string s = Ask(options.Message, options.Keywords);
-                if (s == null || (s.Length == 0 && options.AllowNone && string.IsNullOrEmpty(options.Keywords.Default)))
-                {
-                    return new PromptResult(s == null ? PromptStatus.Cancel : PromptStatus.None);
-                }
-                string keyword = s.Length == 0 ? options.Keywords.Default : Keyword(options.Keywords, s);
-                if (!string.IsNullOrEmpty(keyword))
-                {
-                    return new PromptResult(PromptStatus.OK) { StringResult = keyword };
-                }
-                Console.Write("\nInvalid option keyword.");
-            }
-        }
-
-        // Samples once from the input, then updates the jig's entity or drawing.
+        // Samples once from the input, then draws the jig.
         public PromptResult Drag(Jig jig)
         {
             var prompts = new JigPrompts(this);
@@ -215,78 +130,20 @@ namespace Autodesk.AutoCAD.EditorInput
         }
     }
 
-    public class KeywordCollection : List<string>
+    public class PromptStringOptions
     {
-        public string Default { get; set; }
-        public void Add(string globalName, string localName, string displayName) => Add(globalName);
-    }
-
-    public abstract class PromptOptions
-    {
-        protected PromptOptions(string message)
+        public PromptStringOptions(string message)
         {
             Message = message ?? string.Empty;
         }
 
-        public string Message { get; set; }
-        public KeywordCollection Keywords { get; } = new KeywordCollection();
-        public bool AllowNone { get; set; }
-    }
-
-    public class PromptPointOptions : PromptOptions
-    {
-        public PromptPointOptions(string message) : base(message)
-        {
-        }
-
-        public Point3d BasePoint { get; set; }
-        public bool UseBasePoint { get; set; }
-    }
-
-    public class PromptCornerOptions : PromptPointOptions
-    {
-        public PromptCornerOptions(string message, Point3d basePoint) : base(message)
-        {
-            BasePoint = basePoint;
-            UseBasePoint = true;
-        }
-    }
-
-    public class PromptEntityOptions : PromptOptions
-    {
-        internal readonly List<KeyValuePair<Type, bool>> Allowed = new List<KeyValuePair<Type, bool>>();
-
-        public PromptEntityOptions(string message) : base(message)
-        {
-        }
-
-        internal string RejectMessage { get; private set; } = "\nObject of the wrong type.";
-        public void SetRejectMessage(string message) => RejectMessage = message;
-        public void AddAllowedClass(Type type, bool exactMatch) => Allowed.Add(new KeyValuePair<Type, bool>(type, exactMatch));
-    }
-
-    public class PromptStringOptions : PromptOptions
-    {
-        public PromptStringOptions(string message) : base(message)
-        {
-        }
-
+        internal string Message { get; }
         public bool AllowSpaces { get; set; }
-        public string DefaultValue { get; set; } = string.Empty;
-        public bool UseDefaultValue { get; set; }
-    }
-
-    public class PromptKeywordOptions : PromptOptions
-    {
-        public PromptKeywordOptions(string message) : base(message)
-        {
-        }
     }
 
     public class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; }
-        public string MessageForRemoval { get; set; }
         public bool SingleOnly { get; set; }
     }
 
@@ -308,16 +165,6 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         public Point3d Value { get; internal set; }
-    }
-
-    public class PromptEntityResult : PromptResult
-    {
-        internal PromptEntityResult(PromptStatus status) : base(status)
-        {
-        }
-
-        public ObjectId ObjectId { get; internal set; }
-        public Point3d PickedPoint { get; internal set; }
     }
 
     public class PromptSelectionResult
@@ -342,19 +189,26 @@ namespace Autodesk.AutoCAD.EditorInput
         public ObjectId ObjectId { get; }
     }
 
-    public class SelectionSet : IEnumerable
+    public abstract class SelectionSet
+    {
+        public abstract int Count { get; }
+        public abstract SelectedObject this[int index] { get; }
+        public abstract ObjectId[] GetObjectIds();
+    }
+
+    // The selection set that the editor's prompts answer with.
+    internal sealed class IdSelectionSet : SelectionSet
     {
         private readonly ObjectId[] ids;
 
-        internal SelectionSet(ObjectId[] ids)
+        internal IdSelectionSet(ObjectId[] ids)
         {
             this.ids = ids;
         }
 
-        public int Count => ids.Length;
-        public SelectedObject this[int index] => new SelectedObject(ids[index]);
-        public ObjectId[] GetObjectIds() => (ObjectId[])ids.Clone();
-        public IEnumerator GetEnumerator() => ids.Select(id => new SelectedObject(id)).GetEnumerator();
+        public override int Count => ids.Length;
+        public override SelectedObject this[int index] => new SelectedObject(ids[index]);
+        public override ObjectId[] GetObjectIds() => (ObjectId[])ids.Clone();
     }
 
     public abstract class Jig
@@ -364,33 +218,10 @@ namespace Autodesk.AutoCAD.EditorInput
         internal abstract void Refresh();
     }
 
-    public abstract class EntityJig : Jig
-    {
-        protected EntityJig(Entity entity)
-        {
-            Entity = entity;
-        }
-
-        public Entity Entity { get; }
-        protected abstract bool Update();
-        internal override void Refresh() => Update();
-    }
-
     public abstract class DrawJig : Jig
     {
         protected abstract bool WorldDraw(WorldDraw draw);
         internal override void Refresh() => WorldDraw(new LinesWorldDraw());
-    }
-
-    public class JigPromptPointOptions : PromptPointOptions
-    {
-        public JigPromptPointOptions() : base(string.Empty)
-        {
-        }
-
-        public JigPromptPointOptions(string message) : base(message)
-        {
-        }
     }
 
     public class JigPrompts
@@ -403,11 +234,10 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         internal PromptResult Result { get; private set; }
-        public PromptPointResult AcquirePoint(string message) => AcquirePoint(new JigPromptPointOptions(message));
 
-        public PromptPointResult AcquirePoint(JigPromptPointOptions options)
+        public PromptPointResult AcquirePoint(string message)
         {
-            var result = editor.GetPoint(options);
+            PromptPointResult result = editor.GetPoint(message);
             Result = result;
             return result;
         }
