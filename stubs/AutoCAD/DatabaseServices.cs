@@ -16,19 +16,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum OpenMode
     {
         ForRead,
-        ForWrite,
-        ForNotify
+        ForWrite
     }
 
     public enum DxfCode
     {
-        Start = 0,
-        Text = 1,
-        Real = 40,
-        Int32 = 90,
-        XTextString = 300,
-        ExtendedDataAsciiString = 1000,
-        ExtendedDataRegAppName = 1001
+        Text = 1
     }
 
     public struct Handle
@@ -56,11 +49,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Database Database { get; }
         public Handle Handle => new Handle(handle);
         public bool IsNull => Database == null;
-        public bool IsValid => Database?.Find(handle) != null;
         public bool IsErased => Database?.Find(handle)?.IsErased == true;
-        public DBObject GetObject(OpenMode mode) => Transaction.Open(this, mode, false, Database?.TransactionManager.TopTransaction);
-        public static bool operator ==(ObjectId a, ObjectId b) => a.Equals(b);
-        public static bool operator !=(ObjectId a, ObjectId b) => !a.Equals(b);
+        public DBObject GetObject(OpenMode mode) => Transaction.Open(this, mode, Database?.TransactionManager.TopTransaction);
         public override bool Equals(object o) => o is ObjectId id && id.Database == Database && id.handle == handle;
         public override int GetHashCode() => handle.GetHashCode();
         public override string ToString() => "(" + Handle + ")";
@@ -76,7 +66,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var blockTable = new BlockTable();
             BlockTableId = AddObject(blockTable);
             CurrentSpaceId = blockTable.Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
-            NamedObjectsDictionaryId = AddObject(new DBDictionary());
             var layerTable = new LayerTable();
             LayerTableId = AddObject(layerTable);
             layerTable.Add(new LayerTableRecord { Name = "0" });
@@ -89,7 +78,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId LayerTableId { get; }
         public ObjectId TextStyleTableId { get; }
         public ObjectId CurrentSpaceId { get; }
-        public ObjectId NamedObjectsDictionaryId { get; }
         public TransactionManager TransactionManager { get; } = new TransactionManager();
         internal BlockTableRecord CurrentSpace => (BlockTableRecord)Find(CurrentSpaceId.Handle.Value);
 
@@ -162,7 +150,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public static class HostApplicationServices
+    public abstract class HostApplicationServices
     {
         public static Database WorkingDatabase => ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
     }
@@ -180,7 +168,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return t;
         }
 
-        public Transaction StartOpenCloseTransaction() => StartTransaction();
         internal void End(Transaction t) => active.Remove(t);
     }
 
@@ -197,13 +184,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             this.manager = manager;
         }
 
-        public DBObject GetObject(ObjectId id, OpenMode mode) => Open(id, mode, false, this);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => Open(id, mode, openErased, this);
+        public DBObject GetObject(ObjectId id, OpenMode mode) => Open(id, mode, this);
 
-        internal static DBObject Open(ObjectId id, OpenMode mode, bool openErased, Transaction t)
+        internal static DBObject Open(ObjectId id, OpenMode mode, Transaction t)
         {
             DBObject o = id.Database?.Find(id.Handle.Value) ?? throw new AcException("Null or unknown object id " + id);
-            if (o.IsErased && !openErased)
+            if (o.IsErased)
             {
                 throw new AcException("Object " + id + " was erased");
             }
@@ -270,21 +256,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
             : v is List<ObjectId> l ? new List<ObjectId>(l) : v is ResultBuffer r ? new ResultBuffer(r.AsArray()) : v;
     }
 
-    public abstract class DBObject : Drawable, IDisposable
+    public abstract class DBObject : Drawable
     {
         public ObjectId ObjectId { get; internal set; }
-        public ObjectId OwnerId { get; internal set; }
         public ObjectId ExtensionDictionary { get; private set; }
         public bool IsErased { get; private set; }
         public Handle Handle => ObjectId.Handle;
         public Database Database => ObjectId.Database;
 
-        public void Erase() => Erase(true);
-        public void Erase(bool erasing) => IsErased = erasing;
+        public void Erase() => IsErased = true;
         public void UpgradeOpen() => Database?.TransactionManager.TopTransaction?.Track(this);
-        public void DowngradeOpen()
-        {
-        }
 
         public void CreateExtensionDictionary()
         {
@@ -292,14 +273,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 var dictionary = new DBDictionary();
                 ExtensionDictionary = Database.AddObject(dictionary);
-                dictionary.OwnerId = ObjectId;
             }
         }
 
         internal DBObject CloneObject()
         {
             var copy = (DBObject)MemberwiseClone();
-            copy.ObjectId = copy.OwnerId = copy.ExtensionDictionary = ObjectId.Null;
+            copy.ObjectId = copy.ExtensionDictionary = ObjectId.Null;
             return copy;
         }
 
@@ -309,12 +289,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 (Database ?? throw new AcException("The owner is not in a database")).AddObject(o);
             }
-            o.OwnerId = ObjectId;
             return o.ObjectId;
-        }
-
-        public void Dispose()
-        {
         }
     }
 
@@ -340,15 +315,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public TypedValue(int typeCode, object value)
         {
-            TypeCode = (short)typeCode;
             Value = value;
         }
 
-        public short TypeCode { get; }
         public object Value { get; }
     }
 
-    public sealed class ResultBuffer : IEnumerable, IDisposable
+    public sealed class ResultBuffer
     {
         private readonly List<TypedValue> values;
 
@@ -357,12 +330,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             this.values = new List<TypedValue>(values);
         }
 
-        public void Add(TypedValue value) => values.Add(value);
         public TypedValue[] AsArray() => values.ToArray();
-        public IEnumerator GetEnumerator() => values.GetEnumerator();
-        public void Dispose()
-        {
-        }
     }
 
     public class Xrecord : DBObject
@@ -370,46 +338,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ResultBuffer Data { get; set; }
     }
 
-    public struct DBDictionaryEntry
-    {
-        public DBDictionaryEntry(string key, ObjectId value)
-        {
-            Key = key;
-            Value = value;
-        }
-
-        public string Key { get; }
-        public ObjectId Value { get; }
-    }
-
-    public class DBDictionary : DBObject, IEnumerable
+    public class DBDictionary : DBObject
     {
         private Dictionary<string, ObjectId> entries = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
 
-        public int Count => entries.Count;
         public bool Contains(string searchKey) => entries.ContainsKey(searchKey);
         public ObjectId GetAt(string entryName) => entries.TryGetValue(entryName, out ObjectId id) ? id : throw new AcException("Key not found: " + entryName);
         public ObjectId SetAt(string searchKey, DBObject newValue) => entries[searchKey] = Own(newValue);
-
-        public ObjectId Remove(string key)
-        {
-            ObjectId id = GetAt(key);
-            entries.Remove(key);
-            return id;
-        }
-
-        public IEnumerator GetEnumerator() => entries.Select(e => new DBDictionaryEntry(e.Key, e.Value)).GetEnumerator();
     }
 
-    // The records by name; enumerates their ids.
-    public abstract class SymbolTable : DBObject, IEnumerable
+    // The records by name.
+    public abstract class SymbolTable : DBObject
     {
         private Dictionary<string, ObjectId> records = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
 
         public bool Has(string key) => records.ContainsKey(key);
         public ObjectId this[string key] => records.TryGetValue(key, out ObjectId id) ? id : throw new AcException("Key not found: " + key);
         public ObjectId Add(SymbolTableRecord value) => records[value.Name] = Own(value);
-        public IEnumerator GetEnumerator() => records.Values.GetEnumerator();
     }
 
     public abstract class SymbolTableRecord : DBObject
@@ -443,7 +388,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public const string ModelSpace = "*Model_Space";
         private List<ObjectId> entities = new List<ObjectId>();
 
-        public Point3d Origin { get; set; }
         public ObjectId AppendEntity(Entity entity)
         {
             entities.Add(Own(entity));
@@ -458,14 +402,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public string Layer { get; set; } = "0";
         public string Linetype { get; set; } = "ByLayer";
-        public double LinetypeScale { get; set; } = 1;
-        public bool Visible { get; set; } = true;
-        public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
+        public Color Color { get; set; } = Color.FromColorIndex(256);
 
         public int ColorIndex
         {
             get => Color.ColorIndex;
-            set => Color = Color.FromColorIndex(value == 256 ? ColorMethod.ByLayer : value == 0 ? ColorMethod.ByBlock : ColorMethod.ByAci, (short)value);
+            set => Color = Color.FromColorIndex((short)value);
         }
 
         public abstract void TransformBy(Matrix3d transform);
@@ -487,21 +429,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         // The entity's lines (start and end) in world coordinates, as the graphics system stand-in draws them.
         internal virtual IEnumerable<Point3d[]> Lines() => Enumerable.Empty<Point3d[]>();
-
-        public Entity GetTransformedCopy(Matrix3d transform)
-        {
-            var copy = (Entity)CloneObject();
-            copy.TransformBy(transform);
-            return copy;
-        }
     }
 
     public class Line : Entity
     {
-        public Line()
-        {
-        }
-
         public Line(Point3d pointer1, Point3d pointer2)
         {
             StartPoint = pointer1;
@@ -528,14 +459,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             vertices = new[] { vertex0, vertex1, vertex2, vertex3 };
         }
 
-        public Point3d GetVertexAt(short index) => vertices[index];
-
-        public void SetVertexAt(short index, Point3d point)
-        {
-            vertices = (Point3d[])vertices.Clone();
-            vertices[index] = point;
-        }
-
         public override void TransformBy(Matrix3d transform) => vertices = vertices.Select(v => v.TransformBy(transform)).ToArray();
     }
 
@@ -551,7 +474,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Rotation { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public ObjectId BlockTableRecord { get; }
-        public string Name => ((BlockTableRecord)BlockTableRecord.Database.Find(BlockTableRecord.Handle.Value)).Name;
         public Matrix3d BlockTransform => Matrix3d.Displacement(Position - Point3d.Origin) * Matrix3d.Rotation(Rotation, Normal, Point3d.Origin);
 
         // The lines of the block's entities, placed by the block transform.
@@ -587,33 +509,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 namespace Autodesk.AutoCAD.Colors
 {
-    public enum ColorMethod
-    {
-        ByLayer,
-        ByBlock,
-        ByColor,
-        ByAci
-    }
-
+    // An index colour (256 by layer, 0 by block) or a true colour, which has no index; nothing reads a true colour's values.
     public sealed class Color
     {
-        private Color(ColorMethod method, short index, byte red, byte green, byte blue)
+        private Color(short index)
         {
-            ColorMethod = method;
             ColorIndex = index;
-            Red = red;
-            Green = green;
-            Blue = blue;
         }
 
-        public ColorMethod ColorMethod { get; }
         public short ColorIndex { get; }
-        public byte Red { get; }
-        public byte Green { get; }
-        public byte Blue { get; }
 
-        public static Color FromRgb(byte red, byte green, byte blue) => new Color(ColorMethod.ByColor, -1, red, green, blue);
-        public static Color FromColorIndex(ColorMethod colorMethod, short colorIndex) => new Color(colorMethod, colorIndex, 0, 0, 0);
+        public static Color FromRgb(byte red, byte green, byte blue) => new Color(-1);
+        internal static Color FromColorIndex(short colorIndex) => new Color(colorIndex);
     }
 }
 
@@ -623,11 +530,15 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     {
     }
 
-    public abstract class WorldGeometry
+    public abstract class Geometry
     {
         public abstract bool Draw(Drawable value);
         public abstract bool PushModelTransform(Matrix3d matrix);
         public abstract bool PopModelTransform();
+    }
+
+    public abstract class WorldGeometry : Geometry
+    {
     }
 
     public abstract class WorldDraw
@@ -641,7 +552,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         private readonly LinesGeometry geometry = new LinesGeometry();
 
         public override WorldGeometry Geometry => geometry;
-        internal List<Point3d[]> Lines => geometry.Lines;
 
         private sealed class LinesGeometry : WorldGeometry
         {
