@@ -1,6 +1,5 @@
 // Stand-in for the AutoCAD .NET API (Autodesk.AutoCAD.Geometry): points, vectors and 4x4 transformation matrices.
 using System;
-using System.Globalization;
 
 namespace Autodesk.AutoCAD.Geometry
 {
@@ -19,19 +18,16 @@ namespace Autodesk.AutoCAD.Geometry
         public static Point3d Origin => new Point3d(0, 0, 0);
 
         public Point3d Add(Vector3d v) => new Point3d(X + v.X, Y + v.Y, Z + v.Z);
-        public Point3d Subtract(Vector3d v) => Add(v.Negate());
         public Vector3d GetVectorTo(Point3d p) => new Vector3d(p.X - X, p.Y - Y, p.Z - Z);
         public double DistanceTo(Point3d p) => GetVectorTo(p).Length;
         public Point3d TransformBy(Matrix3d m) => new Point3d(m[0, 0] * X + m[0, 1] * Y + m[0, 2] * Z + m[0, 3],
             m[1, 0] * X + m[1, 1] * Y + m[1, 2] * Z + m[1, 3], m[2, 0] * X + m[2, 1] * Y + m[2, 2] * Z + m[2, 3]);
         public static Point3d operator +(Point3d p, Vector3d v) => p.Add(v);
-        public static Point3d operator -(Point3d p, Vector3d v) => p.Subtract(v);
         public static Vector3d operator -(Point3d a, Point3d b) => b.GetVectorTo(a);
         public static bool operator ==(Point3d a, Point3d b) => a.Equals(b);
         public static bool operator !=(Point3d a, Point3d b) => !a.Equals(b);
         public override bool Equals(object o) => o is Point3d p && p.X == X && p.Y == Y && p.Z == Z;
         public override int GetHashCode() => X.GetHashCode() ^ Y.GetHashCode() ^ Z.GetHashCode();
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
     }
 
     public struct Vector3d
@@ -52,37 +48,14 @@ namespace Autodesk.AutoCAD.Geometry
         public double Length => Math.Sqrt(DotProduct(this));
 
         public Vector3d Add(Vector3d v) => new Vector3d(X + v.X, Y + v.Y, Z + v.Z);
-        public Vector3d Subtract(Vector3d v) => Add(v.Negate());
-        public Vector3d Negate() => MultiplyBy(-1);
         public Vector3d MultiplyBy(double f) => new Vector3d(X * f, Y * f, Z * f);
         public Vector3d DivideBy(double f) => MultiplyBy(1 / f);
         public Vector3d GetNormal() => Length == 0 ? this : DivideBy(Length);
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
         public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
-        public double GetAngleTo(Vector3d v) => Math.Atan2(CrossProduct(v).Length, DotProduct(v));
         public Vector3d TransformBy(Matrix3d m) => new Point3d(X, Y, Z).TransformBy(m) - Point3d.Origin.TransformBy(m);
-        public Vector3d RotateBy(double angle, Vector3d axis) => TransformBy(Matrix3d.Rotation(angle, axis, Point3d.Origin));
         public static Vector3d operator +(Vector3d a, Vector3d b) => a.Add(b);
-        public static Vector3d operator -(Vector3d a, Vector3d b) => a.Subtract(b);
-        public static Vector3d operator -(Vector3d a) => a.Negate();
-        public static Vector3d operator *(double f, Vector3d v) => v.MultiplyBy(f);
         public static Vector3d operator *(Vector3d v, double f) => v.MultiplyBy(f);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
-    }
-
-    public struct CoordinateSystem3d
-    {
-        public CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis)
-        {
-            Origin = origin;
-            Xaxis = xAxis;
-            Yaxis = yAxis;
-        }
-
-        public Point3d Origin { get; }
-        public Vector3d Xaxis { get; }
-        public Vector3d Yaxis { get; }
-        public Vector3d Zaxis => Xaxis.CrossProduct(Yaxis);
     }
 
     // Row-major 4x4 matrix acting on column vectors.
@@ -97,9 +70,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public double this[int row, int column] => m == null ? (row == column ? 1 : 0) : m[row * 4 + column];
         public static Matrix3d Identity => new Matrix3d(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
-        public Vector3d Translation => new Vector3d(this[0, 3], this[1, 3], this[2, 3]);
-        public CoordinateSystem3d CoordinateSystem3d => new CoordinateSystem3d(Point3d.Origin + Translation,
-            new Vector3d(this[0, 0], this[1, 0], this[2, 0]), new Vector3d(this[0, 1], this[1, 1], this[2, 1]));
 
         public double[] ToArray()
         {
@@ -123,9 +93,6 @@ namespace Autodesk.AutoCAD.Geometry
             }
             return new Matrix3d(r);
         }
-
-        public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
-        public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
 
         public Matrix3d Inverse()
         {
