@@ -10,7 +10,7 @@ namespace Autodesk.Windows
 {
     public static class ComponentManager
     {
-        public static RibbonControl Ribbon { get; set; } = new RibbonControl();
+        public static RibbonControl Ribbon { get; } = new RibbonControl();
         public static event EventHandler<RibbonItemEventArgs> ItemInitialized;
 
         // Host side: reports every item now on the ribbon as initialized, as the ribbon does once it is shown.
@@ -66,7 +66,6 @@ namespace Autodesk.Windows
 
     public class RibbonItem
     {
-        public string Id { get; set; }
         public string Name { get; set; }
         public string Text { get; set; }
         public string Description { get; set; }
