@@ -25,11 +25,12 @@ namespace Autodesk.AutoCAD
 
 namespace Autodesk.AutoCAD.GraphicsSystem
 {
+    // This renderer meets every requirement (see GraphicsKernel), so none is kept.
     public sealed class KernelDescriptor
     {
-        internal readonly List<UniqueString> Requirements = new List<UniqueString>();
-
-        public void addRequirement(UniqueString capability) => Requirements.Add(capability);
+        public void addRequirement(UniqueString capability)
+        {
+        }
     }
 
     public class Manager
