@@ -431,7 +431,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal virtual IEnumerable<Point3d[]> Lines() => Enumerable.Empty<Point3d[]>();
     }
 
-    public class Line : Entity
+    public abstract class Curve : Entity
+    {
+        public virtual Point3d StartPoint { get; set; }
+        public virtual Point3d EndPoint { get; set; }
+    }
+
+    public class Line : Curve
     {
         public Line(Point3d pointer1, Point3d pointer2)
         {
@@ -439,8 +445,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             EndPoint = pointer2;
         }
 
-        public Point3d StartPoint { get; set; }
-        public Point3d EndPoint { get; set; }
         internal override IEnumerable<Point3d[]> Lines() => new[] { new[] { StartPoint, EndPoint } };
 
         public override void TransformBy(Matrix3d transform)
