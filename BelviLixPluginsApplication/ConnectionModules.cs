@@ -51,7 +51,6 @@ namespace BelviLix.Plugins.Application.ConnectionModule
                 {
                     ahu.CopyConnectionSystems(projectIn.Ahus[0]);
                 }
-                ahu.CalculateDpMinMaxLimits();
             }
             return projectOut;
         }

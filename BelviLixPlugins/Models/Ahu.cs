@@ -335,6 +335,7 @@ namespace BelviLix.Plugins.Models.AHU
         }
 
         // Reads the project XML of a .mah file; a null encoding takes the one the file declares. A missing file gives null.
+        // Each unit gets the pressure drop limits of its own pressure drops.
         public static AhuProject ConvertXmlToProject(string xmlPath, Encoding encoding, List<Type> knownTypes, CustomerData customerData)
         {
             if (!File.Exists(xmlPath))
@@ -344,6 +345,7 @@ namespace BelviLix.Plugins.Models.AHU
             AhuProject project = Deserialize(encoding == null ? XDocument.Load(xmlPath) : XDocument.Parse(File.ReadAllText(xmlPath, encoding)), knownTypes);
             foreach (PluginAhu ahu in project.Ahus)
             {
+                ahu.CalculateDpMinMaxLimits();
                 ahu.CustomerData = customerData;
                 ahu.Childs.ForEach(child => child.CustomerData = customerData);
             }
