@@ -21,7 +21,7 @@ namespace BelviLix.PluginManager.PluginManagerLib
         /// <summary>
         /// URL for default location for finding all locations.
         /// </summary>
-        public const string LocationListURLDefault = @"http://updates.example/product/updatelocations/updatelocations.xml";
+        public const string LocationListURLDefault = @"https://updates.example/product/updatelocations/updatelocations.xml";
 
         public static bool Is64BitProcess
         {

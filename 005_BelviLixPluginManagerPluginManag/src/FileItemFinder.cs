@@ -30,6 +30,7 @@ namespace BelviLix.PluginManager.PluginManagerLib
             List<FileItem> files = new List<FileItem>();
 
             IList<string> list = null;
+            items.Clear();
             
             //Read all files from data directory
             try
@@ -105,7 +106,7 @@ namespace BelviLix.PluginManager.PluginManagerLib
                                         file.UpdateMode = reader.ReadElementContentAsString().Trim();
                                     }
 
-                                    if (file.UpdateMode.ToLower().Equals("no"))
+                                    if (file.UpdateMode != null && file.UpdateMode.ToLower().Equals("no"))
                                     {
                                         items.Add(itemKey, file);
                                     }

@@ -138,6 +138,7 @@ namespace BelviLix.PluginManager.PluginManagerLib
             if (regKey != null)
             {
                 valueNames = regKey.GetValueNames();
+                regKey.Close();
             }
             
             return valueNames;
@@ -213,11 +214,11 @@ namespace BelviLix.PluginManager.PluginManagerLib
             }
             else
             {
-                if (plugin.CpuArchitecture.Equals("32-bit"))
+                if ("32-bit".Equals(plugin.CpuArchitecture))
                 {
                     cpuMatch = true;
                 }
-                if (plugin.CpuArchitecture.Equals("All"))
+                if ("All".Equals(plugin.CpuArchitecture))
                 {
                     cpuMatch = true;
                 }
@@ -243,7 +244,7 @@ namespace BelviLix.PluginManager.PluginManagerLib
 
                     if (checkIt)
                     {
-                        programMatch = VersionMatch(version);
+                        programMatch |= VersionMatch(version);
                     }
                 }
             }
@@ -278,7 +279,7 @@ namespace BelviLix.PluginManager.PluginManagerLib
                     
                     if (checkIt)
                     {
-                        programMatch = VersionMatch(version);
+                        programMatch |= VersionMatch(version);
                     }
                 }
             }
@@ -371,7 +372,7 @@ namespace BelviLix.PluginManager.PluginManagerLib
                 if (this.SelectedProgramVersion.Contains("."))
                 {
                     int i = this.SelectedProgramVersion.IndexOf(".");
-                    String selectedProgSecondPart = this.SelectedProgramVersion.Substring(i + 1);
+                    String selectedProgSecondPart = this.SelectedProgramVersion.Substring(i + 1).Split('.')[0];
                     progReleaseNumber = int.Parse(this.SelectedProgramVersion.Substring(0, i));
                     progHotfixNumber = int.Parse(selectedProgSecondPart);
                 }

@@ -89,6 +89,10 @@ namespace BelviLix.PluginManager.PluginManagerLib
             {
                 throw new ApplicationException(Properties.Resources.CouldNotConnectToServer, e);
             }
+            finally
+            {
+                webClient.Dispose();
+            }
             XmlReader reader = XmlReader.Create(xmlStream);
             try
             {

@@ -53,7 +53,7 @@ namespace BelviLix.PluginManager.PluginManagerLib
                                 yearAndUr = yearAndUr.Substring(yearAndUr.Length - 2);
                             }
                             yearAndUr += major.ToString();
-                            yearAndUr += new string('0', 4 - yearAndUr.Length);
+                            yearAndUr = yearAndUr.PadRight(4, '0');
                         }
                     }
                 }
@@ -61,6 +61,7 @@ namespace BelviLix.PluginManager.PluginManagerLib
                 {
                     yearAndUr = version;
                 }
+                regKey.Close();
             }
             return yearAndUr;
         }

@@ -185,12 +185,12 @@ namespace BelviLix.Plugins.CalviVel.ConnectionModule
                 tempFolder = tempFolder + "\\" + customerData.SessionGuid + "\\" + Path.GetFileName(urlHandler.DownloadUri);
                 if (Directory.Exists(Path.GetDirectoryName(tempFolder)))
                 {
-                    // This deletes the full path, not the session folder that was checked. A
-                    // failed delete is ignored so a locked leftover does not stop the launch.
+                    // The session folder is cleared. A failed delete is ignored so a locked
+                    // leftover does not stop the launch.
                     try
                     {
                         // might be locked?
-                        Directory.Delete(tempFolder, true);
+                        Directory.Delete(Path.GetDirectoryName(tempFolder), true);
                     }
                     catch (Exception)
                     {

@@ -55,8 +55,8 @@ namespace BelviLix.Plugins.CalviVel.ConnectionModule
 				var airDeviceFile = customerData.XMLDownloadUrl + customerData.SessionGuid + ".mah";
 				var tempFolder = Utils.GetApplicationTempPath(customerData.ApplicationName);
 				// The full download URL is appended to the session folder. Only
-				// Path.GetDirectoryName of this string is used afterwards, to create and scan the
-				// folder.
+				// Path.GetDirectoryName of this string is used afterwards, to clear, create and scan
+				// the folder.
 				tempFolder = $"{tempFolder}{customerData.SessionGuid}\\{airDeviceFile}";
 
 				// convert original data to url parameters
@@ -68,7 +68,7 @@ namespace BelviLix.Plugins.CalviVel.ConnectionModule
 					try
 					{
 						// might be locked?
-						Directory.Delete(tempFolder, true);
+						Directory.Delete(Path.GetDirectoryName(tempFolder), true);
 					}
 					catch (Exception)
 					{
@@ -231,9 +231,9 @@ namespace BelviLix.Plugins.CalviVel.ConnectionModule
 									}
 
 								}
-								// The last line is added only when it is also the first line.
-								// Otherwise the final accessory entry is not added.
-								if ((i < accessoryArray.Length - 1) && (i > 0) && (newString.Length > 0))
+								// Empty entries, such as the one after a trailing separator, are
+								// not added.
+								if ((i > 0) && (newString.Length > 0))
 								{
 									tempString = tempString + ", " + newString;
 									carryOver = ", " + newString;
@@ -249,7 +249,7 @@ namespace BelviLix.Plugins.CalviVel.ConnectionModule
 								// the next line.
 								if (tempString.Length > 60 - (infoItem?.Length ?? 0))
 								{
-									var temp = tempString.Replace(carryOver, string.Empty);
+									var temp = tempString.Substring(0, tempString.Length - carryOver.Length);
 									if (temp.StartsWith(", ")) temp = temp.Substring(2);
 									accessoryStrings.Add(temp);
 									tempString = carryOver;
@@ -285,7 +285,7 @@ namespace BelviLix.Plugins.CalviVel.ConnectionModule
 							}
 
 							variant.AdditionalProperties.Remove(additionalPropertyInfo);
-							fan.GetSelectedVariant().AdditionalProperties.ForEach(p => p.Item =  p.Item.StartsWith("SYS") ? p.Item.Substring(4) : p.Item);
+							variant.AdditionalProperties.ForEach(p => p.Item =  p.Item.StartsWith("SYS") ? p.Item.Substring(4) : p.Item);
 						}
 					}
 				}

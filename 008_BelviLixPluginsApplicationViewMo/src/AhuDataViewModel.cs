@@ -47,8 +47,8 @@ namespace BelviLix.Plugins.Application.ViewModels
         }
 
         /// <summary>
-        /// Rebuilt on every read. A url document shows its link, a pdf document shows Open, and
-        /// every document's ID becomes its description. Properties whose Visibility is "true" in
+        /// Rebuilt on every read. A url document shows its link, a pdf document with its file shows
+        /// Open, and every document's ID becomes its description. Properties whose Visibility is "true" in
         /// any case come first, then all documents.
         /// </summary>
         public ModelProperties AhuData
@@ -61,7 +61,7 @@ namespace BelviLix.Plugins.Application.ViewModels
                     {
                         if (string.Compare(document.Type.ToLower(), "url") == 0 && !string.IsNullOrEmpty(document.Content))
                             document.Value = document.Content;
-                        else if (string.Compare(document.Type.ToLower(), "pdf") == 0)
+                        else if (string.Compare(document.Type.ToLower(), "pdf") == 0 && !string.IsNullOrEmpty(document.FileName))
                             document.Value = "Open";
                         document.ID = document.Description;
                     }

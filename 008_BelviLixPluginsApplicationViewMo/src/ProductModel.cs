@@ -188,7 +188,7 @@ namespace BelviLix.Plugins.Application.ViewModels
                     if (AllProductsModels != null)
                     {
                         // currrent instance is also included so we will also(again) set its user code
-                        List< ProductModel > prdModels = AllProductsModels.FindAll(model => model.Instance.FamilyId == Instance.FamilyId);
+                        List< ProductModel > prdModels = AllProductsModels.FindAll(model => model.Instance != null && model.Instance.FamilyId == Instance.FamilyId);
                         foreach(ProductModel prd in prdModels)
                         {
                             // Each sibling raises its own change event so that every row showing
@@ -332,9 +332,7 @@ namespace BelviLix.Plugins.Application.ViewModels
             {
                 if (Instance != null)
                 {
-                    // The read does not divide by 1000, so reading after a write returns the
-                    // stored Z, not the value that was typed.
-                    return (float)Instance.Position.Z;
+                    return (float)(Instance.Position.Z * 1000);
                 }
                 else
                 {

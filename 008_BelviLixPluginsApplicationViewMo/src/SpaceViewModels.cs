@@ -85,7 +85,7 @@ namespace BelviLix.Plugins.Application.ViewModels
                             // A product whose variant cannot be found is reported and skipped. The
                             // space keeps its other products.
                             AirDeviceVariant variant = project.AirDevices.Find(device => device.ID == pi.FamilyId)
-                                .Variants.Find(v => v.ID == pi.VariantId);
+                                ?.Variants.Find(v => v.ID == pi.VariantId);
                             if (variant == null)
                             {
                                 System.Windows.MessageBox.Show("Could not find variant with id: " + pi.VariantId + "");

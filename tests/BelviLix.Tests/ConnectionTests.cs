@@ -58,17 +58,20 @@ namespace BelviLix.Tests
             Assert.Equal("SYS Item Number", fan.GetSelectedVariant().AdditionalProperties.Single().Item);
         }
 
-        [Fact]
-        public void AxialFanImportWithABelviLixVersionTurnsSysPropertiesIntoDescriptionAndAccessoryLines()
+        [Theory]
+        [InlineData("MOUNTING_BRACKET_400 steel\\nSAFETY_GRILLE_400\\nFLEXIBLE_CONNECTION_400\\n", "MOUNTING_BRACKET_400, SAFETY_GRILLE_400", "FLEXIBLE_CONNECTION_400")]
+        // The last entry without a separator after it, whose text also stands in an earlier entry.
+        [InlineData("FAN_GUARD\\nGRILLE_400_FRONT\\nMOUNTING_BRACKET_400\\nGRILLE_400", "FAN_GUARD, GRILLE_400_FRONT, MOUNTING_BRACKET_400", "GRILLE_400")]
+        public void AxialFanImportWithABelviLixVersionTurnsSysPropertiesIntoDescriptionAndAccessoryLines(string accessoryList, string line1, string line2)
         {
-            string accessories = "<property><item>SYS Accessories</item><value>MOUNTING_BRACKET_400 steel\\nSAFETY_GRILLE_400\\nFLEXIBLE_CONNECTION_400\\n</value></property>"
+            string accessories = $"<property><item>SYS Accessories</item><value>{accessoryList}</value></property>"
                 + "<property><item>SYS Weight</item><value>12</value></property>";
             string xml = ModelsTests.FanXml.Replace("</additional_properties>", accessories + "</additional_properties>");
 
             var fan = (Fan)new ObrevelConnectionModule(new CustomerData(), null, 20200100).StartImportAirDeviceOperation(SessionFolder(xml));
 
             Assert.Equal("Item Number : 123", fan.FanDescription);
-            Assert.Equal(new[] { "Weight=12", "=MOUNTING_BRACKET_400, SAFETY_GRILLE_400", "=FLEXIBLE_CONNECTION_400" },
+            Assert.Equal(new[] { "Weight=12", "=" + line1, "=" + line2 },
                 fan.GetSelectedVariant().AdditionalProperties.Select(p => p.Item + "=" + p.Value));
         }
 

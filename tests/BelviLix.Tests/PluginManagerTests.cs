@@ -153,6 +153,12 @@ namespace BelviLix.Tests
             Assert.Equal(new[] { "New", "Electrical", "AllDisciplines" }, compare.AvailablePlugins.Select(p => p.PluginName));
             compare.CheckPlugins(true);
             Assert.Equal(new[] { "Installed", "Update", "New", "Electrical", "AllDisciplines", "NoId", "Connect" }, compare.AvailablePlugins.Select(p => p.PluginName));
+
+            // A version with a build number after the hotfix number compares by its first two parts.
+            compare.SelectedProgramVersion = "2020.1.3";
+            compare.CheckPlugins(true);
+            Assert.Contains("New", compare.AvailablePlugins.Select(p => p.PluginName));
+            Assert.DoesNotContain("HotfixTooNew", compare.AvailablePlugins.Select(p => p.PluginName));
         }
 
         [Fact]
@@ -177,7 +183,8 @@ namespace BelviLix.Tests
             Write("updateinfo.xml", "<UpdateInfo>"
                 + "<Item><Name>A.dwg</Name><Date>2026-03-04T00:00:00</Date><UpdateMode>Always</UpdateMode></Item>"
                 + "<Item><Name>protected.dwg</Name><Date>2026-03-05T00:00:00</Date><UpdateMode>No</UpdateMode></Item>"
-                + "<Item><Name>gone.dwg</Name><Date>2026-03-06T00:00:00</Date><UpdateMode>Ask</UpdateMode></Item></UpdateInfo>");
+                + "<Item><Name>gone.dwg</Name><Date>2026-03-06T00:00:00</Date><UpdateMode>Ask</UpdateMode></Item>"
+                + "<Item><Name>nomode.dwg</Name><Date>2026-03-07T00:00:00</Date></Item></UpdateInfo>");
 
             var items = new FileItemReader { DataDirectory = Folder, Extension = ".dwg" }.ReadItems().OrderBy(i => i.Name).ToList();
             Assert.Equal(new[] { "a.dwg", "protected.dwg" }, items.Select(i => i.Name));

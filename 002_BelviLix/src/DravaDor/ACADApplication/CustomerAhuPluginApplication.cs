@@ -627,6 +627,7 @@ namespace DravaDor.ACADApplication
             }
 
             regKey?.SetValue("LanguageCode", cultureCode);
+            regKey?.Close();
             Registry.CurrentUser.Close();
 
             RemoveRibbon();
@@ -714,6 +715,7 @@ namespace DravaDor.ACADApplication
                 currentCulture = regKey.GetValue("LanguageCode").ToString();
             }
 
+            regKey?.Close();
             Registry.CurrentUser.Close();
             return currentCulture;
         }

@@ -76,9 +76,9 @@ namespace BrataTo.ACADApplication
                 CustomerData.WebApplicationUrl = "https://ahu-portal.example/TabDialogs/ProjectInformation.aspx";
 
                 //DEVELOPMENT
-                int serverOption = 1;
+                int serverOption = 0;
 
-                bool TESTServer = true;
+                bool TESTServer = false;
                 if (serverOption == 1)
                 {
                     CustomerData.XMLDownloadUrl = "http://localhost:53726/Tempfiles/BelviLixSessions/";
