@@ -402,7 +402,7 @@ namespace BelviLix.PluginManager.PluginManagerLib
                 if (version.ProgramMinVersion.Contains("."))
                 {
                     int i = version.ProgramMinVersion.IndexOf(".");
-                    String pluginSecondPart = version.ProgramMinVersion.Substring(i + 1);
+                    String pluginSecondPart = version.ProgramMinVersion.Substring(i + 1).Split('.')[0];
                     int pluginReleaseNumber = int.Parse(version.ProgramMinVersion.Substring(0, i));
                     int pluginHotfixNumber = int.Parse(pluginSecondPart);
 
@@ -430,7 +430,7 @@ namespace BelviLix.PluginManager.PluginManagerLib
                 if (version.ProgramMaxVersion.Contains("."))
                 {
                     int i = version.ProgramMaxVersion.IndexOf(".");
-                    String pluginSecondPart = version.ProgramMaxVersion.Substring(i + 1);
+                    String pluginSecondPart = version.ProgramMaxVersion.Substring(i + 1).Split('.')[0];
                     int pluginReleaseNumber = int.Parse(version.ProgramMaxVersion.Substring(0, i));
                     int pluginHotfixNumber = int.Parse(pluginSecondPart);
 

@@ -154,11 +154,14 @@ namespace BelviLix.Tests
             compare.CheckPlugins(true);
             Assert.Equal(new[] { "Installed", "Update", "New", "Electrical", "AllDisciplines", "NoId", "Connect" }, compare.AvailablePlugins.Select(p => p.PluginName));
 
-            // A version with a build number after the hotfix number compares by its first two parts.
+            // Versions with a build number after the hotfix number compare by their first two parts.
             compare.SelectedProgramVersion = "2020.1.3";
             compare.CheckPlugins(true);
             Assert.Contains("New", compare.AvailablePlugins.Select(p => p.PluginName));
             Assert.DoesNotContain("HotfixTooNew", compare.AvailablePlugins.Select(p => p.PluginName));
+            compare.Location.ListURLs["plugins"] = Write("builds.xml", PackList(Pack("EEEEEEEE-EEEE-EEEE-EEEE-EEEEEEEEEEEE", "Builds", min: "2020.1.2", max: "2020.1.4")));
+            compare.CheckPlugins(true);
+            Assert.Equal("Builds", compare.AvailablePlugins.Single().PluginName);
         }
 
         [Fact]
