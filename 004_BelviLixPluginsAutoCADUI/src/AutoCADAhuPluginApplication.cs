@@ -248,9 +248,8 @@ namespace BelviLix.Plugins.AutoCAD.UI
                     // Children are always removed, even when nothing was replaced, so
                     // InstallProducts can recreate them.
                     originalAhu.RemoveChildren(true);
-                    // Only the first edited unit's action is checked, so a Remove on it removes
-                    // every original unit.
-                    if (projectOut.Ahus[0].UpdateAction == UpdateActions.Remove)
+                    // An original unit is removed when its paired edited unit is marked Remove.
+                    if (changedAhu.UpdateAction == UpdateActions.Remove)
                     {
                         originalAhu.Remove();
                     }
