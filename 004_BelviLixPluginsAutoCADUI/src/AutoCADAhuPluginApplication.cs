@@ -213,8 +213,8 @@ namespace BelviLix.Plugins.AutoCAD.UI
         }
 
         /// <summary>
-        /// Returns true only when the dialog was confirmed. The view model is disposed only on the
-        /// false path.
+        /// Returns true only when the dialog was confirmed. The view model is disposed on both
+        /// paths.
         /// </summary>
         public override bool OpenUpdateDialog(List<PluginAhu> originalAhus, AhuProject projectOut, CustomerData customerData)
         {
@@ -256,6 +256,7 @@ namespace BelviLix.Plugins.AutoCAD.UI
                 }
                 //install product
                 InstallProducts(viewModel.AhusAndComponentsVM, InstallViewMode.Update);
+                viewModel.Dispose();
                 return true;
             }
 
