@@ -27,7 +27,7 @@ namespace BelviLix.Plugins.AutoCAD.UI
         {
             Document document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
 
-            if (parameter is RibbonButton)
+            if (parameter is RibbonButton && document != null)
             {
                 var button = parameter as RibbonButton;
                 document.SendStringToExecute(button.CommandParameter?.ToString() + " ", true, false, false);

@@ -63,7 +63,7 @@ namespace BelviLix.Plugins.AutoCAD.Ribbon
     public void Execute(object parameter)
     {
       Document document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-      if (parameter is RibbonButton ribbonButton)
+      if (parameter is RibbonButton ribbonButton && document != null)
       {
         // The trailing space acts as Enter on the command line so the command starts; the command
         // text comes from the button's CommandParameter.
