@@ -106,9 +106,9 @@ namespace BelviLix.Plugins.AutoCAD.UI
 
         protected override void Dispose(bool disposing)
         {
-            // Disposes the preview on both the dispose and finalizer paths, and does not clear the
-            // field.
-            if (graphicsPreview != null)
+            // Disposes the preview only on the dispose path, not from the finalizer, and does not
+            // clear the field.
+            if (disposing && graphicsPreview != null)
             {
                 graphicsPreview.Dispose();
             }
