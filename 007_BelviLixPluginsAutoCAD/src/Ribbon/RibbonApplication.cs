@@ -100,9 +100,9 @@ namespace BelviLix.Plugins.AutoCAD.Ribbon
         return;
       }
 
-      // Stop before rebuilding so CreateRibbonPanel runs only once per timer.
-      s_componentManagerTimer.Stop();
-      s_componentManagerTimer.IsEnabled = false;
+      // Stop the ticking timer before rebuilding so CreateRibbonPanel runs only once per timer.
+      ((DispatcherTimer)sender).Stop();
+      ((DispatcherTimer)sender).IsEnabled = false;
       CreateRibbonPanel();
     }
 
