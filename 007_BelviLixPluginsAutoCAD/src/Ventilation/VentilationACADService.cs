@@ -103,7 +103,12 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 						allHandles = magiCom.GetPackagePartList(handle);
 						allHandles.Add(handle);
 
-						JigglerUtils.Jigg(allHandles, position);
+						if (JigglerUtils.Jigg(allHandles, position) != JigglerUtils.JigglingResult.Retry)
+						{
+							magiCom.ErasePart(allHandles);
+							DeleteTempDatabase(airDevice);
+							return productCodeAll;
+						}
 
 						updatedXData = XmlSerializeUtils.SerializeObject(climateBeam);
 
@@ -226,7 +231,12 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 						}
 
 						allHandles.Add(handle);
-						JigglerUtils.Jigg(allHandles, position);
+						if (JigglerUtils.Jigg(allHandles, position) != JigglerUtils.JigglingResult.Retry)
+						{
+							magiCom.ErasePart(allHandles);
+							DeleteTempDatabase(airDevice);
+							return productCodeAll;
+						}
 
 						updatedXData = XmlSerializeUtils.SerializeObject(airDevice);
 
