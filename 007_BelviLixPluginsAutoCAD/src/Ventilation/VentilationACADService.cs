@@ -196,6 +196,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 							else
 							{
 								magiCom.ErasePart(allHandles);
+								DeleteTempDatabase(airDevice);
 								if (productsCreated == 0)
 								{
 									return null;
