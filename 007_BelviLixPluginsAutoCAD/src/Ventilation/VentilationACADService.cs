@@ -374,6 +374,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 				if (jigResult != JigglerUtils.JigglingResult.Retry)
 				{
 					magiCom.ErasePart(allHandles);
+					qpdManager.CloseDatabase();
 					return string.Empty;
 				}
 
@@ -382,11 +383,12 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 					CreateInfoTextForAirDevicePackage(package, installedHandle);
 				}
 
-				// The database is closed only on success; after an exception it stays open.
+				// The database is closed on success, on a cancelled placement and after an exception.
 				qpdManager.CloseDatabase();
 			}
 			catch (Exception)
 			{
+				qpdManager.CloseDatabase();
 				return string.Empty;
 			}
 
