@@ -610,12 +610,14 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 			string prodId = qdbService.FindRecordIDWithProductCode(silencer.ProductCodes[0].Value, silencer.Class);
 			if (prodId == string.Empty)
 			{
+				qdbService.CloseDB();
 				throw new Exception("Product could not be found from database.");
 			}
 
 			string variantId = qdbService.FindRecordIDWithProductCode(silencer.Variants[0].ProductCodes[0].Value, silencer.Class, isVariant: true);
 			if (variantId == string.Empty)
 			{
+				qdbService.CloseDB();
 				throw new Exception("Variant could not be found from database.");
 			}
 
@@ -626,6 +628,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 
 			qdbService.OpenTempDb(ref device);
 			qdbService.CopyAirDeviceRecords(ref device);
+			qdbService.CloseDB();
 
 			Application.DocumentManager.MdiActiveDocument.Editor.Command("-MAGIINSTALLNEWPRODUCT", device.QpdTempFileName, silencer.Class, prodId);
 
