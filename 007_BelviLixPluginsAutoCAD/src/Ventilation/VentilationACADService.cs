@@ -649,6 +649,8 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 
 		public override string InsertDuctAccessory(AirDevice ductAccessory, object viewConfig, bool oneInstanceOnly = false)
 		{
+			// A new accessory replaces nothing, even after a fan update that was not finished.
+			ProductToBeRemovedHandle = null;
 			return InsertAirDevice(ductAccessory, InsertMode.InsertForMcOnly, viewConfig);
 		}
 
@@ -914,9 +916,6 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 			}
 
 			string handle = handlesList.First();
-			// Stored before validation, so even a selection that is rejected below is remembered
-			// for removal.
-			ProductToBeRemovedHandle = handle;
 
 			if (string.IsNullOrEmpty(handle) || string.IsNullOrEmpty(customerData.XRecordApplicationName) ||
 				string.IsNullOrEmpty(customerData.XRecordVariableName))
@@ -957,6 +956,9 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 
 				return null;
 			}
+
+			// Stored only for a fan that passed the checks above, for removal on the next insert.
+			ProductToBeRemovedHandle = handle;
 
 			if (MagiComUtils.GetMagiComUtilsInstance().IsBelviLixLoaded(20151100, true))
 			{
@@ -1113,7 +1115,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 			// returns false.
 			bool retVal = false;
 			// The handle is remembered by SelectDuctFanForUpdate, so a fan picked for update is
-			// replaced on the next InsertForMcOnly insert.
+			// replaced on the next InsertForMcOnly insert; it is then forgotten.
 			if (!string.IsNullOrEmpty(ProductToBeRemovedHandle))
 			{
 				if (MagiComUtils.GetMagiComUtilsInstance().IsBelviLixLoaded(20151100, true))
@@ -1126,6 +1128,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 				{
 					ACADUtils.RemoveObject(ProductToBeRemovedHandle);
 				}
+				ProductToBeRemovedHandle = null;
 			}
 
 			return retVal;
