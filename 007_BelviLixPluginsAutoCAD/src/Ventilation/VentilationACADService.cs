@@ -1157,12 +1157,9 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 				// Example productCode = "XXX-000-030-500" diameter == 030 and height = 500.
 
 				int index = productCode.LastIndexOf("-");
-				// Drops everything from the last dash, then takes the text after the new last
-				// dash. Example: "XXX-000-030-500" becomes "XXX-000-030", which yields "030". A
-				// code with no dash throws on Substring with -1.
-				var cleanedupProductCode = productCode.Substring(0, index);
-				index = cleanedupProductCode.LastIndexOf("-");
-				return cleanedupProductCode.Substring(index + 1);
+				// The text after the last dash. Example: "XXX-000-030-500" yields "500". A code
+				// with no dash yields the whole code.
+				return productCode.Substring(index + 1);
 			}
 
 			return string.Empty;
