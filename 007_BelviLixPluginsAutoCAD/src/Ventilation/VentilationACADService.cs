@@ -1591,7 +1591,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 							varStr = item.Item + " : " + item.Value;
 						}
 
-						if (varStr.Length > MAX_USERVAR_LEN)
+						if (varStr.Length > MAX_USERVAR_LEN && item.Item.Length > 0)
 						{
 							// Attempt to shorten item name
 							int valLen = item.Value.Length;
@@ -1606,8 +1606,8 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 							{
 								maxNameLen = 1;
 							}
-							// Substring needs the item name to be at least maxNameLen characters
-							// long, otherwise it throws.
+							// A name that makes the text too long has at least maxNameLen
+							// characters, so Substring does not throw. An empty name is not cut.
 							varStr = itemName.Substring(0, maxNameLen) + "... : " + item.Value;
 						}
 
