@@ -1631,11 +1631,10 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 			}
 
 			int retVal = 0;
-			// The memory stream call ignores its return code, so only the temp file call can raise
-			// the failure below.
+			// Either call's return code other than 0 raises the failure below.
 			if (airDevice.QpdMemoryStream != null)
 			{
-				magiCom.AddDeviceToBelviLixProject(airDevice.QpdMemoryStream, airDevice.Class, userCode,
+				retVal = magiCom.AddDeviceToBelviLixProject(airDevice.QpdMemoryStream, airDevice.Class, userCode,
 					airDevice.ID, variantId);
 			}
 			else
