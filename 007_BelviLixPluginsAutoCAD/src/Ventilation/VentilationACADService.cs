@@ -259,8 +259,9 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 					// installs fall back to the DXF conversion path below.
 					if (MagiComUtils.GetMagiComUtilsInstance().IsBelviLixLoaded(20151100, true))
 					{
+						ObjectId lastObjId = ACADUtils.GetLastObjectId();
 						AutoCadCommandLine.MagiInsProd(airDevice.QpdTempFileName, airDevice.Class, airDevice.ID);
-						List<string> insertedHandles = GetHandlesOfInsertedProductVariants(airDevice);
+						List<string> insertedHandles = GetHandlesOfInsertedProductVariants(lastObjId, airDevice);
 						foreach (string productHandle in insertedHandles)
 						{
 							CustomerData customerSpecificData = CustomerData.CustomerSpecificData;
@@ -873,11 +874,11 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 			}
 		}
 
-		public List<string> GetHandlesOfInsertedProductVariants(AirDevice device)
+		public List<string> GetHandlesOfInsertedProductVariants(ObjectId lastObjectId, AirDevice device)
 		{
 			List<string> hands = new List<string>();
 			List<string> insertedProductHandles =
-				ACADUtils.GetInstalledObjectHandles(ACADUtils.GetLastObjectId());
+				ACADUtils.GetInstalledObjectHandles(lastObjectId);
 
 			if (insertedProductHandles == null || insertedProductHandles.Count == 0)
 			{
