@@ -3,9 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using BelviLix.Plugins.AutoCAD.Device;
 using BelviLix.Plugins.AutoCAD.Utils;
+using BelviLix.Plugins.AutoCAD.Ventilation;
 using BelviLix.Plugins.MagiCOM;
 using BelviLix.Plugins.Models;
 using BelviLix.Plugins.Models.Device;
+using BelviLix.Plugins.Models.Ventilation;
+using Autodesk.AutoCAD.DatabaseServices;
 using Xunit;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -19,8 +22,10 @@ namespace BelviLix.Tests
         private static List<string> OpenProject()
         {
             string project = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".EPJ");
-            File.WriteAllText(project, "<project version=\"20170000\"><part><attribute path=\"/part/type/define\">EWAPART_DUCT</attribute>"
-                + "<attribute path=\"/part/system/id\">7</attribute></part><part><attribute path=\"/part/type/define\">EWAPART_PIPE</attribute></part></project>");
+            File.WriteAllText(project, "<project version=\"20170000\">"
+                + "<part><attribute path=\"/part/type/define\">EWAPART_DUCT</attribute><attribute path=\"/part/system/id\">7</attribute></part>"
+                + "<part><attribute path=\"/part/type/define\">EWAPART_PIPE</attribute><attribute path=\"/part/productkey\">V</attribute></part>"
+                + "<part><attribute path=\"/part/productkey\">V</attribute></part></project>");
             Environment.SetEnvironmentVariable(MagiComUtils.ProjectVariable, project);
             MagiComUtils.GetMagiComUtilsInstance();
             return ACADUtils.GetAllObjectHandles();
@@ -50,5 +55,14 @@ namespace BelviLix.Tests
             Assert.Null(project.Devices[0].SystemID);
             Assert.True(validateSystems);
         }
+
+        [Fact]
+        public void InsertedProductIsFoundByAnyVariantKeyAmongTheNewParts()
+        {
+            var device = new AirDevice { Variants = new List<AirDeviceVariant> { new AirDeviceVariant { ID = "W" }, new AirDeviceVariant { ID = "V" } } };
+            ObjectId before = AcApp.DocumentManager.MdiActiveDocument.Database.GetObjectId(false, new Handle(Convert.ToInt64(Parts[1], 16)), 0);
+            Assert.Equal(new List<string> { Parts[2] }, new VentilationACADService().GetHandlesOfInsertedProductVariants(before, device));
+        }
+
     }
 }

@@ -889,9 +889,8 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 			foreach (string handle in insertedProductHandles)
 			{
 				string productKey = magiCom.GetPartAttribute<string>(handle, "/part/productkey");
-				// All, not Any: a handle is kept only when every variant of the device has this
-				// product key. With no variants, every handle matches.
-				if (device.Variants.All(v => v.ID == productKey))
+				// A handle is kept when one of the device's variants has this product key.
+				if (device.Variants.Any(v => v.ID == productKey))
 				{
 					hands.Add(handle);
 				}
