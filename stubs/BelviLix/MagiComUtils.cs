@@ -304,7 +304,7 @@ namespace BelviLix.Plugins.MagiCOM
             if (handle.Length > 0)
             {
                 Set(handle, ("/part/system/id", systemId), ("/part/qv_sizingflow/ls", airFlow), ("/part/normal/wcs", normal));
-                AddConnectionParts(handle, (systemId, "/part/qv_sizingflow/ls", airFlow), (coolingSystemId, "/part/p_heating/w", coolingPower), (heatingSystemId, "/part/p_heating/w", heatingPower));
+                AddConnectionParts(handle, (systemId, "/part/qv_sizingflow/ls", airFlow), (coolingSystemId, "/part/p_cooling/w", coolingPower), (heatingSystemId, "/part/p_heating/w", heatingPower));
             }
             return handle;
         }
@@ -317,7 +317,7 @@ namespace BelviLix.Plugins.MagiCOM
             if (handle.Length > 0)
             {
                 Set(handle, ("/part/system/id", systemId), ("/part/qv_sizingflow/ls", airFlow), ("/part/normal/wcs", normal), ("/part/options", string.Join(";", options)));
-                AddConnectionParts(handle, (ventilationSystemId, "/part/qv_sizingflow/ls", airFlow), (coolingSystemId, "/part/p_heating/w", coolingPower), (heatingSystemId, "/part/p_heating/w", heatingPower));
+                AddConnectionParts(handle, (ventilationSystemId, "/part/qv_sizingflow/ls", airFlow), (coolingSystemId, "/part/p_cooling/w", coolingPower), (heatingSystemId, "/part/p_heating/w", heatingPower));
             }
             return handle;
         }

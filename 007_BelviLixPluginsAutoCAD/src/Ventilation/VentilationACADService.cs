@@ -1195,8 +1195,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 							belviLixProjSystems.Find(system => system.ID == partSystemId);
 
 						// Inside the wet-section system type, pipe system type 4 carries heating
-						// and type 2 carries cooling. Both powers are read from the same heating
-						// attribute.
+						// and type 2 carries cooling, each read from its own power attribute.
 						const int WET_SECTION_PIPE_SYSTEM = 4;
 						const int CHILLED_WATER_SECTION_PIPE_SYSTEM = 2;
 						// Find returns null for a part whose system id is not among the
@@ -1216,7 +1215,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 								(Utils.PipeSystemType)CHILLED_WATER_SECTION_PIPE_SYSTEM)
 							{
 								climateBeamVariant.CoolingPower =
-									magiCom.GetPartAttribute<double>(partHandle, "/part/p_heating/w", 0d);
+									magiCom.GetPartAttribute<double>(partHandle, "/part/p_cooling/w", 0d);
 								climateBeamVariant.CoolingSystem = belviLixProjSystem;
 							}
 						}
