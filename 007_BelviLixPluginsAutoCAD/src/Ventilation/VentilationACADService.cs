@@ -1199,8 +1199,12 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 						const int WET_SECTION_PIPE_SYSTEM = 4;
 						const int CHILLED_WATER_SECTION_PIPE_SYSTEM = 2;
 						// Find returns null for a part whose system id is not among the
-						// ventilation or piping systems, and this dereference then throws.
-						// GetAirDevice catches that and returns null.
+						// ventilation or piping systems; such a part is skipped.
+						if (belviLixProjSystem == null)
+						{
+							continue;
+						}
+
 						if (belviLixProjSystem.SystemTypeID == (MagiDefines.EWA_SystemType)WET_SECTIION_SYSTEM)
 						{
 							if (belviLixProjSystem.PipeSystemType ==
