@@ -228,7 +228,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
         public override void CommandInsertRoofHoodPackage(Version pluginVersion, List<BelviLixProjectSystem> systems = null)
         {
             InitializeApp();
-                base.CommandInsertRoofHoodPackage(pluginVersion, AutoCadSystemsService.GetVentilationSystems());
+                base.CommandInsertRoofHoodPackage(pluginVersion, systems ?? AutoCadSystemsService.GetVentilationSystems());
         }
 
         public override void CommandInsertSilencer(Version pluginVersion)
