@@ -77,7 +77,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
            
             // Room commands require the host add-on to be loaded.
             InitializeApp(true);
-            base.EditRoom(pluginVersion, selType, roomHeight, viewConfig, systemsSelectionAllowanceFunc, singleOnly, allowedRoomShapes, false);
+            base.EditRoom(pluginVersion, selType, roomHeight, viewConfig, systemsSelectionAllowanceFunc, singleOnly, allowedRoomShapes, showErrorMessageForDisallowedShapes);
         }
 
         public override void ViewRoomAirDistribution(Version pluginVersion, RoomSelectionType selType, double roomHeight, Func<List<BelviLix.Plugins.Models.Spaces.ProductInstance>, object[]> systemsSelectionAllowanceFunc = null)
