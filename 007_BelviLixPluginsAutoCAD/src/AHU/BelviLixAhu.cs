@@ -110,6 +110,7 @@ namespace BelviLix.Plugins.AutoCAD.AHU
                 return false;
             }
 
+            var currentCeltScale = ACADUtils.GetCeltScale();
             try
             {
                 MagiComUtils magiComUtils = BelviLix.Plugins.MagiCOM.MagiComUtils.GetMagiComUtilsInstance();
@@ -122,10 +123,8 @@ namespace BelviLix.Plugins.AutoCAD.AHU
 
                 var packageList = magiComUtils.GetPackagePartList(base.Handle);
 
-                var currentCeltScale = ACADUtils.GetCeltScale();
                 // Line type scale is forced to 100 while zones are created so the Hidden line type
-                // is applied at that scale, then restored afterwards; an exception skips the
-                // restore and leaves the scale at 100.
+                // is applied at that scale, then restored afterwards, after an exception too.
                 ACADUtils.SetCeltScale(100);
 
                 foreach (var zone in base.MaintenanceZones)
@@ -170,6 +169,7 @@ namespace BelviLix.Plugins.AutoCAD.AHU
             }
             catch (Exception)
             {
+                ACADUtils.SetCeltScale(currentCeltScale);
                 MessageBox.Show("Error occured in showing maintenance zones.", CustomerData.ApplicationName);
                 return false;
             }
