@@ -74,11 +74,13 @@ namespace BelviLix.Plugins.AutoCAD.Piping
         CreateTempDatabase(ref pump);
         AutoCadCommandLine.MagiInsProd(pump.QpdTempFileName, pump.Class, pump.GetSelectedVariant().ID);
         productCode = pump.GetSelectedVariant().GetProductCodeAll();
-        // Skipped if the insert throws, and the method then returns null.
+        // If a step throws, the catch closes and deletes it, and the method then returns null.
         qpdManager.DeleteDB(pump.QpdTempFileName);
       }
       catch (Exception e)
       {
+        qpdManager?.CloseDB();
+        qpdManager?.DeleteDB(pump.QpdTempFileName);
         MessageBox.Show("Cannot insert pump to BelviLix project." + Environment.NewLine + e.Message,
           "Pump insert operation", MessageBoxButton.OK, MessageBoxImage.Hand);
       }
