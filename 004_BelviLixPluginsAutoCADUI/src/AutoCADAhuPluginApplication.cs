@@ -213,8 +213,8 @@ namespace BelviLix.Plugins.AutoCAD.UI
         }
 
         /// <summary>
-        /// Returns true only when the dialog was confirmed. The view model is disposed only on the
-        /// false path.
+        /// Returns true only when the dialog was confirmed. The view model is disposed on both
+        /// paths.
         /// </summary>
         public override bool OpenUpdateDialog(List<PluginAhu> originalAhus, AhuProject projectOut, CustomerData customerData)
         {
@@ -248,15 +248,15 @@ namespace BelviLix.Plugins.AutoCAD.UI
                     // Children are always removed, even when nothing was replaced, so
                     // InstallProducts can recreate them.
                     originalAhu.RemoveChildren(true);
-                    // Only the first edited unit's action is checked, so a Remove on it removes
-                    // every original unit.
-                    if (projectOut.Ahus[0].UpdateAction == UpdateActions.Remove)
+                    // An original unit is removed when its paired edited unit is marked Remove.
+                    if (changedAhu.UpdateAction == UpdateActions.Remove)
                     {
                         originalAhu.Remove();
                     }
                 }
                 //install product
                 InstallProducts(viewModel.AhusAndComponentsVM, InstallViewMode.Update);
+                viewModel.Dispose();
                 return true;
             }
 

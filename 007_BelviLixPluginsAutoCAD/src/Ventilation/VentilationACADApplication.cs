@@ -77,7 +77,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
            
             // Room commands require the host add-on to be loaded.
             InitializeApp(true);
-            base.EditRoom(pluginVersion, selType, roomHeight, viewConfig, systemsSelectionAllowanceFunc, singleOnly, allowedRoomShapes, false);
+            base.EditRoom(pluginVersion, selType, roomHeight, viewConfig, systemsSelectionAllowanceFunc, singleOnly, allowedRoomShapes, showErrorMessageForDisallowedShapes);
         }
 
         public override void ViewRoomAirDistribution(Version pluginVersion, RoomSelectionType selType, double roomHeight, Func<List<BelviLix.Plugins.Models.Spaces.ProductInstance>, object[]> systemsSelectionAllowanceFunc = null)
@@ -228,7 +228,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
         public override void CommandInsertRoofHoodPackage(Version pluginVersion, List<BelviLixProjectSystem> systems = null)
         {
             InitializeApp();
-                base.CommandInsertRoofHoodPackage(pluginVersion, AutoCadSystemsService.GetVentilationSystems());
+                base.CommandInsertRoofHoodPackage(pluginVersion, systems ?? AutoCadSystemsService.GetVentilationSystems());
         }
 
         public override void CommandInsertSilencer(Version pluginVersion)

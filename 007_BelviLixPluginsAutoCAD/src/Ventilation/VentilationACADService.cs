@@ -103,7 +103,12 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 						allHandles = magiCom.GetPackagePartList(handle);
 						allHandles.Add(handle);
 
-						JigglerUtils.Jigg(allHandles, position);
+						if (JigglerUtils.Jigg(allHandles, position) != JigglerUtils.JigglingResult.Retry)
+						{
+							magiCom.ErasePart(allHandles);
+							DeleteTempDatabase(airDevice);
+							return productCodeAll;
+						}
 
 						updatedXData = XmlSerializeUtils.SerializeObject(climateBeam);
 
@@ -191,6 +196,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 							else
 							{
 								magiCom.ErasePart(allHandles);
+								DeleteTempDatabase(airDevice);
 								if (productsCreated == 0)
 								{
 									return null;
@@ -226,7 +232,12 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 						}
 
 						allHandles.Add(handle);
-						JigglerUtils.Jigg(allHandles, position);
+						if (JigglerUtils.Jigg(allHandles, position) != JigglerUtils.JigglingResult.Retry)
+						{
+							magiCom.ErasePart(allHandles);
+							DeleteTempDatabase(airDevice);
+							return productCodeAll;
+						}
 
 						updatedXData = XmlSerializeUtils.SerializeObject(airDevice);
 
@@ -248,8 +259,9 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 					// installs fall back to the DXF conversion path below.
 					if (MagiComUtils.GetMagiComUtilsInstance().IsBelviLixLoaded(20151100, true))
 					{
+						ObjectId lastObjId = ACADUtils.GetLastObjectId();
 						AutoCadCommandLine.MagiInsProd(airDevice.QpdTempFileName, airDevice.Class, airDevice.ID);
-						List<string> insertedHandles = GetHandlesOfInsertedProductVariants(airDevice);
+						List<string> insertedHandles = GetHandlesOfInsertedProductVariants(lastObjId, airDevice);
 						foreach (string productHandle in insertedHandles)
 						{
 							CustomerData customerSpecificData = CustomerData.CustomerSpecificData;
@@ -363,6 +375,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 				if (jigResult != JigglerUtils.JigglingResult.Retry)
 				{
 					magiCom.ErasePart(allHandles);
+					qpdManager.CloseDatabase();
 					return string.Empty;
 				}
 
@@ -371,11 +384,12 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 					CreateInfoTextForAirDevicePackage(package, installedHandle);
 				}
 
-				// The database is closed only on success; after an exception it stays open.
+				// The database is closed on success, on a cancelled placement and after an exception.
 				qpdManager.CloseDatabase();
 			}
 			catch (Exception)
 			{
+				qpdManager.CloseDatabase();
 				return string.Empty;
 			}
 
@@ -597,12 +611,14 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 			string prodId = qdbService.FindRecordIDWithProductCode(silencer.ProductCodes[0].Value, silencer.Class);
 			if (prodId == string.Empty)
 			{
+				qdbService.CloseDB();
 				throw new Exception("Product could not be found from database.");
 			}
 
 			string variantId = qdbService.FindRecordIDWithProductCode(silencer.Variants[0].ProductCodes[0].Value, silencer.Class, isVariant: true);
 			if (variantId == string.Empty)
 			{
+				qdbService.CloseDB();
 				throw new Exception("Variant could not be found from database.");
 			}
 
@@ -613,6 +629,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 
 			qdbService.OpenTempDb(ref device);
 			qdbService.CopyAirDeviceRecords(ref device);
+			qdbService.CloseDB();
 
 			Application.DocumentManager.MdiActiveDocument.Editor.Command("-MAGIINSTALLNEWPRODUCT", device.QpdTempFileName, silencer.Class, prodId);
 
@@ -633,6 +650,8 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 
 		public override string InsertDuctAccessory(AirDevice ductAccessory, object viewConfig, bool oneInstanceOnly = false)
 		{
+			// A new accessory replaces nothing, even after a fan update that was not finished.
+			ProductToBeRemovedHandle = null;
 			return InsertAirDevice(ductAccessory, InsertMode.InsertForMcOnly, viewConfig);
 		}
 
@@ -855,11 +874,11 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 			}
 		}
 
-		public List<string> GetHandlesOfInsertedProductVariants(AirDevice device)
+		public List<string> GetHandlesOfInsertedProductVariants(ObjectId lastObjectId, AirDevice device)
 		{
 			List<string> hands = new List<string>();
 			List<string> insertedProductHandles =
-				ACADUtils.GetInstalledObjectHandles(ACADUtils.GetLastObjectId());
+				ACADUtils.GetInstalledObjectHandles(lastObjectId);
 
 			if (insertedProductHandles == null || insertedProductHandles.Count == 0)
 			{
@@ -870,9 +889,8 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 			foreach (string handle in insertedProductHandles)
 			{
 				string productKey = magiCom.GetPartAttribute<string>(handle, "/part/productkey");
-				// All, not Any: a handle is kept only when every variant of the device has this
-				// product key. With no variants, every handle matches.
-				if (device.Variants.All(v => v.ID == productKey))
+				// A handle is kept when one of the device's variants has this product key.
+				if (device.Variants.Any(v => v.ID == productKey))
 				{
 					hands.Add(handle);
 				}
@@ -898,9 +916,6 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 			}
 
 			string handle = handlesList.First();
-			// Stored before validation, so even a selection that is rejected below is remembered
-			// for removal.
-			ProductToBeRemovedHandle = handle;
 
 			if (string.IsNullOrEmpty(handle) || string.IsNullOrEmpty(customerData.XRecordApplicationName) ||
 				string.IsNullOrEmpty(customerData.XRecordVariableName))
@@ -941,6 +956,9 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 
 				return null;
 			}
+
+			// Stored only for a fan that passed the checks above, for removal on the next insert.
+			ProductToBeRemovedHandle = handle;
 
 			if (MagiComUtils.GetMagiComUtilsInstance().IsBelviLixLoaded(20151100, true))
 			{
@@ -1097,7 +1115,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 			// returns false.
 			bool retVal = false;
 			// The handle is remembered by SelectDuctFanForUpdate, so a fan picked for update is
-			// replaced on the next InsertForMcOnly insert.
+			// replaced on the next InsertForMcOnly insert; it is then forgotten.
 			if (!string.IsNullOrEmpty(ProductToBeRemovedHandle))
 			{
 				if (MagiComUtils.GetMagiComUtilsInstance().IsBelviLixLoaded(20151100, true))
@@ -1110,6 +1128,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 				{
 					ACADUtils.RemoveObject(ProductToBeRemovedHandle);
 				}
+				ProductToBeRemovedHandle = null;
 			}
 
 			return retVal;
@@ -1138,12 +1157,9 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 				// Example productCode = "XXX-000-030-500" diameter == 030 and height = 500.
 
 				int index = productCode.LastIndexOf("-");
-				// Drops everything from the last dash, then takes the text after the new last
-				// dash. Example: "XXX-000-030-500" becomes "XXX-000-030", which yields "030". A
-				// code with no dash throws on Substring with -1.
-				var cleanedupProductCode = productCode.Substring(0, index);
-				index = cleanedupProductCode.LastIndexOf("-");
-				return cleanedupProductCode.Substring(index + 1);
+				// The text after the last dash. Example: "XXX-000-030-500" yields "500". A code
+				// with no dash yields the whole code.
+				return productCode.Substring(index + 1);
 			}
 
 			return string.Empty;
@@ -1179,13 +1195,16 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 							belviLixProjSystems.Find(system => system.ID == partSystemId);
 
 						// Inside the wet-section system type, pipe system type 4 carries heating
-						// and type 2 carries cooling. Both powers are read from the same heating
-						// attribute.
+						// and type 2 carries cooling, each read from its own power attribute.
 						const int WET_SECTION_PIPE_SYSTEM = 4;
 						const int CHILLED_WATER_SECTION_PIPE_SYSTEM = 2;
 						// Find returns null for a part whose system id is not among the
-						// ventilation or piping systems, and this dereference then throws.
-						// GetAirDevice catches that and returns null.
+						// ventilation or piping systems; such a part is skipped.
+						if (belviLixProjSystem == null)
+						{
+							continue;
+						}
+
 						if (belviLixProjSystem.SystemTypeID == (MagiDefines.EWA_SystemType)WET_SECTIION_SYSTEM)
 						{
 							if (belviLixProjSystem.PipeSystemType ==
@@ -1200,7 +1219,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 								(Utils.PipeSystemType)CHILLED_WATER_SECTION_PIPE_SYSTEM)
 							{
 								climateBeamVariant.CoolingPower =
-									magiCom.GetPartAttribute<double>(partHandle, "/part/p_heating/w", 0d);
+									magiCom.GetPartAttribute<double>(partHandle, "/part/p_cooling/w", 0d);
 								climateBeamVariant.CoolingSystem = belviLixProjSystem;
 							}
 						}
@@ -1575,7 +1594,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 							varStr = item.Item + " : " + item.Value;
 						}
 
-						if (varStr.Length > MAX_USERVAR_LEN)
+						if (varStr.Length > MAX_USERVAR_LEN && item.Item.Length > 0)
 						{
 							// Attempt to shorten item name
 							int valLen = item.Value.Length;
@@ -1590,8 +1609,8 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 							{
 								maxNameLen = 1;
 							}
-							// Substring needs the item name to be at least maxNameLen characters
-							// long, otherwise it throws.
+							// A name that makes the text too long has at least maxNameLen
+							// characters, so Substring does not throw. An empty name is not cut.
 							varStr = itemName.Substring(0, maxNameLen) + "... : " + item.Value;
 						}
 
@@ -1615,11 +1634,10 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 			}
 
 			int retVal = 0;
-			// The memory stream call ignores its return code, so only the temp file call can raise
-			// the failure below.
+			// Either call's return code other than 0 raises the failure below.
 			if (airDevice.QpdMemoryStream != null)
 			{
-				magiCom.AddDeviceToBelviLixProject(airDevice.QpdMemoryStream, airDevice.Class, userCode,
+				retVal = magiCom.AddDeviceToBelviLixProject(airDevice.QpdMemoryStream, airDevice.Class, userCode,
 					airDevice.ID, variantId);
 			}
 			else
