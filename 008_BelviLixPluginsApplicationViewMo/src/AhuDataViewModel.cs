@@ -48,8 +48,8 @@ namespace BelviLix.Plugins.Application.ViewModels
 
         /// <summary>
         /// Rebuilt on every read. A url document shows its link, a pdf document with its file shows
-        /// Open, and every document's ID becomes its description. Properties whose Visibility is "true" in
-        /// any case come first, then all documents.
+        /// Open, and every document's ID becomes its description. Properties whose Visibility is
+        /// "true" in any case come first, then all documents.
         /// </summary>
         public ModelProperties AhuData
         {
