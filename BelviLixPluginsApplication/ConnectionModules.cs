@@ -45,12 +45,9 @@ namespace BelviLix.Plugins.Application.ConnectionModule
                 return null;
             }
             AhuProject projectOut = AhuProject.ConvertXmlToProject(xmlFile, null, knownTypes, customerData);
-            foreach (PluginAhu ahu in projectOut.Ahus)
+            if (projectIn.Ahus.Count > 0)
             {
-                if (projectIn.Ahus.Count > 0)
-                {
-                    ahu.CopyConnectionSystems(projectIn.Ahus[0]);
-                }
+                projectOut.Ahus.ForEach(ahu => ahu.CopyConnectionSystems(projectIn.Ahus[0]));
             }
             return projectOut;
         }
