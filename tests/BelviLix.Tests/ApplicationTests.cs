@@ -35,7 +35,7 @@ namespace BelviLix.Tests
         [Fact]
         public void PluginImageIsReadAtStartWithTheReaderShippedBesideThePlugin()
         {
-            string folder = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "BelviLix.Tests"), "009_BelviLix");
+            string folder = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "BelviLix.Tests"), "BelviLix.Plugins.AutoCAD.Obrevel");
             Assembly plugin = Assembly.LoadFrom(Path.Combine(folder, "BelviLix.Plugins.AutoCAD.Obrevel.dll"));
             RuntimeHelpers.RunClassConstructor(typeof(PluginApplication).TypeHandle);
             PropertyInfo logo = plugin.GetType("BelviLix.Plugins.AutoCAD.Obrevel.Properties.Resources").GetProperty("Obrevel", BindingFlags.Static | BindingFlags.NonPublic);
