@@ -120,10 +120,10 @@ namespace BelviLix.PluginManager.PluginManagerLib
             RegistryKey regKey = Registry.LocalMachine.OpenSubKey(key);
             if (regKey != null)
             {
-                string version = regKey.GetValue(name, string.Empty) as string;
+                string guid = regKey.GetValue(name, string.Empty) as string;
                 regKey.Close();
 
-                return version;
+                return guid;
             }
 
             return string.Empty;
