@@ -319,13 +319,13 @@ namespace BelviLix.PluginManager.PluginManagerLib
             return String.Empty;
         }
 
-        private Boolean DisciplineMatch(IList<String> list)
+        private Boolean DisciplineMatch(IList<String> packDisciplines)
         {
             Boolean matched = false;
             
-            if (list == null)
+            if (packDisciplines == null)
             {
-                list = new List<string>();
+                packDisciplines = new List<string>();
             }
             if (Disciplines == null)
             {
@@ -333,7 +333,7 @@ namespace BelviLix.PluginManager.PluginManagerLib
             }
 
             // no defined disciplines -> all match
-            if (list.Count == 0)
+            if (packDisciplines.Count == 0)
             {
 
                 // this is a set for all disciplines
@@ -350,9 +350,9 @@ namespace BelviLix.PluginManager.PluginManagerLib
             }
             else
             {
-                foreach (String s in list)
+                foreach (String discipline in packDisciplines)
                 {
-                    if (Disciplines.Contains(s))
+                    if (Disciplines.Contains(discipline))
                     {
                         matched = true;
                         break;
