@@ -11,8 +11,7 @@ namespace BelviLix.PluginManager.PluginManagerLib
         {
             string yearAndUr = string.Empty;
 
-            string key = @"SOFTWARE\Welvidor Oy\BelviLix";
-            RegistryKey regKey = Registry.LocalMachine.OpenSubKey(key);
+            RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Welvidor Oy\BelviLix");
 
             if (regKey != null)
             {
