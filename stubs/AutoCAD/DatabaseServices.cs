@@ -129,7 +129,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     continue;
                 }
                 Entity e = section != "ENTITIES" ? null : type == "LINE" ? new Line(P(10), P(11))
-                    : type == "3DFACE" ? new Face(P(10), P(11), P(12), P(13), true, true, true, true) : (Entity)null;
+                    : type == "3DFACE" ? new Face(P(10), P(11), P(12), P(13), true, true, true, true) : null;
                 if (e != null)
                 {
                     e.Layer = values.TryGetValue(8, out string layer) ? layer : "0";
