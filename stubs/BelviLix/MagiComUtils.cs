@@ -80,8 +80,8 @@ namespace BelviLix.Plugins.MagiCOM
             {
                 var attributes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 ReadAttributes(element, attributes);
-                double[] p = Numbers(attributes, "/part/position/wcs") ?? new double[3], d = Numbers(attributes, "/part/direction/wcs") ?? new double[] { 1, 0, 0 };
-                string handle = NewPart(new Point3d(p[0], p[1], p[2]), new Vector3d(d[0], d[1], d[2]), "0");
+                double[] position = Numbers(attributes, "/part/position/wcs") ?? new double[3], direction = Numbers(attributes, "/part/direction/wcs") ?? new double[] { 1, 0, 0 };
+                string handle = NewPart(new Point3d(position[0], position[1], position[2]), new Vector3d(direction[0], direction[1], direction[2]), "0");
                 ReadAttributes(element, parts[handle].Attributes);
                 handles[(string)element.Attribute("name") ?? handle] = handle;
             }
@@ -365,7 +365,7 @@ namespace BelviLix.Plugins.MagiCOM
             for (int i = 0; i < connections.Count; i++)
             {
                 IBelviLixConnectionStub stub = connections[i];
-                string c = "/part/connection[" + i + "]/";
+                string prefix = "/part/connection[" + i + "]/";
                 // A connection that stands on a duct is joined to it.
                 string duct = DuctAt(P(stub.Position));
                 parts[handle].Connections.Add(duct ?? string.Empty);
@@ -373,9 +373,9 @@ namespace BelviLix.Plugins.MagiCOM
                 {
                     parts[duct].Connections.Add(handle);
                 }
-                Set(handle, (c + "id", stub.Id), (c + "position/wcs", stub.Position), (c + "direction/wcs", stub.Direction), (c + "normal/wcs", stub.Normal),
-                    (c + "system/type/id", (int)stub.SysType), (c + "ductsize/shape/id", stub.ShapeID), (c + "ductsize/diameter", stub.Diameter),
-                    (c + "ductsize/width", stub.Width), (c + "ductsize/height", stub.Height));
+                Set(handle, (prefix + "id", stub.Id), (prefix + "position/wcs", stub.Position), (prefix + "direction/wcs", stub.Direction), (prefix + "normal/wcs", stub.Normal),
+                    (prefix + "system/type/id", (int)stub.SysType), (prefix + "ductsize/shape/id", stub.ShapeID), (prefix + "ductsize/diameter", stub.Diameter),
+                    (prefix + "ductsize/width", stub.Width), (prefix + "ductsize/height", stub.Height));
             }
             return handle;
         }
