@@ -65,8 +65,8 @@ namespace BelviLix.Plugins.QPD
             var dxf = new StringBuilder("0\nSECTION\n2\nENTITIES\n");
             foreach (XElement box in model.Elements("box"))
             {
-                double[] o = Numbers(box, "position"), s = Numbers(box, "size");
-                double[][] corners = Enumerable.Range(0, 8).Select(i => new[] { o[0] + (i & 1) * s[0], o[1] + (i >> 1 & 1) * s[1], o[2] + (i >> 2) * s[2] }).ToArray();
+                double[] origin = Numbers(box, "position"), size = Numbers(box, "size");
+                double[][] corners = Enumerable.Range(0, 8).Select(i => new[] { origin[0] + (i & 1) * size[0], origin[1] + (i >> 1 & 1) * size[1], origin[2] + (i >> 2) * size[2] }).ToArray();
                 foreach (int a in Enumerable.Range(0, 8))
                 {
                     foreach (int b in new[] { a | 1, a | 2, a | 4 }.Where(b => b != a))
