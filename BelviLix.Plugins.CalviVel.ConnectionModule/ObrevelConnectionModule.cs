@@ -190,14 +190,14 @@ namespace BelviLix.Plugins.CalviVel.ConnectionModule
 				foreach (var variant in fan.Variants)
 				{
 					List<String> accessoryStrings = new List<String>();
-					var additionalPropertyPS1 = variant.AdditionalProperties.Find(p => p.Item.ToUpper().Contains("SYS Item Number".ToUpper()));
-					if (additionalPropertyPS1 != null)
+					var itemNumberProperty = variant.AdditionalProperties.Find(p => p.Item.ToUpper().Contains("SYS Item Number".ToUpper()));
+					if (itemNumberProperty != null)
 					{
 						// Substring(4) assumes the text is "SYS" plus one separator character,
 						// e.g. "SYS Item Number" becomes "Item Number".
-						additionalPropertyPS1.Item =  additionalPropertyPS1.Item.StartsWith("SYS") ? additionalPropertyPS1.Item.Substring(4) : additionalPropertyPS1.Item;
-						fan.FanDescription = additionalPropertyPS1.Item + " : " + additionalPropertyPS1.Value;
-						variant.AdditionalProperties.Remove(additionalPropertyPS1);
+						itemNumberProperty.Item =  itemNumberProperty.Item.StartsWith("SYS") ? itemNumberProperty.Item.Substring(4) : itemNumberProperty.Item;
+						fan.FanDescription = itemNumberProperty.Item + " : " + itemNumberProperty.Value;
+						variant.AdditionalProperties.Remove(itemNumberProperty);
 
 						var additionalPropertyInfo = variant.AdditionalProperties.Find(p => p.Item.ToUpper().Contains("SYS Accessories".ToUpper()));
 						if (additionalPropertyInfo != null)
@@ -211,21 +211,21 @@ namespace BelviLix.Plugins.CalviVel.ConnectionModule
 							for (int i = 0; i < accessoryArray.Length; i++)
 							{
 
-								string[] iteemSplitter = accessoryArray[i].Split(new string[] { "_" }, StringSplitOptions.None);
+								string[] accessoryParts = accessoryArray[i].Split(new string[] { "_" }, StringSplitOptions.None);
 								string newString = string.Empty;
 								string carryOver = string.Empty;
 
 								// Each underscore-separated part is cut at its first space.
 								// Example: "AB_CD x" becomes "AB_CD".
-								for (int ix = 0; ix < iteemSplitter.Length; ix++)
+								for (int ix = 0; ix < accessoryParts.Length; ix++)
 								{
-									newString = newString + iteemSplitter[ix];
+									newString = newString + accessoryParts[ix];
 
 									if (newString.Contains(" "))
 									{
 										newString = newString.Substring(0, newString.IndexOf(" ", StringComparison.Ordinal));
 									}
-									if (ix < iteemSplitter.Length - 1)
+									if (ix < accessoryParts.Length - 1)
 									{
 										newString = newString + "_" ;
 									}
@@ -265,12 +265,12 @@ namespace BelviLix.Plugins.CalviVel.ConnectionModule
 							}
 
 
-							int ps = 1;
+							int lineNumber = 1;
 							foreach (var accessoryString in accessoryStrings)
 							{
 								// At most four accessory lines are kept; any further lines are
 								// dropped.
-								if (ps <= 4)
+								if (lineNumber <= 4)
 								{
 									variant.AdditionalProperties.Add(new KeyValueItem()
 									{
@@ -281,7 +281,7 @@ namespace BelviLix.Plugins.CalviVel.ConnectionModule
 										Visible = true
 									});
 								}
-								ps++;
+								lineNumber++;
 							}
 
 							variant.AdditionalProperties.Remove(additionalPropertyInfo);
