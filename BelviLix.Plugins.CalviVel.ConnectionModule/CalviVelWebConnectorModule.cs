@@ -203,7 +203,7 @@ namespace BelviLix.Plugins.CalviVel.ConnectionModule
                 // An empty argument is passed when the server invokes; otherwise "Continue" is
                 // passed to the UI process.
                 var continueExceptionValue = customerData.ServerInvokes ? string.Empty : "Continue";
-                var process = new ProcessStartInfo
+                var startInfo = new ProcessStartInfo
                 {
                     CreateNoWindow = false,
                     UseShellExecute = false,
@@ -218,7 +218,7 @@ namespace BelviLix.Plugins.CalviVel.ConnectionModule
                     // The calling thread blocks, polling every 500 ms, until the UI process exits.
                     // Exit code 1 means success. Launch errors are swallowed and leave retVal
                     // false.
-                    using (var exeProcess = Process.Start(process))
+                    using (var exeProcess = Process.Start(startInfo))
                     {
                         while (!exeProcess.HasExited)
                         {

@@ -78,7 +78,7 @@ namespace BelviLix.Plugins.CalviVel.ConnectionModule
 				Directory.CreateDirectory(Path.GetDirectoryName(tempFolder) ?? string.Empty);
 
 				var continueExceptionValue = customerData.ServerInvokes ? string.Empty : "Continue";
-				var process = new ProcessStartInfo
+				var startInfo = new ProcessStartInfo
 				{
 					CreateNoWindow = false,
 					UseShellExecute = false,
@@ -99,7 +99,7 @@ namespace BelviLix.Plugins.CalviVel.ConnectionModule
 								"\""
 				};
 
-				using (var exeProcess = Process.Start(process))
+				using (var exeProcess = Process.Start(startInfo))
 				{
 					while (exeProcess != null && !exeProcess.HasExited)
 					{
