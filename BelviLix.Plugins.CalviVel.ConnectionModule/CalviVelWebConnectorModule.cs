@@ -355,8 +355,8 @@ namespace BelviLix.Plugins.CalviVel.ConnectionModule
         {
             var xRoot = XDocument.Load(xmlFile).Root;
             // Only direct children of the root are checked, and the name match ignores case.
-            XElement _ahu = xRoot?.Elements().FirstOrDefault(e => e.Name.ToString().ToLower() == "ahu");
-            return _ahu != null;
+            XElement ahu = xRoot?.Elements().FirstOrDefault(e => e.Name.ToString().ToLower() == "ahu");
+            return ahu != null;
         }
     }
 }
