@@ -373,10 +373,10 @@ namespace BelviLix.Plugins.CalviVel.ConnectionModule
 			return deviceTypeElement?.Value;
 		}
 
-		private string GetBase64EncodedGeometryModel(string model)
+		private string GetBase64EncodedGeometryModel(string modelPath)
 		{
 			var memStream = new MemoryStream();
-			using (var sourceStream = File.OpenRead(model))
+			using (var sourceStream = File.OpenRead(modelPath))
 			{
 				// Copy source file from disc to memory.
 				sourceStream.CopyTo(memStream);
