@@ -257,20 +257,20 @@ namespace BelviLix.Plugins.AutoCAD.AHU
             {
                 Dictionary<string, string> parameters = new Dictionary<string, string>();
                 var parts = MagiComUtils.GetMagiComUtilsInstance().FindParts("BelviLix Component", "MAGIPathwayDevice", parameters);
-                foreach (var o in parts)
+                foreach (var partHandle in parts)
                 {
                     // A component is a child of this unit when its parent attribute equals this
                     // unit's handle.
-                    if (MagiComUtils.GetMagiComUtilsInstance().GetPartAttribute<string>(o, ParentAhuAttributeName) == Handle)
+                    if (MagiComUtils.GetMagiComUtilsInstance().GetPartAttribute<string>(partHandle, ParentAhuAttributeName) == Handle)
                     {
-                        BelviLixAhuComponent ahu = BelviLixAhuComponent.CreateAhu(BaseBelviLixAhu.ReadAhu(o, CustomerData));
+                        BelviLixAhuComponent ahu = BelviLixAhuComponent.CreateAhu(BaseBelviLixAhu.ReadAhu(partHandle, CustomerData));
                         ahu.CustomerData = CustomerData;
 
                         // A component read without a stored handle takes the handle of the part it
                         // was read from.
                         if (ahu.Handle == string.Empty)
                         {
-                            ahu.Handle = o;
+                            ahu.Handle = partHandle;
                         }
 
                         ahu.Position = MagiComUtils.GetMagiComUtilsInstance().GetPartAttribute<Point3D>(ahu.Handle, "/part/position/wcs");
@@ -328,10 +328,9 @@ namespace BelviLix.Plugins.AutoCAD.AHU
             return JSonSerializeUtils.SerializeObject(this);
         }
 
-        internal static BelviLixAhu CreateAhu(string obj_data)
+        internal static BelviLixAhu CreateAhu(string objData)
         {
-            BelviLixAhu _belvilix_ahu = JSonSerializeUtils.DeserializeObject<BelviLixAhu>(obj_data);
-            return _belvilix_ahu;
+            return JSonSerializeUtils.DeserializeObject<BelviLixAhu>(objData);
         }
 
         protected override bool InstallToDrw(bool move, bool convertUCS = true)
