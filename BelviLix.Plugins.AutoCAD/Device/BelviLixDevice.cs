@@ -57,9 +57,9 @@ namespace BelviLix.Plugins.AutoCAD.Device
       /// </summary>
       public new static List<Type> GetKnownTypes()
       {
-         List<Type> dervied_types = BaseBelviLixDevice.GetKnownTypes();
-         dervied_types.Add(typeof(BelviLixDevice));
-         return dervied_types;
+         List<Type> types = BaseBelviLixDevice.GetKnownTypes();
+         types.Add(typeof(BelviLixDevice));
+         return types;
       }
 
       /// <summary>
