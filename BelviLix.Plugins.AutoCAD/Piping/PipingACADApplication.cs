@@ -72,14 +72,12 @@ namespace BelviLix.Plugins.AutoCAD.Piping
 
     private bool BelviLixLoaded()
     {
-      BelviLixVersion belvilixVersion = new BelviLixVersion();
-      return MagiComUtils.GetMagiComUtilsInstance().IsBelviLixLoaded(belvilixVersion.Version, true);
+      return MagiComUtils.GetMagiComUtilsInstance().IsBelviLixLoaded(new BelviLixVersion().Version, true);
     }
 
     private void BelviLixNotLoaded()
     {
-      string applicationName = CustomerData.ApplicationName;
-      MessageBox.Show("BelviLix is required for this operation.", applicationName, MessageBoxButton.OK,
+      MessageBox.Show("BelviLix is required for this operation.", CustomerData.ApplicationName, MessageBoxButton.OK,
         MessageBoxImage.Hand);
     }
 
