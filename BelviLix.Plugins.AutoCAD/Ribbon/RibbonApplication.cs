@@ -139,11 +139,11 @@ namespace BelviLix.Plugins.AutoCAD.Ribbon
 
       acadTab.IsActive = true;
 
-      var ribbonPanel = new RibbonPanelSource
+      var panelSource = new RibbonPanelSource
       {
         Title = m_manufacturerName
       };
-      RibbonPanel acadPanel = new RibbonPanel { Source = ribbonPanel };
+      RibbonPanel acadPanel = new RibbonPanel { Source = panelSource };
       bool pluginPanelExists = false;
 
       foreach (RibbonPanel panel in acadTab.Panels)
