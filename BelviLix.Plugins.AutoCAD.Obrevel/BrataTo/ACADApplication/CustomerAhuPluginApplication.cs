@@ -113,8 +113,8 @@ namespace BrataTo.ACADApplication
                     return;
                 }
                 
-                var ahuProjectStatus = false;
-                var ahuData = CommandInsertAhu(ref ahuProjectStatus, CustomerData, true);
+                var validateSystems = false;
+                var ahuData = CommandInsertAhu(ref validateSystems, CustomerData, true);
                 bool? connectionSuccessful = true;
                 var ahuDataWithDimensioningSoftware = connectorModule.OpenDimensioningSoftware(ahuData, CustomerData, ConnectionMode.Receive, out connectionSuccessful);
                 // A null result, a false result or an empty unit list from the sizing software
@@ -123,7 +123,7 @@ namespace BrataTo.ACADApplication
                 {
                     return;
                 }
-                ShowInstallDialog(ahuProjectStatus, CustomerData, ahuDataWithDimensioningSoftware, InstallViewMode.Insert);
+                ShowInstallDialog(validateSystems, CustomerData, ahuDataWithDimensioningSoftware, InstallViewMode.Insert);
             }
             catch (System.Exception ex)
             {
@@ -344,7 +344,7 @@ namespace BrataTo.ACADApplication
 
         private void CommandViewAhu(CustomerData customerData, BaseBelviLixAhu unit)
         {
-            var nffData = new AhuProject();
+            var ahuProject = new AhuProject();
             
             // With no stored unit the user selects units, and an empty selection ends the command
             // quietly.
@@ -356,13 +356,13 @@ namespace BrataTo.ACADApplication
                     return;
                 }
 
-                nffData.Ahus.AddRange(units);
+                ahuProject.Ahus.AddRange(units);
             }
             else
             {
-                nffData.Ahus.Add(unit); 
+                ahuProject.Ahus.Add(unit); 
             }
-            ShowInstallDialog(true, CustomerData, nffData, InstallViewMode.ViewOnly);
+            ShowInstallDialog(true, CustomerData, ahuProject, InstallViewMode.ViewOnly);
         }
 
         private void CommandImportAhu(CustomerData customerData, string projectFile)
@@ -371,15 +371,15 @@ namespace BrataTo.ACADApplication
             var ahuData = ReadMahFile(customerData, knownTypes, projectFile);
             if (ahuData != null)
             {
-                var ahuData1 = new BelviLixAhu();
-                ahuData1.CustomerData = customerData;
-                ahuData1.InitializeProperties();
+                var referenceAhu = new BelviLixAhu();
+                referenceAhu.CustomerData = customerData;
+                referenceAhu.InitializeProperties();
                 // Only the first unit's part type is checked. A fresh BelviLixAhu supplies the
                 // expected type after InitializeProperties, and the comparison ignores case.
                 BelviLixAhu ahu = ahuData.Ahus[0] as BelviLixAhu;
                 // The file is rejected when the first unit is missing, has no part type, or has a
                 // type that differs from this plugin's.
-                if (ahu == null || string.IsNullOrEmpty(ahu.MagiPartType) || !ahu.MagiPartType.ToLower().Equals(ahuData1.MagiPartType.ToLower()))
+                if (ahu == null || string.IsNullOrEmpty(ahu.MagiPartType) || !ahu.MagiPartType.ToLower().Equals(referenceAhu.MagiPartType.ToLower()))
                 {
                     System.Windows.MessageBox.Show("This file is not compatible for " + customerData.ApplicationName + ". Import command will be cancelled.", customerData.GetApplicationNameVersion());
                     return;
