@@ -131,10 +131,10 @@ namespace DravaDor.ACADApplication
                     if (selectedAhus.First().CustomerData.ModuleName.Contains("GalroTra"))
                     {
                         var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-                        string ahustring = JSonSerializeUtils.SerializeObject(selectedAhus.FirstOrDefault());
+                        string serializedAhu = JSonSerializeUtils.SerializeObject(selectedAhus.FirstOrDefault());
                         // The SYSP_AHU key carries the JSON of the first selected unit to the
                         // command queued on the next line.
-                        doc.UserData.Add("SYSP_AHU", ahustring);
+                        doc.UserData.Add("SYSP_AHU", serializedAhu);
                         Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.SendStringToExecute("SYSP_VALIDATE ", true, false, true);
                     }
                     else
@@ -166,8 +166,8 @@ namespace DravaDor.ACADApplication
                     if (updateAhus.First().CustomerData.ModuleName.Contains("GalroTra"))
                     {
                         var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-                        string ahustring = JSonSerializeUtils.SerializeObject(updateAhus.FirstOrDefault());
-                        doc.UserData.Add("SYSP_AHU", ahustring);
+                        string serializedAhu = JSonSerializeUtils.SerializeObject(updateAhus.FirstOrDefault());
+                        doc.UserData.Add("SYSP_AHU", serializedAhu);
                         Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.SendStringToExecute("SYSP_UPDATE ", true, false, true);
                     }
                     else
@@ -200,8 +200,8 @@ namespace DravaDor.ACADApplication
                         var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                         // This path serialises to XML with knownTypes, unlike the JSON used by
                         // validate and update, so derived unit types can be written.
-                        string ahustring = XmlSerializeUtils.SerializeObject(selectedAhus.First(), knownTypes.ToArray());
-                        doc.UserData.Add("SYSP_AHU", ahustring);
+                        string serializedAhu = XmlSerializeUtils.SerializeObject(selectedAhus.First(), knownTypes.ToArray());
+                        doc.UserData.Add("SYSP_AHU", serializedAhu);
                         doc.SendStringToExecute("SYSP_VIEW ", true, false, true);
                     }
                     else
@@ -223,8 +223,8 @@ namespace DravaDor.ACADApplication
             // The fan commands build a separate instance only to reach the UI path. Its
             // constructor runs GenerateCustomerData, which creates the connector module that
             // GetPluginUiPath needs.
-            CustomerAhuPluginApplication caapplication = new CustomerAhuPluginApplication();
-            var app = new ConfiguratorApplication(caapplication.GetPluginUiPath());
+            CustomerAhuPluginApplication ahuApplication = new CustomerAhuPluginApplication();
+            var app = new ConfiguratorApplication(ahuApplication.GetPluginUiPath());
             try
             {
                 app.CommandInsertFan(false);
@@ -232,15 +232,15 @@ namespace DravaDor.ACADApplication
             catch (Exception ex)
             {
                 // The error is reported with the temporary instance's customer data.
-                caapplication.ShowException(ex, caapplication.CustomerData.GetApplicationNameVersion());
+                ahuApplication.ShowException(ex, ahuApplication.CustomerData.GetApplicationNameVersion());
             }
         }
 
         [CommandMethod(ACAD_Command_Update_AxialFan)]
         public void CommandUpdateAxialFan()
         {
-            CustomerAhuPluginApplication caapplication = new CustomerAhuPluginApplication();
-            var app = new ConfiguratorApplication(caapplication.GetPluginUiPath());
+            CustomerAhuPluginApplication ahuApplication = new CustomerAhuPluginApplication();
+            var app = new ConfiguratorApplication(ahuApplication.GetPluginUiPath());
             try
             {
                 app.CommandUpdateFan();
@@ -254,8 +254,8 @@ namespace DravaDor.ACADApplication
         [CommandMethod(ACAD_Command_Import_AxialFan)]
         public void CommandImportAxialFan()
         {
-            CustomerAhuPluginApplication caapplication = new CustomerAhuPluginApplication();
-            var app = new ConfiguratorApplication(caapplication.GetPluginUiPath());
+            CustomerAhuPluginApplication ahuApplication = new CustomerAhuPluginApplication();
+            var app = new ConfiguratorApplication(ahuApplication.GetPluginUiPath());
             try
             {
                 app.CommandImportFan();
@@ -269,8 +269,8 @@ namespace DravaDor.ACADApplication
         [CommandMethod(ACAD_Command_View_AxialFan)]
         public void CommandViewAxialFan()
         {
-            CustomerAhuPluginApplication caapplication = new CustomerAhuPluginApplication();
-            var app = new ConfiguratorApplication(caapplication.GetPluginUiPath());
+            CustomerAhuPluginApplication ahuApplication = new CustomerAhuPluginApplication();
+            var app = new ConfiguratorApplication(ahuApplication.GetPluginUiPath());
             try
             {
                 app.CommandViewFan();
