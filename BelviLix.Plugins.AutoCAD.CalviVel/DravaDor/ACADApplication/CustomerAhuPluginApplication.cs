@@ -389,8 +389,8 @@ namespace DravaDor.ACADApplication
         private AhuProject ReadMahFile(CustomerData customerData, List<Type> knownTypes, ref String projectFile)
         {
             AhuProject ahuProject = null;            
-            Microsoft.Win32.OpenFileDialog fbd = new Microsoft.Win32.OpenFileDialog { Filter = "BelviLix Ahu File (*.mah)|*.mah" };
-            if (fbd.ShowDialog() == false)
+            Microsoft.Win32.OpenFileDialog fileDialog = new Microsoft.Win32.OpenFileDialog { Filter = "BelviLix Ahu File (*.mah)|*.mah" };
+            if (fileDialog.ShowDialog() == false)
                 return null;
 
             var acadTempFolder = Utils.GetApplicationTempPath(customerData.ApplicationName);
@@ -406,7 +406,7 @@ namespace DravaDor.ACADApplication
             // projectFile ends up as the last selected file that exists. Existing files in the
             // temp folder are overwritten, because ExtractToFile is called with overwrite set to
             // true.
-            foreach (var fileName in fbd.FileNames)
+            foreach (var fileName in fileDialog.FileNames)
             {
                 if (File.Exists(fileName))
                 {
@@ -498,8 +498,8 @@ namespace DravaDor.ACADApplication
                 if (warningTexts.Count > 0)
                 {
                     WarningView simpleTextView = new WarningView { DataContext = string.Join("\n\n", warningTexts.ToArray()) };
-                    bool? showDialog = simpleTextView.ShowDialog();
-                    if (showDialog != null && showDialog.Value)
+                    bool? dialogResult = simpleTextView.ShowDialog();
+                    if (dialogResult != null && dialogResult.Value)
                     {
                         return selectedAhus;
                     }
@@ -683,9 +683,9 @@ namespace DravaDor.ACADApplication
             // is restored.
             pluginTab.IsActive = true;
 
-            Autodesk.Windows.RibbonPanelSource source1 = new Autodesk.Windows.RibbonPanelSource { Title = panelName };
-            Autodesk.Windows.RibbonPanel panel1 = new Autodesk.Windows.RibbonPanel();
-            panel1.Source = source1;
+            Autodesk.Windows.RibbonPanelSource panelSource = new Autodesk.Windows.RibbonPanelSource { Title = panelName };
+            Autodesk.Windows.RibbonPanel newPanel = new Autodesk.Windows.RibbonPanel();
+            newPanel.Source = panelSource;
 
             foreach (Autodesk.Windows.RibbonPanel panel in pluginTab.Panels)
             {
