@@ -92,8 +92,8 @@ namespace BelviLix.Plugins.AutoCAD.UI
             customerData.SessionGuid = System.Guid.NewGuid();
             validateSystems = false;
             AhuProject newAhuProject = new AhuProject();
-            PluginAhu importedAhu = new PluginAhu() { CustomerData = customerData, };
-            newAhuProject.Ahus.Add(importedAhu);
+            PluginAhu newAhu = new PluginAhu() { CustomerData = customerData, };
+            newAhuProject.Ahus.Add(newAhu);
 
             if (MagiComUtils.GetMagiComUtilsInstance().IsBelviLixLoaded(20130400, true))
             {
@@ -128,26 +128,26 @@ namespace BelviLix.Plugins.AutoCAD.UI
             bool connectedToBelviLix = MagiComUtils.GetMagiComUtilsInstance().IsBelviLixLoaded();
             // Read before the base import runs, so the install dialog below uses the connection
             // state from the start of the command.
-            AhuProject a = base.CommandImportAhu(customerData, knownTypes);
+            AhuProject importedProject = base.CommandImportAhu(customerData, knownTypes);
 
-            if (a != null)
+            if (importedProject != null)
             {
                 // A throwaway unit built only to obtain the expected MagiPartType for comparison.
-                BelviLixAhu iAhu = new BelviLixAhu() { CustomerData = customerData, };
-                iAhu.InitializeProperties();
+                BelviLixAhu referenceAhu = new BelviLixAhu() { CustomerData = customerData, };
+                referenceAhu.InitializeProperties();
 
-                var selectedAhu = a.Ahus[0] as BelviLixAhu;
+                var selectedAhu = importedProject.Ahus[0] as BelviLixAhu;
                 //check the import file type
-                if (selectedAhu == null || string.IsNullOrEmpty(selectedAhu.MagiPartType) || !selectedAhu.MagiPartType.ToLower().Equals(iAhu.MagiPartType.ToLower()))
+                if (selectedAhu == null || string.IsNullOrEmpty(selectedAhu.MagiPartType) || !selectedAhu.MagiPartType.ToLower().Equals(referenceAhu.MagiPartType.ToLower()))
                 {
                     MessageBox.Show("This file is not compatible for " + customerData.ApplicationName + ". Import command will be cancelled.", customerData.GetApplicationNameVersion());
                     //cancel import command
                     return null;
                 }
-                ShowInstallDialog(connectedToBelviLix, customerData, a, InstallViewMode.Install);
+                ShowInstallDialog(connectedToBelviLix, customerData, importedProject, InstallViewMode.Install);
             }
 
-            return a;
+            return importedProject;
         }
 
         /// <summary>
@@ -294,9 +294,9 @@ namespace BelviLix.Plugins.AutoCAD.UI
                     return null;
                 }
 
-                AhuProject a = new AhuProject();
-                a.Ahus.AddRange(selectedAhus);
-                return a;
+                AhuProject project = new AhuProject();
+                project.Ahus.AddRange(selectedAhus);
+                return project;
             }
             else
             {
@@ -335,9 +335,9 @@ namespace BelviLix.Plugins.AutoCAD.UI
                     return null;
                 }
 
-                AhuProject a = new AhuProject();
-                a.Ahus.AddRange(selectedAhus);
-                return a;
+                AhuProject project = new AhuProject();
+                project.Ahus.AddRange(selectedAhus);
+                return project;
             }
             else
             {
