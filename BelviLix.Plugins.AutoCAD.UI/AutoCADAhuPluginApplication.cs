@@ -475,17 +475,17 @@ namespace BelviLix.Plugins.AutoCAD.UI
         /// Installs selected units and their children, links units that share an ID, then saves
         /// every selected unit.
         /// </summary>
-        private void InstallProducts(List<InstallPluginAhuViewModel> installPluginAhuViewModel, InstallViewMode mode = InstallViewMode.Install)
+        private void InstallProducts(List<InstallPluginAhuViewModel> ahuViewModels, InstallViewMode mode = InstallViewMode.Install)
         {            
             Dictionary<string, List<BelviLixAhu>> relatedAhus = new Dictionary<string, List<BelviLixAhu>>();
 
-            foreach (var ahu in installPluginAhuViewModel)
+            foreach (var ahuViewModel in ahuViewModels)
             {
-                if (ahu.Ahu is BelviLixAhu)
+                if (ahuViewModel.Ahu is BelviLixAhu)
                 {
-                    if (ahu.Ahu.Selected)
+                    if (ahuViewModel.Ahu.Selected)
                     {
-                        if (!InstallProduct(ahu.Ahu))
+                        if (!InstallProduct(ahuViewModel.Ahu))
                         {
                             // A failed install stops processing of all remaining units, but the
                             // linking and saving steps below still run.
@@ -493,15 +493,15 @@ namespace BelviLix.Plugins.AutoCAD.UI
                         }
                     }
 
-                    if (mode == InstallViewMode.Update && ahu.Ahu.UpdateAction != UpdateActions.Default)
+                    if (mode == InstallViewMode.Update && ahuViewModel.Ahu.UpdateAction != UpdateActions.Default)
                     {
-                        UpdateStatistics(ahu.Ahu);
+                        UpdateStatistics(ahuViewModel.Ahu);
                     }
 
-                    foreach (BelviLixAhuComponent component in ahu.Ahu.Childs)
+                    foreach (BelviLixAhuComponent component in ahuViewModel.Ahu.Childs)
                     {
                         //children should be installed only if the parent ahu is checked or visible (Update)
-                        if((mode == InstallViewMode.Update && component.UpdateAction == UpdateActions.Remove && component.Selected) || (mode == InstallViewMode.Install && ahu.Ahu.Selected))
+                        if((mode == InstallViewMode.Update && component.UpdateAction == UpdateActions.Remove && component.Selected) || (mode == InstallViewMode.Install && ahuViewModel.Ahu.Selected))
                         {
                             if (!InstallProduct(component))
                             {
@@ -513,7 +513,7 @@ namespace BelviLix.Plugins.AutoCAD.UI
                 }
             }
 
-            IEnumerable<BelviLixAhu> ahuToInstall = installPluginAhuViewModel.Where(ahu => ((ahu.Ahu as BelviLixAhu != null)) && ahu.Ahu.Selected).Select(ahu => ahu.Ahu as BelviLixAhu);
+            IEnumerable<BelviLixAhu> ahuToInstall = ahuViewModels.Where(vm => ((vm.Ahu as BelviLixAhu != null)) && vm.Ahu.Selected).Select(vm => vm.Ahu as BelviLixAhu);
 
             foreach (var ahu in ahuToInstall)
             {
