@@ -519,7 +519,7 @@ namespace BelviLix.Plugins.AutoCAD.UI
             {
                 if (!relatedAhus.ContainsKey(ahu.ID))
                 {                    
-                    var ahusWithSameId = ahuToInstall.Where(ah => ah.ID == ahu.ID).Select(ah=> ah).ToList();
+                    var ahusWithSameId = ahuToInstall.Where(ah => ah.ID == ahu.ID).ToList();
                     if (ahusWithSameId.Count > 1)
                     {
                         foreach (var ahuWithSameID in ahusWithSameId)
