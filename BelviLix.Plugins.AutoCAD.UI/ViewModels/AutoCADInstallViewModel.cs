@@ -35,9 +35,9 @@ namespace BelviLix.Plugins.AutoCAD.UI.ViewModels
                 AhusAndComponentsVM.Add(new InstallPluginAhuViewModel(PluginPlatform.AutoCAD, ahu, systems,
                     mode != InstallViewMode.View, mode));
             }
-            List<string> drawing = ACADUtils.GetAllObjectHandles();
+            List<string> drawingHandles = ACADUtils.GetAllObjectHandles();
             Preview = new GraphicsSystemPreview(AhusAndComponentsVM.Select(vm => (vm.Ahu as BaseBelviLixAhu)?.Handle)
-                .Where(drawing.Contains));
+                .Where(drawingHandles.Contains));
             Current = AhusAndComponentsVM.FirstOrDefault();
         }
 
