@@ -1324,34 +1324,34 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 		{
 			// The exhaust device is the main cowl; the outdoor device becomes a connection stub on
 			// it.
-			AirDevice outdoorAirDevice = devicePackage.ExhaustDevice;
-			AirDeviceVariant outdoorDeviceAirDeviceVariant = outdoorAirDevice.Variants.FirstOrDefault();
+			AirDevice exhaustDevice = devicePackage.ExhaustDevice;
+			AirDeviceVariant exhaustVariant = exhaustDevice.Variants.FirstOrDefault();
 
-			if (outdoorDeviceAirDeviceVariant == null)
+			if (exhaustVariant == null)
 			{
 				return string.Empty;
 			}
 
-			string exhaustCowlHandle = CreateAirDevice(devicePackage, outdoorAirDevice, ref variantProductCodeExhaust);
+			string exhaustCowlHandle = CreateAirDevice(devicePackage, exhaustDevice, ref variantProductCodeExhaust);
 			handles.Add(exhaustCowlHandle);
 
 			// The exhaust cowl's model is read with class id 5784897 and the outdoor variant with
 			// 4476737; these must match the classes of the opened database.
 			MemoryStream exhCowlStream = qpdManager.GetQmodelStreamForRecord(
-				5784897u, outdoorAirDevice.ID);
+				5784897u, exhaustDevice.ID);
 
 			if (qpdManager.FetchEqualRec(5784897u,
-				outdoorDeviceAirDeviceVariant.ID))
+				exhaustVariant.ID))
 			{
-				if (string.IsNullOrEmpty(outdoorDeviceAirDeviceVariant.GeometryModelParams))
+				if (string.IsNullOrEmpty(exhaustVariant.GeometryModelParams))
 				{
-					outdoorDeviceAirDeviceVariant.GeometryModelParams = qpdManager.
+					exhaustVariant.GeometryModelParams = qpdManager.
 						GetStringAttribute(1507);
 				}
 
 				List<BelviLixConnectionStub> exhaustCowlConnections =
-					GetPartConnections(ref exhCowlStream, outdoorDeviceAirDeviceVariant.GeometryModelParams,
-					outdoorAirDevice.Class, devicePackage.IncludesOutdoorDevice ? devicePackage.OutdoorDevice.Class :
+					GetPartConnections(ref exhCowlStream, exhaustVariant.GeometryModelParams,
+					exhaustDevice.Class, devicePackage.IncludesOutdoorDevice ? devicePackage.OutdoorDevice.Class :
 						devicePackage.ExhaustDevice.Class, 790, 799);
 				int shapeId;
 				double height, width;
