@@ -1181,7 +1181,6 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 			{
 				if (activeVariant is ClimateBeamVariant climateBeamVariant)
 				{
-					const int WET_SECTIION_SYSTEM = 20;
 					var partListFromProduct = magiCom.GetPackagePartList(handle);
 					List<BelviLixProjectSystem> belviLixProjSystems =
 						AutoCadSystemsService.GetVentilationSystems();
@@ -1196,8 +1195,6 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 
 						// Inside the wet-section system type, pipe system type 4 carries heating
 						// and type 2 carries cooling, each read from its own power attribute.
-						const int WET_SECTION_PIPE_SYSTEM = 4;
-						const int CHILLED_WATER_SECTION_PIPE_SYSTEM = 2;
 						// Find returns null for a part whose system id is not among the
 						// ventilation or piping systems; such a part is skipped.
 						if (belviLixProjSystem == null)
@@ -1205,10 +1202,10 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 							continue;
 						}
 
-						if (belviLixProjSystem.SystemTypeID == (MagiDefines.EWA_SystemType)WET_SECTIION_SYSTEM)
+						if (belviLixProjSystem.SystemTypeID == MagiDefines.EWA_SystemType.ESTP_PIPE)
 						{
 							if (belviLixProjSystem.PipeSystemType ==
-								(Utils.PipeSystemType)WET_SECTION_PIPE_SYSTEM)
+								Utils.PipeSystemType.PIPESYSTEM_HOTWATER_SUPPLY)
 							{
 								climateBeamVariant.HeatingPower =
 									magiCom.GetPartAttribute<double>(partHandle, "/part/p_heating/w", 0d);
@@ -1216,7 +1213,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 							}
 
 							if (belviLixProjSystem.PipeSystemType ==
-								(Utils.PipeSystemType)CHILLED_WATER_SECTION_PIPE_SYSTEM)
+								Utils.PipeSystemType.PIPESYSTEM_CHILLEDWATER_SUPPLY)
 							{
 								climateBeamVariant.CoolingPower =
 									magiCom.GetPartAttribute<double>(partHandle, "/part/p_cooling/w", 0d);
