@@ -307,7 +307,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 						string updatedXData = airDevice.IsFanType() ? XmlSerializeUtils.SerializeObject((Fan)airDevice) : XmlSerializeUtils.SerializeObject(airDevice);
 						DeviceToAutoCAD jigObj = new DeviceToAutoCAD();
 						jigObj.InstallDxfDevice(customerSpecificData.XRecordApplicationName, dxfFileName + ".dxf",
-							@updatedXData);
+							updatedXData);
 						File.Delete(Utils.GetApplicationTempPath(customerSpecificData.XRecordApplicationName) + dxfFileName + ".dxf");
 					}
 
@@ -1002,9 +1002,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 				}
 			}
 
-			AirDevice fanDevice = fan;
-			AirDeviceVariant selectedFanVariant = fanDevice?.GetSelectedVariant();
-			return selectedFanVariant;
+			return fan?.GetSelectedVariant();
 		}
 
 		private string ReadGeometryModelIdFromMcProject(string dbDeviceId, string className)
@@ -1677,10 +1675,9 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 				viewConfig,
 				AutoCadSystemsService.GetDrainageSystems()));
 			var dialogResult = ipView.ShowDialog();
-			const bool RESULT = true;
 			// ShowDialog returns bool?, so a closed or cancelled dialog (false or null) counts as
 			// no insert.
-			return dialogResult == RESULT;
+			return dialogResult == true;
 		}
 	}
 }
