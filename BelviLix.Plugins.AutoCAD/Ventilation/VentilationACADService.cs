@@ -271,12 +271,12 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 								string xdata = XmlSerializeUtils.SerializeObject(airDevice);
 								if (airDevice.IsFanType())
 								{
-									string updatedXdata = ((Fan)airDevice).OriginalData;
+									string originalXdata = ((Fan)airDevice).OriginalData;
 									// For fans the original stored XML takes priority over
 									// reserializing, so data saved with the fan is kept.
-									if (updatedXdata != null && !string.IsNullOrEmpty(updatedXdata))
+									if (originalXdata != null && !string.IsNullOrEmpty(originalXdata))
 									{
-										xdata = updatedXdata;
+										xdata = originalXdata;
 									}
 									else
 									{
@@ -1505,7 +1505,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 		private void BelviLixCommandLineExhaustTerminalDevice(AirDevice airDevice, string devUserCode)
 		{
 			int insMode = InstallationDefToInstallationMode(airDevice.InstallationDefinition);
-			int connNum = airDevice.GetCollarLengthFromQmodelParams();
+			int collarLength = airDevice.GetCollarLengthFromQmodelParams();
 
 			Application.DocumentManager.MdiActiveDocument.SendStringToExecute("_MAGIDETX\n", false, false, false);
 			Application.DocumentManager.MdiActiveDocument.SendStringToExecute(airDevice.ID + "\n", false, false, false);
@@ -1515,9 +1515,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 			Application.DocumentManager.MdiActiveDocument.SendStringToExecute((0) + "\n", false, false, false);
 			Application.DocumentManager.MdiActiveDocument.SendStringToExecute(
 				airDevice.GetSelectedVariant().AirFlow + "\n", false, false, false);
-			// Although named connNum, this holds the collar length, the same value the other
-			// device commands send last.
-			Application.DocumentManager.MdiActiveDocument.SendStringToExecute(connNum + "\n", false, false, false);
+			Application.DocumentManager.MdiActiveDocument.SendStringToExecute(collarLength + "\n", false, false, false);
 		}
 
 		private void BelviLixCommandLineOtherDuctComponent(AirDevice airDevice, string devUserCode)
@@ -1578,7 +1576,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 			{
 				// User variable slots are numbered only for visible items, so hidden items leave
 				// no gaps in UserVar indexes.
-				int Userid = 0;
+				int userVarIndex = 0;
 				foreach (KeyValueItem item in airDevice.GetSelectedVariant().AdditionalProperties)
 				{
 					if (item.Visible)
@@ -1610,8 +1608,8 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 						}
 
 						magiCom.SetPartAttribute(handle,
-							string.Format("/part/UserVar[{0}]", Userid), varStr);
-						++Userid;
+							string.Format("/part/UserVar[{0}]", userVarIndex), varStr);
+						++userVarIndex;
 					}
 				}
 			}
