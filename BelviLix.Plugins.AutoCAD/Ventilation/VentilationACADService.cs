@@ -174,9 +174,9 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 								fanCoilVariant.GeometryModelParams, fanCoilVariant.Offset);
 							if (handles != null && handles.Any())
 							{
-								foreach (string hand in handles)
+								foreach (string drainageHandle in handles)
 								{
-									allHandles.Add(hand);
+									allHandles.Add(drainageHandle);
 								}
 							}
 
@@ -876,7 +876,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 
 		public List<string> GetHandlesOfInsertedProductVariants(ObjectId lastObjectId, AirDevice device)
 		{
-			List<string> hands = new List<string>();
+			List<string> productHandles = new List<string>();
 			List<string> insertedProductHandles =
 				ACADUtils.GetInstalledObjectHandles(lastObjectId);
 
@@ -892,11 +892,11 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 				// A handle is kept when one of the device's variants has this product key.
 				if (device.Variants.Any(v => v.ID == productKey))
 				{
-					hands.Add(handle);
+					productHandles.Add(handle);
 				}
 			}
 
-			return hands;
+			return productHandles;
 		}
 
 		public override FanDuctData ReadFanDuctData(string applicationName, bool bendIsAllowed = true)
