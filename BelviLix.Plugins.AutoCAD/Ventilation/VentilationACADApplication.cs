@@ -113,16 +113,16 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 		{
 			try
 			{
-				var rSetting = new List<RoomSettings>();
+				var roomSettings = new List<RoomSettings>();
 				foreach (var roomId in idList)
 				{
 					// The variable name gets the "_roomSettings" suffix so these settings sit
 					// under their own key inside the application's Xrecord data.
 					var xRecord = XDataUtils.GetXrecord(roomId, CustomerData.XRecordApplicationName, CustomerData.XRecordVariableName + "_roomSettings");
-					rSetting.Add(XmlSerializeUtils.DeserializeObject<RoomSettings>(xRecord, null));
+					roomSettings.Add(XmlSerializeUtils.DeserializeObject<RoomSettings>(xRecord, null));
 				}
 
-				return new RoomSettings().Validate(rSetting);
+				return new RoomSettings().Validate(roomSettings);
 			}
 			catch
 			{
