@@ -1294,13 +1294,13 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 					ACADUtils.TransformByUCSNoInverse(new Point3D(0, 0, devicePackage.HeightLevel));
 
 				// Direction must to be parallel with X - axis (not dimensions).
-				Vector3D directionOffset = ACADUtils.TransformByUCS(new Vector3D(1, 0, 0));
+				Vector3D direction = ACADUtils.TransformByUCS(new Vector3D(1, 0, 0));
 				// Passed in the grip argument position, here named NO_GRIPS with the value 1.
 				const int NO_GRIPS = 1;
 				handle = magiCom.CreateAirTerminalDevice(airDevice.Class, devicePackage.UserCode,
 					airDevice.ID, airDevice.Variants.First().ID,
 					MagiDefines.GetTypeDefineByQPDClassName(airDevice.Class), systemId, position,
-					directionOffset, new Vector3D(0, 0, 1),
+					direction, new Vector3D(0, 0, 1),
 					airDevice.Class == "dExhaustType"
 						? devicePackage.ExhaustAirflow
 						: devicePackage.OutdoorAirflow, 90, NO_GRIPS);
