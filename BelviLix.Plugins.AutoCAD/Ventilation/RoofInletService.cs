@@ -43,7 +43,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
         /// stub.
         /// </summary>
         public string CreateRoofInletForCombinationCowl(AirDevicePackage package, string exhaustCowlHandle,
-            ref AcadHandlesList handles, string outingHandle)
+            ref AcadHandlesList handles, string outdoorStubHandle)
         {
             string inlet = CreateInlet(package, exhaustCowlHandle, package.ExhaustSystemID, package.ExhaustAirflow,
                 ref handles, out MemoryStream model);
@@ -57,10 +57,10 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
             foreach (BelviLixConnectionStub stub in stubs)
             {
                 stub.Position = position + (Vector3D)stub.Position;
-                stub.ShapeID = magiCom.GetPartAttribute(outingHandle, "/part/connection[0]/ductsize/shape/id", 0);
-                stub.Diameter = magiCom.GetPartAttribute(outingHandle, "/part/connection[0]/ductsize/diameter", 0d);
-                stub.Width = magiCom.GetPartAttribute(outingHandle, "/part/connection[0]/ductsize/width", 0d);
-                stub.Height = magiCom.GetPartAttribute(outingHandle, "/part/connection[0]/ductsize/height", 0d);
+                stub.ShapeID = magiCom.GetPartAttribute(outdoorStubHandle, "/part/connection[0]/ductsize/shape/id", 0);
+                stub.Diameter = magiCom.GetPartAttribute(outdoorStubHandle, "/part/connection[0]/ductsize/diameter", 0d);
+                stub.Width = magiCom.GetPartAttribute(outdoorStubHandle, "/part/connection[0]/ductsize/width", 0d);
+                stub.Height = magiCom.GetPartAttribute(outdoorStubHandle, "/part/connection[0]/ductsize/height", 0d);
             }
             if (stubs.Count > 0)
             {

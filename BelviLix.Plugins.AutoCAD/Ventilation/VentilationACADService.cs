@@ -1395,7 +1395,7 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 						attenuationValues = qpdManager.GetAttenuationAttribute();
 					}
 
-					string outingHandle =
+					string outdoorStubHandle =
 						magiCom.CreateConnectionStub("TerminalDevice",
 						exhaustCowlHandle, Convert.ToInt32(devicePackage.OutdoorSystemID),
 						(int)MagiDefines.EWA_SystemType.EWA_SYS_MECHVENTILATIONFRESH, string.Empty,
@@ -1409,17 +1409,17 @@ namespace BelviLix.Plugins.AutoCAD.Ventilation
 						magiCom.AddDeviceToBelviLixProject(outdoorCowlDevice.QpdMemoryStream,
 							"dOutdoorType", "PLUGIN", outdoorCowlDevice.ID,
 							outdoorCowlDeviceAirDeviceVariant.ID);
-						magiCom.LinkStubToProduct(outingHandle, outdoorCowlDevice.ID,
+						magiCom.LinkStubToProduct(outdoorStubHandle, outdoorCowlDevice.ID,
 							outdoorCowlDeviceAirDeviceVariant.ID, "AOD");
 					}
 
-					handles.Add(outingHandle);
+					handles.Add(outdoorStubHandle);
 
 					if (devicePackage.IncludesRoofInlet)
 					{
 						RoofInletService roofInletService = new RoofInletService(qpdManager, this);
 						roofInletService.CreateRoofInletForCombinationCowl(devicePackage, exhaustCowlHandle,
-							ref handles, outingHandle);
+							ref handles, outdoorStubHandle);
 					}
 				}
 			}
