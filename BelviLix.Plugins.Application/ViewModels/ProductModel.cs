@@ -242,7 +242,7 @@ namespace BelviLix.Plugins.Application.ViewModels
                 }
                 else
                 {
-                    AirDeviceVariant variant = Product.GetSelectedVariant() as AirDeviceVariant;
+                    AirDeviceVariant variant = Product.GetSelectedVariant();
                     if(variant is ClimateBeamVariant)
                     {
                         return Math.Round((variant as ClimateBeamVariant).CoolingPower);
@@ -267,7 +267,7 @@ namespace BelviLix.Plugins.Application.ViewModels
                     ClimateBeamInstance beam = Instance as ClimateBeamInstance;
                     beam.CoolingPower = value;
                 }
-                AirDeviceVariant variant = Product.GetSelectedVariant() as AirDeviceVariant;
+                AirDeviceVariant variant = Product.GetSelectedVariant();
                 if (variant is ClimateBeamVariant)
                 {
                     ClimateBeamVariant vari = variant as ClimateBeamVariant;
@@ -289,7 +289,7 @@ namespace BelviLix.Plugins.Application.ViewModels
                 }
                 else
                 {
-                    AirDeviceVariant variant = Product.GetSelectedVariant() as AirDeviceVariant;
+                    AirDeviceVariant variant = Product.GetSelectedVariant();
                     if (variant is ClimateBeamVariant)
                     {
                         return Math.Round((variant as ClimateBeamVariant).HeatingPower);
@@ -311,7 +311,7 @@ namespace BelviLix.Plugins.Application.ViewModels
                     ClimateBeamInstance beam = Instance as ClimateBeamInstance;
                     beam.HeatingPower = value;
                 }
-                AirDeviceVariant variant = Product.GetSelectedVariant() as AirDeviceVariant;
+                AirDeviceVariant variant = Product.GetSelectedVariant();
                 if (variant is ClimateBeamVariant)
                 {
                     ClimateBeamVariant vari = variant as ClimateBeamVariant;
