@@ -145,21 +145,19 @@ namespace BelviLix.Plugins.Application.ViewModels
             {
                 // Converted back to litres per second before storing, so the getter round-trips
                 // the value the user typed.
-                float value2 = value;
+                float litersPerSecond = value;
                 if (Settings != null)
                 {
-                    value2 = UnitConverter.UnitToLitersPerSecond(value, Settings.AirFlowUnit.Value);
+                    litersPerSecond = UnitConverter.UnitToLitersPerSecond(value, Settings.AirFlowUnit.Value);
                 }
                 
                 if (Instance is AirDeviceInstance)
                 {
-                    AirDeviceInstance inst = Instance as AirDeviceInstance;
-                    inst.AirFlow = value2;
+                    (Instance as AirDeviceInstance).AirFlow = litersPerSecond;
                 }
                 else
                 {
-                    AirDeviceVariant variant = Product.GetSelectedVariant();
-                    variant.AirFlow = value2;
+                    Product.GetSelectedVariant().AirFlow = litersPerSecond;
                 }
             }
             
@@ -200,8 +198,7 @@ namespace BelviLix.Plugins.Application.ViewModels
                 }
                 else
                 {
-                    AirDeviceVariant variant = Product.GetSelectedVariant();
-                    variant.UserCode = value;
+                    Product.GetSelectedVariant().UserCode = value;
                 } 
             }
         }
@@ -264,14 +261,12 @@ namespace BelviLix.Plugins.Application.ViewModels
                 // here.
                 if (Instance is ClimateBeamInstance)
                 {
-                    ClimateBeamInstance beam = Instance as ClimateBeamInstance;
-                    beam.CoolingPower = value;
+                    (Instance as ClimateBeamInstance).CoolingPower = value;
                 }
                 AirDeviceVariant variant = Product.GetSelectedVariant();
                 if (variant is ClimateBeamVariant)
                 {
-                    ClimateBeamVariant vari = variant as ClimateBeamVariant;
-                    vari.CoolingPower = value;
+                    (variant as ClimateBeamVariant).CoolingPower = value;
                 }
             }
 
@@ -308,14 +303,12 @@ namespace BelviLix.Plugins.Application.ViewModels
 
                 if (Instance is ClimateBeamInstance)
                 {
-                    ClimateBeamInstance beam = Instance as ClimateBeamInstance;
-                    beam.HeatingPower = value;
+                    (Instance as ClimateBeamInstance).HeatingPower = value;
                 }
                 AirDeviceVariant variant = Product.GetSelectedVariant();
                 if (variant is ClimateBeamVariant)
                 {
-                    ClimateBeamVariant vari = variant as ClimateBeamVariant;
-                    vari.HeatingPower = value;
+                    (variant as ClimateBeamVariant).HeatingPower = value;
                 }
             }
 
