@@ -136,10 +136,9 @@ namespace BelviLix.Plugins.Application.ViewModels
                         {
                             if (parent != null && parent.Name == floor.Name)
                             {
-                                bool? set = value;
                                 // Only checking a space carries up to its floor model. Unchecking
                                 // leaves the floor's Included as it was.
-                                if (set == true)
+                                if (value == true)
                                 {
                                     floor.Included = true;
                                 }
@@ -167,8 +166,7 @@ namespace BelviLix.Plugins.Application.ViewModels
                     {
                         if (space.Name == child.Name)
                         {
-                            bool? set = space.Included;
-                            if (set != value)
+                            if (space.Included != value)
                             {
                                 space.Included = value;
                             }
@@ -275,8 +273,7 @@ namespace BelviLix.Plugins.Application.ViewModels
 
         public UploadImportSpacesViewModel(SpacesViewMode viewMode, SpaceConnectionModule connModule, VentilationApplication va)
         {
-            var csd = CustomerSpecificData;
-            AppName = csd.ApplicationName;
+            AppName = CustomerSpecificData.ApplicationName;
             WindowTitle = "MEP Spaces in " + AppName + " Indoor Climate Designer";
             ViewMode = viewMode;
             VentilationApplication = va;
