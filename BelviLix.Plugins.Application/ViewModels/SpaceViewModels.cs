@@ -48,11 +48,11 @@ namespace BelviLix.Plugins.Application.ViewModels
             set => SetIsChecked(value, true, true);
         }
 
-        public TreeViewModel(string name, Floor f)
+        public TreeViewModel(string name, Floor floor)
         {
             this.Name = name;
             Children = new List<TreeViewModel>();
-            this.Floor = f;
+            this.Floor = floor;
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace BelviLix.Plugins.Application.ViewModels
         /// </summary>
         public static List<TreeViewModel> SetTree(List<Floor> floors, SpacesViewMode viewMode, SpaceProject project) 
         {
-            List<TreeViewModel> ret = new List<TreeViewModel>();
+            List<TreeViewModel> roots = new List<TreeViewModel>();
             // Must be stored before any IsChecked assignment below, because SetIsChecked walks
             // Floors.
             Floors = floors;
@@ -68,16 +68,16 @@ namespace BelviLix.Plugins.Application.ViewModels
 
             foreach (var floor in floors)
             {
-                var f = new TreeViewModel(floor.Name, floor);
-                ret.Add(f);
+                var floorNode = new TreeViewModel(floor.Name, floor);
+                roots.Add(floorNode);
                 // The floor's stored state is set while it has no children, and parents are not
                 // linked yet. So no state is pushed down or recomputed during the build.
-                f.IsChecked = floor.Included;
+                floorNode.IsChecked = floor.Included;
                 foreach (BelviLix.Plugins.Models.Spaces.Space space in floor.SpaceList)
                 {
-                    var s = new TreeViewModel(space.Name, floor);
-                    f.Children.Add(s);
-                    s.IsChecked = space.Included;
+                    var spaceNode = new TreeViewModel(space.Name, floor);
+                    floorNode.Children.Add(spaceNode);
+                    spaceNode.IsChecked = space.Included;
                     if (viewMode == SpacesViewMode.SpacesViewModeImport)
                     {
                         foreach (var pi in space.ProductInstances)
@@ -91,19 +91,19 @@ namespace BelviLix.Plugins.Application.ViewModels
                                 System.Windows.MessageBox.Show("Could not find variant with id: " + pi.VariantId + "");
                                 continue;
                             }
-                            var p = new TreeViewModel(variant.GetProductCodeAll(), floor);
-                            s.Children.Add(p);
-                            p.IsChecked = pi.Included;
-                            p.ProductInstanceId = pi.Id;
+                            var productNode = new TreeViewModel(variant.GetProductCodeAll(), floor);
+                            spaceNode.Children.Add(productNode);
+                            productNode.IsChecked = pi.Included;
+                            productNode.ProductInstanceId = pi.Id;
                         }    
                     }
                 }
 
                 // Parent links are made only after all states are set, so the stored Included
                 // values survive the build.
-                f.Initialize();
+                floorNode.Initialize();
             }
-            return ret;
+            return roots;
         }
 
         /// <summary>
