@@ -257,13 +257,13 @@ namespace BelviLix.Plugins.Application.ViewModels
         public VentilationApplication VentilationApplication { get; set; }
         public SpaceConnectionModule ConnectionModule { get; set; }
 
-        public UploadImportSpacesViewModel(SpaceProject sp, SpacesViewMode viewMode, VentilationApplication va)
+        public UploadImportSpacesViewModel(SpaceProject project, SpacesViewMode viewMode, VentilationApplication ventilationApplication)
         {
             AppName = CustomerSpecificData.ApplicationName;
             WindowTitle = "MEP Spaces in " + AppName + " Indoor Climate Designer";
             ViewMode = viewMode;
-            Project = sp;
-            VentilationApplication = va;
+            Project = project;
+            VentilationApplication = ventilationApplication;
             // ProjectId stays null unless a project link is found.
             if (VentilationApplication.GetSelectionToolCADProjectLink(CustomerSpecificData.ProjectLinkInfo))
             {
@@ -271,12 +271,12 @@ namespace BelviLix.Plugins.Application.ViewModels
             }
         }
 
-        public UploadImportSpacesViewModel(SpacesViewMode viewMode, SpaceConnectionModule connModule, VentilationApplication va)
+        public UploadImportSpacesViewModel(SpacesViewMode viewMode, SpaceConnectionModule connModule, VentilationApplication ventilationApplication)
         {
             AppName = CustomerSpecificData.ApplicationName;
             WindowTitle = "MEP Spaces in " + AppName + " Indoor Climate Designer";
             ViewMode = viewMode;
-            VentilationApplication = va;
+            VentilationApplication = ventilationApplication;
             this.ConnectionModule = connModule;
             if (VentilationApplication.GetSelectionToolCADProjectLink(CustomerSpecificData.ProjectLinkInfo))
             {
