@@ -116,11 +116,11 @@ namespace BelviLix.Plugins.Application.ViewModels
             {
                 try
                 {
-                    byte[] temp = Convert.FromBase64String(document.Content);
+                    byte[] pdfBytes = Convert.FromBase64String(document.Content);
                     // A new GUID keeps every file name unique. The folder is joined without a
                     // separator, so it must already end with one.
                     string fileName = folder + Guid.NewGuid().ToString() + ".pdf";
-                    File.WriteAllBytes(fileName, temp);
+                    File.WriteAllBytes(fileName, pdfBytes);
                     document.FileName = fileName;
                 }
                 catch (Exception)
