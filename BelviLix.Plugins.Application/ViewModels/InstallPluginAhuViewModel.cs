@@ -13,17 +13,17 @@ namespace BelviLix.Plugins.Application.ViewModels
         /// A component opened from the insert command always gets selections with installing
         /// enabled. Otherwise canInstall is passed through unchanged.
         /// </summary>
-        public InstallPluginAhuViewModel(PluginPlatform pluginPlatform, PluginAhu ahu, List<BelviLixProjectSystem> belviLixProjectSystem, bool canInstall, InstallViewMode mode, string lastAhuID = "")
+        public InstallPluginAhuViewModel(PluginPlatform pluginPlatform, PluginAhu ahu, List<BelviLixProjectSystem> systems, bool canInstall, InstallViewMode mode, string lastAhuID = "")
         {
             Ahu = ahu;
 
             if (ahu.IsComponent && mode == InstallViewMode.InsertCommand)
             {
-                BelviLixSelectionsVM = new BelviLixSelectionsViewModel(pluginPlatform, belviLixProjectSystem, Ahu, true);
+                BelviLixSelectionsVM = new BelviLixSelectionsViewModel(pluginPlatform, systems, Ahu, true);
             }
             else
             {
-                BelviLixSelectionsVM = new BelviLixSelectionsViewModel(pluginPlatform, belviLixProjectSystem, Ahu, canInstall);
+                BelviLixSelectionsVM = new BelviLixSelectionsViewModel(pluginPlatform, systems, Ahu, canInstall);
             }
             
             // When a last AHU ID is given, only the matching AHU stays selected. Without one,
