@@ -55,8 +55,7 @@ namespace BelviLix.Plugins.Application.ViewModels
             // types, and water systems with another pipe type, go into no list.
             foreach (var system in allSystems)
             {
-                MagiDefines.EWA_SystemType EWASystemType = system.SystemTypeID;
-                switch (EWASystemType)
+                switch (system.SystemTypeID)
                 {
                     case MagiDefines.EWA_SystemType.EWA_SupplyAir:
                         VentilationSupplySystems.Add(system);
